@@ -1,0 +1,428 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+
+namespace App
+{
+    public sealed partial class FileConvertWindow : MetroWindow, IDocumentHost
+    {
+        private string filePath;
+        private string outputPath;
+        private string targetPath;
+        private DocumentSession session;
+        private bool isBusy;
+        private bool closeConfirmed;
+        private ConversionJob job;
+        private FileConverter converter;
+
+        private bool cancelled;
+
+        public FileConvertWindow()
+        {
+            InitializeComponent();
+            BorderThickness = new Thickness(1.0);
+            BorderBrush = (Brush) null;
+            GlowBrush = FindResource(ResourceStrings.yk(-342215497)) as SolidColorBrush;
+            // Called with null so the file name text and the Start button state are set up before
+            // any file is chosen.
+            SetOutputPath((string) null);
+            Closing += new CancelEventHandler(OnClosing);
+            Closed += new EventHandler(OnClosed);
+        }
+
+        public string GetFilePath()
+        {
+            return filePath;
+        }
+
+        public void SetFilePath(string path)
+        {
+            filePath = path;
+            if (string.IsNullOrEmpty(path))
+            {
+                Title = (string) null;
+                SetOutputPath((string) null);
+            }
+            else
+            {
+                Title = Path.GetFileName(filePath);
+                // The output path is derived from the session, so a session must be set before a
+                // non-empty path.
+                SetOutputPath(GetSession().lc(filePath));
+            }
+        }
+
+        public string GetOutputPath()
+        {
+            return outputPath;
+        }
+
+        public void SetOutputPath(string path)
+        {
+            outputPath = path;
+            FileNameText.Text = string.IsNullOrEmpty(path)
+                           ? AppStrings.bzm()
+                           : Path.GetFileName(path);
+            UpdateState();
+        }
+
+        public DocumentSession GetSession()
+        {
+            return session;
+        }
+
+        public void SetSession(DocumentSession value)
+        {
+            session = value;
+            if (value == null)
+                return;
+            value.me();
+        }
+
+        private void UpdateState()
+        {
+            // The fade starts from the current Cancel opacity, so a state change mid-fade
+            // continues smoothly.
+            var doubleAnimation = new DoubleAnimation {From = CancelButton.Opacity};
+            if (isBusy)
+            {
+                StartButton.IsEnabled = false;
+                doubleAnimation.To = 1;
+            }
+            else
+            {
+                // Start is enabled only when both the source and the output path are set.
+                StartButton.IsEnabled = !string.IsNullOrEmpty(GetFilePath()) && !string.IsNullOrEmpty(GetOutputPath());
+                doubleAnimation.To = 0;
+            }
+
+            BrowseButton.IsEnabled = !isBusy;
+            OverwriteCheckBox.IsEnabled = !isBusy;
+            double? to = doubleAnimation.To;
+            double? from = doubleAnimation.From;
+            // No animation is started when the target opacity is already reached. This avoids
+            // restarting the same fade on every path or file change.
+            if (to != from)
+            {
+                doubleAnimation.Duration = TimeSpan.FromSeconds(0.25);
+                CancelButton.BeginAnimation(UIElement.OpacityProperty, doubleAnimation);
+                OptionsPanel.BeginAnimation(UIElement.OpacityProperty, doubleAnimation);
+            }
+
+            // Any state change hides the result from the last run, because it may no longer match
+            // the selected files.
+            if (ResultPanel.Opacity > 0.0)
+            {
+                var doubleAnimation2 = new DoubleAnimation();
+                doubleAnimation2.From = ResultPanel.Opacity;
+                doubleAnimation2.To = 0.0;
+                ResultPanel.BeginAnimation(UIElement.OpacityProperty, doubleAnimation2);
+            }
+        }
+
+        private void CancelOperations()
+        {
+            cancelled = true;
+            if (job != null)
+            {
+                job.azu();
+            }
+
+            if (converter != null)
+                converter.us();
+        }
+
+        private async void OnClosing(object sender, CancelEventArgs e)
+        {
+            if (isBusy && !closeConfirmed)
+            {
+                e.Cancel = true;
+                var metroDialogSettings = new MetroDialogSettings
+                {
+                    AffirmativeButtonText = AppStrings.bxv(),
+                    NegativeButtonText = AppStrings.bya()
+                };
+                if (await DialogManager.ShowMessageAsync(this, string.Empty, AppStrings.bxw(), MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings) == MessageDialogResult.Affirmative)
+                {
+                    // With the flag set, the nested Close passes this check and the window closes
+                    // while the run is still going.
+                    closeConfirmed = true;
+                    Close();
+                }
+            }
+        }
+
+        private void OnClosed(object sender, EventArgs e)
+        {
+            // The handlers are detached before cancelling so nothing re-enters them once the
+            // window is gone.
+            Closing -= new CancelEventHandler(OnClosing);
+            Closed -= new EventHandler(OnClosed);
+            // The window does not wait for a running job or converter, so they are told to stop
+            // here.
+            CancelOperations();
+        }
+
+        private void OnCancelClick(object sender, RoutedEventArgs e)
+        {
+            CancelOperations();
+        }
+
+        private async void OnStartClick(object sender, RoutedEventArgs e)
+        {
+            cancelled = false;
+            targetPath = FileDialogs.aze(AppStrings.cbd(),
+                DocumentSession.lz(),
+                GetSession().lf(GetFilePath(), GetOutputPath()));
+            if (!string.IsNullOrEmpty(targetPath))
+            {
+                // Writing onto the opened source file is rejected with an ordinal, case-sensitive
+                // comparison. Paths that differ only in case pass this check.
+                if (string.CompareOrdinal(targetPath, GetFilePath()) == 0)
+                {
+                    targetPath = (string) null;
+                    ShowError(AppStrings.byh());
+                }
+                else
+                {
+                    // ProcessAsync calls UpdateState, which reads isBusy, so the flag must be set
+                    // before the call.
+                    isBusy = true;
+                    await ProcessAsync();
+                    isBusy = false;
+                    // Clearing these after the run stops a later Cancel or close from reaching a
+                    // finished job or converter.
+                    converter = null;
+                    job = null;
+                    UpdateState();
+                }
+            }
+        }
+
+        private void OnBrowseClick(object sender, RoutedEventArgs e)
+        {
+            var str = (string) null;
+            // The browse dialog opens in the folder of the source file when there is one.
+            if (!string.IsNullOrEmpty(GetFilePath()))
+                str = Path.GetDirectoryName(GetFilePath());
+            string[] strArray = FileDialogs.azd(AppStrings.cba(), false, DocumentSession.ma(),
+                str);
+            if (strArray == null)
+                return;
+            string selected = strArray.FirstOrDefault();
+            // A cancelled or empty selection keeps the current output path.
+            if (string.IsNullOrEmpty(selected))
+                return;
+            SetOutputPath(selected);
+        }
+
+        private async void OnRetryClick(object sender, RoutedEventArgs e)
+        {
+            // Check does nothing if the saved file has since been removed.
+            if (string.IsNullOrEmpty(targetPath) || !File.Exists(targetPath))
+                return;
+            await FileVerifier.ami(targetPath, this, false);
+        }
+
+        /// <summary>
+        /// Returns null when reading or decoding throws a SystemException, for example a missing or
+        /// locked file.
+        /// </summary>
+        public byte[] DecodeFile(string path)
+        {
+            try
+            {
+                var bytes = File.ReadAllBytes(path);
+                LanguageCode outputEncoding;
+                // If no encoding can be determined, LanguageCode.None is passed to the decoder.
+                if (!EncodingDetector.agr(GetSession().le(path), out outputEncoding))
+                    outputEncoding = LanguageCode.None;
+                var decoder = new TextDecoder();
+                return decoder.__n07b9bd0ebd8ed991eca7cafd(bytes, outputEncoding, LanguageCode.UTF8);
+            }
+            catch (SystemException)
+            {
+            }
+
+            return null;
+        }
+
+        private async Task ProcessAsync()
+        {
+            // Because isBusy is already true, this disables Start, Browse and Overwrite and fades
+            // in Cancel and the progress area.
+            UpdateState();
+            StartButton.IsEnabled = false;
+            ProgressBar.Opacity = 1.0;
+            ProgressBar.IsIndeterminate = true;
+            Tuple<string, string> keys = await GetSession().me();
+            string key1 = keys != null ? keys.Item1 : (string) null;
+            string key2 = keys != null ? keys.Item2 : (string) null;
+            job = new ConversionJob(key1, key2);
+            // If azv is true, the whole azt/azw stage is skipped and the run goes straight to azx.
+            // If azt is false, the run ends with the generic error.
+            if (!job.azv())
+            {
+                if (job.azt())
+                {
+                    string fromText = AppStrings.byd();
+                    string toText = AppStrings.bzw();
+                    StatusLabel.Content = fromText;
+                    job.azr(new ConversionJob.ProgressHandler((progressSender, info) =>
+                    {
+                        // A value of zero or below is taken to mean progress is unknown, so the
+                        // bar switches back to indeterminate instead of showing 0.
+                        if (info.bbb() > 0.0)
+                        {
+                            ProgressBar.IsIndeterminate = false;
+                            ProgressBar.Value = info.bbb();
+                        }
+                        else
+                        {
+                            ProgressBar.IsIndeterminate = true;
+                        }
+
+                        StatusLabel.Content = info.bbc(fromText, toText) + FormatRemaining(info.baw());
+                    }));
+                    // A failure after the user cancelled shows no dialog. The run still goes on to
+                    // azx below.
+                    if (!await job.azw() && !cancelled)
+                    {
+                        ShowGenericError();
+                        return;
+                    }
+
+                    ProgressBar.IsIndeterminate = true;
+                }
+                else
+                {
+                    ShowGenericError();
+                    return;
+                }
+            }
+
+            string outputName = AppStrings.bys();
+            FileConverter fileConverter = await job.azx();
+            converter = fileConverter;
+            converter.uk(new FileConverter.ProgressCallback((progressSender, progress) =>
+            {
+                if (progress.wn() > 0.0)
+                {
+                    ProgressBar.IsIndeterminate = false;
+                    ProgressBar.Value = progress.wn();
+                }
+                else
+                {
+                    ProgressBar.IsIndeterminate = true;
+                }
+
+                StatusLabel.Content = progress.wo(outputName) + FormatRemaining(progress.wl());
+            }));
+            StatusLabel.Content = outputName;
+            converter.un(GetFilePath());
+            converter.up(targetPath);
+            converter.ur(this);
+            // When ut returns false, the checkbox is forced on, so uv receives true whatever the
+            // user chose.
+            if (!converter.ut())
+                OverwriteCheckBox.IsChecked = true;
+            var str = GetSession().ld(GetOutputPath());
+            // A null checkbox state counts as not overwriting.
+            ConvertResult result = await converter.uv(GetOutputPath(), OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value, str);
+            switch (result)
+            {
+                case ConvertResult.Success:
+                    ResultText.Text = Path.GetFileName(targetPath);
+                    var doubleAnimation = new DoubleAnimation();
+                    doubleAnimation.From = 0.0;
+                    doubleAnimation.To = 1.0;
+                    ResultPanel.BeginAnimation(UIElement.OpacityProperty, doubleAnimation);
+                    break;
+                default:
+                    // A non-success result after a cancel ends silently.
+                    if (!cancelled)
+                    {
+                        ShowResultError(result);
+                        break;
+                    }
+
+                    break;
+            }
+        }
+
+        private string FormatRemaining(double seconds)
+        {
+            // Zero or negative estimates add nothing to the status text. Positive values are
+            // rounded to whole seconds, so 89.6 is shown as 90 seconds, which is one minute
+            // thirty.
+            if (seconds > 0.0)
+            {
+                var timeSpan = TimeSpan.FromSeconds(Math.Round(seconds));
+                return ResourceStrings.yk(-342214023) +
+                       string.Format(AppStrings.cbc(),
+                           timeSpan.ToString(ResourceStrings.yk(-342219789)));
+            }
+
+            return string.Empty;
+        }
+
+        private void ShowGenericError()
+        {
+            ShowError(AppStrings.byi());
+        }
+
+        private void ShowError(string message)
+        {
+            // Null or empty messages show no dialog. ShowResultError relies on this for result
+            // values it does not list.
+            if (string.IsNullOrEmpty(message))
+                return;
+            var metroDialogSettings = new MetroDialogSettings
+            {
+                AffirmativeButtonText = AppStrings.bzo()
+            };
+            // The dialog is not awaited, so the caller carries on while it is shown.
+            DialogManager.ShowMessageAsync(this, AppStrings.byq(),
+                message, MessageDialogStyle.Affirmative, metroDialogSettings);
+        }
+
+        private void ShowResultError(ConvertResult result)
+        {
+            // Results without a case here stay null and produce no dialog.
+            string str = null;
+            switch (result)
+            {
+                case ConvertResult.UploadFailed:
+                    str = AppStrings.byp();
+                    break;
+                case ConvertResult.TranslateTimeoutReached:
+                    str = AppStrings.byo();
+                    break;
+                case ConvertResult.ResultDataConversionFailed:
+                    str = AppStrings.byn();
+                    break;
+                case ConvertResult.MachineTranslationFailed:
+                    str = AppStrings.bym();
+                    break;
+                case ConvertResult.GetCompletionStatusFailed:
+                    str = AppStrings.byk();
+                    break;
+                case ConvertResult.DownloadResultFailed:
+                    str = AppStrings.byj();
+                    break;
+                case ConvertResult.GeneratedFilesDownloadFailed:
+                    str = AppStrings.byl();
+                    break;
+            }
+
+            ShowError(str);
+        }
+    }
+}

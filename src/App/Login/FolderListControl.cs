@@ -1,0 +1,107 @@
+namespace App.Login
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Windows;
+    using System.Windows.Controls;
+
+    public sealed partial class FolderListControl : UserControl
+    {
+        public FolderListControl()
+        {
+            this.InitializeComponent();
+            this.LoadFolders();
+        }
+
+        private void LoadFolders()
+        {
+            this.folderList.Items.Clear();
+            List<FolderEntry> blist = new List<FolderEntry>();
+            string[] strArrays = AppConfig.Instance2.yt();
+            // A null result from the settings leaves the list empty.
+            if (strArrays != null)
+            {
+                foreach (string str in strArrays)
+                {
+                    FolderEntry entry = new FolderEntry();
+                    entry.SetPath(str);
+                    blist.Add(entry);
+                }
+            }
+            // Sorts by the shown text rather than the stored path, so the order follows what the
+            // user sees.
+            blist.Sort((a, b) => string.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCulture));
+            foreach (FolderEntry huu in blist)
+            {
+                this.folderList.Items.Add(huu);
+            }
+        }
+
+        private void OnRemoveClick(object sender, RoutedEventArgs e)
+        {
+            FolderEntry selectedItem = this.folderList.SelectedItem as FolderEntry;
+            if (selectedItem != null)
+            {
+                AppConfig.Instance2.yv(selectedItem.GetPath());
+                // Removes only this item from the list; no reload is needed because the remaining
+                // order is unchanged.
+                this.folderList.Items.Remove(selectedItem);
+            }
+        }
+
+        private void OnAddClick(object sender, RoutedEventArgs e)
+        {
+            System.Windows.Forms.FolderBrowserDialog folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog();
+            if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                // Reloads the whole list after adding so the new folder lands in sorted position.
+                AppConfig.Instance2.yu(folderBrowserDialog.SelectedPath);
+                this.LoadFolders();
+            }
+        }
+
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Remove is enabled only while an item is selected.
+            this.removeButton.IsEnabled = this.folderList.SelectedIndex >= 0;
+        }
+
+        private sealed class FolderEntry
+        {
+            private string path;
+
+            public FolderEntry()
+            {
+            }
+
+            public string GetPath()
+            {
+                return this.path;
+            }
+
+            public void SetPath(string value)
+            {
+                this.path = value;
+            }
+
+            public override string ToString()
+            {
+                // Shows the path relative to a resolved, environment-expanded prefix. The path is
+                // kept whole when the prefix is empty, is not an ordinal prefix of the path, or
+                // equals the whole path, so a bare remainder is never empty.
+                string str = Environment.ExpandEnvironmentVariables(StringResolver.Resolve(1282393317));
+                if (string.IsNullOrEmpty(str) || !this.GetPath().StartsWith(str, StringComparison.Ordinal) || this.GetPath().Length <= str.Length)
+                {
+                    return this.GetPath();
+                }
+                string str1 = this.GetPath().Substring(str.Length);
+                // Drops one leading separator so the remainder reads as a relative name.
+                if (str1.StartsWith(StringResolver.Resolve(1282393281), StringComparison.Ordinal))
+                {
+                    str1 = str1.Substring(1);
+                }
+                return str1;
+            }
+        }
+    }
+}

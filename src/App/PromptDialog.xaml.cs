@@ -1,0 +1,42 @@
+using System.Windows.Controls;
+
+namespace App {
+    internal sealed partial class PromptDialog : BaseWindow {
+        /// <summary>
+        /// Backing value kept apart from the text box, so it can be set before the named controls
+        /// exist.
+        /// </summary>
+        private string firstValue;
+
+        private string secondValue;
+
+        public PromptDialog() {
+            InitializeComponent();
+            ShowCloseButton = true;
+        }
+
+        internal string GetFirstValue() {
+            return this.firstValue;
+        }
+
+        internal void SetFirstValue(string value) {
+            this.firstValue = value;
+            // The box is null until InitializeComponent has run; the value is still stored and
+            // read back by the getter.
+            if (this.FirstBox != null) {
+                this.FirstBox.Text = value;
+            }
+        }
+
+        internal string GetSecondValue() {
+            return this.secondValue;
+        }
+
+        internal void SetSecondValue(string value) {
+            this.secondValue = value;
+            if (this.SecondBox != null) {
+                this.SecondBox.Text = value;
+            }
+        }
+    }
+}
