@@ -6,8 +6,6 @@ using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using MahApps.Metro.Controls;
-using Subtitles.Components;
 using Timer = System.Timers.Timer;
 
 internal static class ByteArrayExtensions2 {

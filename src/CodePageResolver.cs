@@ -20,7 +20,7 @@ internal static class CodePageResolver
             // collision between two names never gives a false match.
             switch (HashHelper.ComputeHash(guess))
             {
-                case 2528405746: // utf-8
+                case 102844035: // utf-8
                 {
                     if (guess == "utf-8")
                     {
@@ -31,9 +31,9 @@ internal static class CodePageResolver
                     break;
                 }
                 // Several spellings share one case block because they all map to the same kind.
-                case 3762080123: // latin-1
-                case 3323659760: // iso-8859-1
-                case 3972995414: // latin1
+                case 629168015: // latin-1
+                case 890102805: // iso-8859-1
+                case 3323659760: // latin1
                 {
                     if (guess == "latin-1")
                     {
@@ -78,7 +78,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 674063168: // windows-1250
+                case 99742471: // windows-1250
                 {
                     if (guess == "windows-1250")
                     {
@@ -88,7 +88,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 690840787: // windows-1251
+                case 82964852: // windows-1251
                 {
                         if (guess == "windows-1251")
                     {
@@ -98,7 +98,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 707618406: // windows-1252
+                case 133297709: // windows-1252
                 {
                     if (guess == "windows-1252")
                     {
@@ -108,7 +108,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 724396025: // windows-1253
+                case 116520090: // windows-1253
                 {
                     if (guess == "windows-1253")
                     {
@@ -118,7 +118,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 741173644: // windows-1254
+                case 32631995: // windows-1254
                 {
                     if (guess == "windows-1254")
                     {
@@ -128,7 +128,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 1352914296: // windows-1257
+                case 49409614: // windows-1257
                 {
                 if (guess == "windows-1257")
                     {
@@ -138,7 +138,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 1289792722: // windows-932
+                case 1122622357: // windows-932
                 {
                     if (guess == "windows-932")
                     {
@@ -148,7 +148,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 1871650123: // windows-942
+                case 953713334: // windows-942
                 {
                     if (guess == "windows-942")
                     {
@@ -158,7 +158,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 757951263: // windows-1255
+                case 15854376: // windows-1255
                 {
                     if (guess == "windows-1255")
                     {
@@ -168,7 +168,7 @@ internal static class CodePageResolver
 
                     break;
                 }
-                case 774728882: // windows-1256
+                case 66187233: // windows-1256
                 {
                 if (guess == "windows-1256")
                     {

@@ -13,13 +13,13 @@ public sealed class ConfigFile
 
     public EventHandler Loaded;
 
-    readonly Dictionary<string, ConfigItem> _itemsByKey = new Dictionary<string, ConfigItem>();
+    readonly Dictionary<string, Subtitle> _itemsByKey = new Dictionary<string, Subtitle>();
     readonly List<string> _orderedKeys = new List<string>();
     readonly Dictionary<string, string> _valuesByKey = new Dictionary<string, string>();
     EntryState _status;
-    IConfigParser _parser;
+    ConfirmResult _parser;
     Exception _error;
-    Dictionary<string, List<ConfigItem>> _groupedItems;
+    Dictionary<string, List<Subtitle>> _groupedItems;
     bool _loaded;
 
     public ConfigFile(string filename)
@@ -36,9 +36,9 @@ public sealed class ConfigFile
     /// <summary>
     /// Returns a copy, so callers cannot change the internal maps.
     /// </summary>
-    public Dictionary<string, ConfigItem> GetItemsByKey()
+    public Dictionary<string, Subtitle> GetItemsByKey()
     {
-        return new Dictionary<string, ConfigItem>(_itemsByKey);
+        return new Dictionary<string, Subtitle>(_itemsByKey);
     }
 
     public Dictionary<string, string> GetValuesByKey()
@@ -72,12 +72,12 @@ public sealed class ConfigFile
         _status = value;
     }
 
-    public IConfigParser GetParser()
+    public ConfirmResult GetParser()
     {
         return _parser;
     }
 
-    internal void SetParser(IConfigParser value)
+    internal void SetParser(ConfirmResult value)
     {
         _parser = value;
     }
@@ -92,12 +92,12 @@ public sealed class ConfigFile
         _error = value;
     }
 
-    public Dictionary<string, List<ConfigItem>> GetGroupedItems()
+    public Dictionary<string, List<Subtitle>> GetGroupedItems()
     {
         return _groupedItems;
     }
 
-    internal void SetGroupedItems(Dictionary<string, List<ConfigItem>> value)
+    internal void SetGroupedItems(Dictionary<string, List<Subtitle>> value)
     {
         _groupedItems = value;
     }
@@ -128,7 +128,7 @@ public sealed class ConfigFile
         int count = 0;
         if (GetGroupedItems() != null)
         {
-            foreach (KeyValuePair<string, List<ConfigItem>> pair in GetGroupedItems())
+            foreach (KeyValuePair<string, List<Subtitle>> pair in GetGroupedItems())
             {
                 if (pair.Value != null)
                 {
@@ -147,11 +147,11 @@ public sealed class ConfigFile
         List<ItemKind> kinds = new List<ItemKind>();
         if (GetGroupedItems() != null)
         {
-            foreach (KeyValuePair<string, List<ConfigItem>> pair in GetGroupedItems())
+            foreach (KeyValuePair<string, List<Subtitle>> pair in GetGroupedItems())
             {
                 if (pair.Value != null)
                 {
-                    foreach (ConfigItem item in pair.Value)
+                    foreach (Subtitle item in pair.Value)
                     {
                         if (!kinds.Contains(item.GetKind()))
                         {
@@ -199,7 +199,7 @@ public sealed class ConfigFile
     /// Drops every other key holding the same value first, so a value ends up under one key only. A
     /// key that already exists keeps its place in the order.
     /// </summary>
-    internal void ReplaceEntry(ConfigItem item, string value)
+    internal void ReplaceEntry(Subtitle item, string value)
     {
         // Enumerates a copy, because removing from a dictionary while enumerating it throws.
         foreach (KeyValuePair<string, string> pair in new Dictionary<string, string>(_valuesByKey))
@@ -219,10 +219,10 @@ public sealed class ConfigFile
         _valuesByKey[item.GetKey()] = value;
     }
 
-    public bool ContainsItem(ConfigItem item)
+    public bool ContainsItem(Subtitle item)
     {
         // Matching is by reference, so an equal but different item is not found.
-        foreach (ConfigItem existing in _itemsByKey.Values)
+        foreach (Subtitle existing in _itemsByKey.Values)
         {
             if (ReferenceEquals(existing, item))
             {

@@ -17,10 +17,10 @@ internal sealed class EpisodeParser
     private string showName;
 
     /// <summary>
-    /// This pattern only detects a marker; the season and episode are then taken from the more
-    /// specific patterns below.
+    /// This pattern only detects an "SxxEyy" marker; the season and episode are then taken from
+    /// the more specific patterns below, and an "NxM" marker goes to its own pattern.
     /// </summary>
-    private static readonly Regex MediaPattern = new Regex(@"(S\d{1,2})E\d{1,2}|(\d{1,2})x\d{1,2}", RegexOptions.IgnoreCase);
+    private static readonly Regex MediaPattern = new Regex(@"(S\d{1,2})E\d{1,2}", RegexOptions.IgnoreCase);
     private static readonly Regex SeasonEpisodePattern = new Regex(@"S(\d{1,2})E(\d{1,2})", RegexOptions.IgnoreCase);
     private static readonly Regex X_SeasonEpisodePattern = new Regex(@"(\d{1,2})x(\d{1,2})", RegexOptions.IgnoreCase);
     private static readonly Regex AbsoluteEpisodePattern = new Regex(@"(\d{2,3})\s", RegexOptions.IgnoreCase);
@@ -163,8 +163,6 @@ internal sealed class EpisodeParser
         {
             show = match.Groups[0].ToString().ToLower();
 
-            // An "NxM" match also passes the first pattern; then this S/E match fails and its
-            // groups are empty, so season parsing below fails and Match returns false.
             match = SeasonEpisodePattern.Match(file);
             
             seasonString = match.Groups[1].ToString();

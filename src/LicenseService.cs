@@ -104,7 +104,7 @@ internal static class LicenseService
 		return Tuple.Create(null as byte[], new Error
 		{
 			Code = 0,
-			Message = httpError ?? Core.GetLocalizedText14()
+			Message = httpError ?? SettingsStrings.GetLocalizedText14()
 		});
 	}
 
@@ -340,6 +340,15 @@ internal static class LicenseService
 		}
 		var apiError = CheckAPIError(dat);
 		return apiError;
+	}
+
+	/// <summary>
+	/// The service's address for validating an activation is not among the program's strings, so a
+	/// stored licence cannot be validated: the answer is the same error an unusable reply gives.
+	/// </summary>
+	internal static Task<Error> ValidateAsync(Product vault, string licenseKey, string activationId)
+	{
+		return Task.FromResult(new Error { Code = 0, Message = StringResolver.Resolve(1282394165) });
 	}
 
 	internal static string EncryptedDeviceId()

@@ -65,7 +65,13 @@ internal static class PayloadProtector
 		}
 		finally
 		{
-			cryptoStream.Dispose();
+			try
+			{
+				cryptoStream.Dispose();
+			}
+			catch (Exception)
+			{
+			}
 		}
 	}
 

@@ -201,9 +201,9 @@ public sealed class Product
     {
         if (offlineMode)
         {
-            return Task.Run<Error>(() => null);
+            return Task.Run<Error>(() => (Error)null);
         }
-        return LicenseService.CheckAsync(this);
+        return LicenseService.LoadProductAsync(this);
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ public sealed class Product
     /// </summary>
     public async Task<Error> ActivateAsync(string productId, string licenseKey)
     {
-        Tuple<string, Error> response = await LicenseService.ActivateAsync(this, productId, licenseKey);
+        Tuple<string, Error> response = await LicenseService.ActivateLicenseAsync(this, licenseKey, productId);
         if (response.Item2 != null)
         {
             return response.Item2;

@@ -79,8 +79,8 @@ namespace SubtitlesCore
         /// Built-in fallback so Default and IsValid work before or without any online update.
         /// </summary>
         private static List<PlayerApp> apps = new List<PlayerApp>() { PlayerApp.VLC() };
-        private static ApiContext platform;
-        public static ApiContext Platform
+        private static IPlatform platform;
+        public static IPlatform Platform
         {
             get { return platform; }
             // Setting the platform starts an update at once; the setter returns before the update
@@ -160,12 +160,12 @@ namespace SubtitlesCore
             {
                 if (deserializeJsonApps(array.Item1))
                 {
-                    PlayerApp.platform.__nadc629055af8785e1e1295cb(StringResolver.Resolve(1282402829), System.Text.Encoding.UTF8.GetString(array.Item1, 0, array.Item1.Length));
+                    PlayerApp.platform.SetArbitrarySetting(StringResolver.Resolve(1282402829), System.Text.Encoding.UTF8.GetString(array.Item1, 0, array.Item1.Length));
                 }
             }
             else
             {
-                string text = PlayerApp.platform.__n074afcbe6321410a3c2d4bc5(StringResolver.Resolve(1282402829));
+                string text = PlayerApp.platform.GetArbitrarySetting(StringResolver.Resolve(1282402829));
                 if (!string.IsNullOrEmpty(text))
                 {
                     deserializeJsonApps(System.Text.Encoding.UTF8.GetBytes(text));
@@ -232,5 +232,13 @@ namespace SubtitlesCore
         /// </summary>
         [DataMember(Name = "delete_block")]
         internal bool DeleteBlock;
+    }
+
+    /// <summary>
+    /// A timing rule of Replacements; nothing reads its fields yet.
+    /// </summary>
+    [DataContract]
+    class TimingReplacement
+    {
     }
 }
