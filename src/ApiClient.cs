@@ -234,7 +234,7 @@ internal sealed class ApiClient
             xdoc = XDocument.Parse(s);
 
         }
-        catch (XmlParseException ex)
+        catch (System.Xml.XmlException ex)
         {
             // Parse failures go to the observer's error channel, not to the caller as an
             // exception.

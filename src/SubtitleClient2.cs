@@ -459,6 +459,57 @@ public sealed class SubtitleClient2
 		return result;
 	}
 
+	/// <summary>
+	/// Fetches the chosen subtitle's text by its hash; null when the login fails or the reply holds
+	/// no text
+	/// </summary>
+	public async Task<byte[]> DownloadSubtitleAsync(Subtitle subtitle)
+	{
+		if (!await FallBackToAnonymousAsync())
+		{
+			return null;
+		}
+
+		await _httpSemaphore.WaitAsync();
+
+		try
+		{
+			object[] data = await _apiClient.FetchAsync(
+				"DownloadSubtitles",
+				new object[]
+				{
+					_token,
+					new object[]
+					{
+						subtitle.GetHash()
+					}
+				}
+			);
+
+			IDictionary<string, object> response = (data != null && data.Length != 0) ? data[0] as IDictionary<string, object> : null;
+			object files;
+			if (response != null && response.TryGetValue("data", out files) && files is IEnumerable<object>)
+			{
+				foreach (object entry in (IEnumerable<object>)files)
+				{
+					IDictionary<string, object> item = entry as IDictionary<string, object>;
+					object text;
+					// The service sends the file's bytes as Base64.
+					if (item != null && item.TryGetValue("data", out text) && text is string)
+					{
+						return Convert.FromBase64String((string)text);
+					}
+				}
+			}
+
+			return null;
+		}
+		finally
+		{
+			_httpSemaphore.Release();
+		}
+	}
+
 	private async Task<Dictionary<string, List<SubtitleResult>>> SendSearchRequestAsync(EpisodeParser movie, IDictionary<string, object> parameters)
 	{
 		// At most 10 searches are in flight at once per client. Release happens in finally, so a
