@@ -112,6 +112,18 @@ public sealed class ConfigFile
         _loaded = value;
     }
 
+    /// <summary>
+    /// Raises Loaded: the session calls it after it changes the request.
+    /// </summary>
+    internal void OnChanged()
+    {
+        EventHandler handler = Loaded;
+        if (handler != null)
+        {
+            handler(this, EventArgs.Empty);
+        }
+    }
+
     public string GetFileName()
     {
         return Path.GetFileName(_fileName);

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 internal sealed class DirectoryScan
 {
     private readonly String _path;
-    private readonly Converter _converter;
+    private readonly AppHost _converter;
     private readonly HashSet<String> _knownEntries;
     private readonly Action<DirectoryScan> _completeCallback;
     private readonly Object _finishedLock = new Object();
@@ -19,7 +19,7 @@ internal sealed class DirectoryScan
     private Task<DirectoryScan> _finished;
     private CancellationTokenSource _cancellation;
 
-    public DirectoryScan(String path, Converter converter, HashSet<string> knownEntries, Action<DirectoryScan> completeCallback)
+    public DirectoryScan(String path, AppHost converter, HashSet<string> knownEntries, Action<DirectoryScan> completeCallback)
     {
         _path = path;
         _converter = converter;

@@ -22,6 +22,11 @@ public sealed class Subtitle
         this.matchedById = matchedById;
     }
 
+    public string GetFileName()
+    {
+        return fileName;
+    }
+
     /// <summary>
     /// The hash the service knows the subtitle file by; the download asks for it.
     /// </summary>
