@@ -137,7 +137,7 @@ public sealed class AppHost
         }
     }
 
-    private ConfigFile FindRequest(string path)
+    internal ConfigFile FindRequest(string path)
     {
         return GetRequests().FirstOrDefault(r => r.Filename == path);
     }
@@ -550,6 +550,34 @@ public sealed class AppHost
             ProcessRequest(request, true);
         }
         return Task.CompletedTask;
+    }
+}
+
+/// <summary>
+/// A found subtitle offered for a video (the item picker lists them); applying it saves it beside
+/// the video through the running session.
+/// </summary>
+public sealed class FileItem
+{
+    private readonly Subtitle subtitle;
+
+    public FileItem(Subtitle subtitle)
+    {
+        this.subtitle = subtitle;
+    }
+
+    public void Apply(string filename)
+    {
+        ConfigFile request = AppHost.Current != null ? AppHost.Current.FindRequest(filename) : null;
+        if (request != null)
+        {
+            Task apply = AppHost.Current.ApplySubtitleAsync(request, subtitle, true, true);
+        }
+    }
+
+    public override string ToString()
+    {
+        return subtitle.ToString();
     }
 }
 

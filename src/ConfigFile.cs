@@ -129,6 +129,14 @@ public sealed class ConfigFile
         return Path.GetFileName(_fileName);
     }
 
+    /// <summary>
+    /// A request that has ended (finished or failed) may be removed from the list.
+    /// </summary>
+    public bool CanRemove()
+    {
+        return GetStatus() == EntryState.Finished || GetStatus() == EntryState.Failed;
+    }
+
     public bool IsReady()
     {
         // Both loaded and modified files count as ready.

@@ -20,7 +20,7 @@ namespace App
 
 		private ItemBrowserWindow.ActionHandler actionInvoked;
 
-		private Item item;
+		private Product item;
 
 		internal System.Windows.Controls.WebBrowser Browser;
 
@@ -59,12 +59,12 @@ namespace App
 			while (!object.ReferenceEquals(current, previous));
 		}
 
-		internal Item GetItem()
+		internal Product GetItem()
 		{
 			return this.item;
 		}
 
-		internal void SetItem(Item value)
+		internal void SetItem(Product value)
 		{
 			this.item = value;
 			if (this.item != null)
@@ -82,7 +82,7 @@ namespace App
 
 		private async void OnBrowserNavigating(object sender, NavigatingCancelEventArgs e)
 		{
-			if (e.Uri.Host.Contains(ResourceStrings.yk(-342215983)))
+			if (e.Uri.Host.Contains(ResourceStrings.Get(-342215983)))
 			{
 				this.Width = Math.Max(this.Width, 1024.0);
 				this.Height = Math.Max(this.Height, 768.0);
@@ -91,22 +91,22 @@ namespace App
 				this.Top = (workArea.Height - this.Height) / 2.0 + workArea.Top;
 				return;
 			}
-			if (!(e.Uri.Scheme == ResourceStrings.yk(-342215998)))
+			if (!(e.Uri.Scheme == ResourceStrings.Get(-342215998)))
 			{
 				return;
 			}
 			e.Cancel = true;
 			string host = e.Uri.Host;
-			if (host == ResourceStrings.yk(-342216129))
+			if (host == ResourceStrings.Get(-342216129))
 			{
 				NameValueCollection query = this.ParseQuery(e.Uri);
 				if (query != null && this.actionInvoked != null)
 				{
-					this.actionInvoked(this, query.Get(ResourceStrings.yk(-342216399)), query.Get(ResourceStrings.yk(-342216165)), query.Get(ResourceStrings.yk(-342216178)));
+					this.actionInvoked(this, query.Get(ResourceStrings.Get(-342216399)), query.Get(ResourceStrings.Get(-342216165)), query.Get(ResourceStrings.Get(-342216178)));
 				}
 				return;
 			}
-			if (!(host == ResourceStrings.yk(-342216147)))
+			if (!(host == ResourceStrings.Get(-342216147)))
 			{
 				return;
 			}
@@ -122,7 +122,7 @@ namespace App
 				text = Uri.UnescapeDataString(text);
 			}
 			this.Browser.Visibility = Visibility.Hidden;
-			await this.rf(string.Format(LocalizedResources.GetResourceText11(), this.item.Name), text);
+			await this.ShowMessage(string.Format(LocalizedResources.GetResourceText11(), this.item.Name), text);
 			this.Browser.Visibility = Visibility.Visible;
 		}
 
@@ -135,7 +135,7 @@ namespace App
 				return;
 			}
 			this.contentLoaded = true;
-			Uri resourceLocator = new Uri(ResourceStrings.yk(-342216068), UriKind.Relative);
+			Uri resourceLocator = new Uri(ResourceStrings.Get(-342216068), UriKind.Relative);
 			Application.LoadComponent(this, resourceLocator);
 		}
 
@@ -156,8 +156,8 @@ namespace App
 				case 1:
 					((System.Windows.Controls.Button)target).Click += delegate(object sender, RoutedEventArgs e)
 					{
-						Process.Start(this.item.aas(null));
-						this.re();
+						Process.Start(this.item.BuildPurchaseLink(null));
+						this.CloseWindow();
 					};
 					return;
 				case 2:
@@ -174,7 +174,7 @@ namespace App
 		{
 			if (this.item != null)
 			{
-				this.Browser.Navigate(this.GetItem().zp);
+				this.Browser.Navigate(this.GetItem().licenseKey);
 			}
 		}
 	}

@@ -21,7 +21,7 @@ namespace App
 
 		private EventHandler quaternaryClicked;
 
-		private Item item;
+		private Product item;
 
 		internal MahApps.Metro.Controls.ProgressRing LoadingRing;
 
@@ -193,26 +193,26 @@ namespace App
 			}
 		}
 
-		internal Item GetItem()
+		internal Product GetItem()
 		{
 			return this.item;
 		}
 
-		internal void SetItem(Item value)
+		internal void SetItem(Product value)
 		{
 			this.item = value;
 			this.TitleText.Inlines.Clear();
-			PriceInfo priceInfo = null;
+			global::Measure priceInfo = null;
 			if (this.item != null)
 			{
 				base.Title = this.item.Name;
 				this.NameLabel.Content = this.item.Name;
 				string titleText = string.Format(LocalizedResources.GetResourceText21(), this.item.Name);
 				this.TitleText.Text = titleText;
-				this.SubtitleText.Text = this.item.aah();
-				if (!string.IsNullOrEmpty(this.item.aab()))
+				this.SubtitleText.Text = this.item.GetPurchaseUrl();
+				if (!string.IsNullOrEmpty(this.item.GetTag()))
 				{
-					this.AuthorLabel.Content = string.Format(LocalizedResources.GetResourceText22(), this.item.aab());
+					this.AuthorLabel.Content = string.Format(LocalizedResources.GetResourceText22(), this.item.GetTag());
 				}
 				else
 				{
@@ -226,18 +226,18 @@ namespace App
 				{
 					this.CoverImage.Source = null;
 				}
-				if (this.item.aax())
+				if (this.item.IsTrialActive())
 				{
-					int count = this.item.aav();
+					int count = this.item.GetTrialDaysLeft();
 					this.CountLabel.Content = string.Format(LocalizedResources.GetResourceText08(), count);
-					this.ProgressBar.Value = (double)(100 * this.item.aav() / this.item.aaf());
+					this.ProgressBar.Value = (double)(100 * this.item.GetTrialDaysLeft() / this.item.GetTrialDays());
 					this.UpdateStockDisplay(true, count <= 0);
 				}
 				else
 				{
 					this.UpdateStockDisplay(false, false);
 				}
-				priceInfo = this.item.aay();
+				priceInfo = this.item.GetPriceForRegion();
 			}
 			else
 			{
@@ -254,24 +254,24 @@ namespace App
 			if (priceInfo != null)
 			{
 				this.InfoPanel.Visibility = Visibility.Visible;
-				if (priceInfo.ang() > 0.0)
+				if (priceInfo.GetMinimum() > 0.0)
 				{
 					this.PriceLabel.Content = LocalizedResources.GetResourceText17();
-					this.PriceText.Text = PriceInfo.anj(priceInfo.ang(), priceInfo.anb());
+					this.PriceText.Text = global::Measure.FormatValue(priceInfo.GetMinimum(), priceInfo.GetUnit());
 					this.DiscountPanel.Visibility = Visibility.Visible;
 					this.OriginalPriceLabel.Content = LocalizedResources.GetResourceText19();
-					this.OriginalPriceText.Text = PriceInfo.anj(priceInfo.ane(), priceInfo.anb());
+					this.OriginalPriceText.Text = global::Measure.FormatValue(priceInfo.GetMaximum(), priceInfo.GetUnit());
 				}
 				else
 				{
 					this.PriceLabel.Content = LocalizedResources.GetResourceText16();
-					this.PriceText.Text = PriceInfo.anj(priceInfo.ane(), priceInfo.anb());
+					this.PriceText.Text = global::Measure.FormatValue(priceInfo.GetMaximum(), priceInfo.GetUnit());
 					this.DiscountPanel.Visibility = Visibility.Collapsed;
 				}
-				if (priceInfo.ani() > 0.0)
+				if (priceInfo.GetPercentage() > 0.0)
 				{
 					this.StockLabel.Visibility = Visibility.Visible;
-					this.StockLabel.Content = string.Format(LocalizedResources.GetResourceText18(), priceInfo.ani().ToString(ResourceStrings.yk(-342220210)) + ResourceStrings.yk(-342214313));
+					this.StockLabel.Content = string.Format(LocalizedResources.GetResourceText18(), priceInfo.GetPercentage().ToString(ResourceStrings.Get(-342220210)) + ResourceStrings.Get(-342214313));
 				}
 				else
 				{
@@ -336,7 +336,7 @@ namespace App
 				return;
 			}
 			this.contentLoaded = true;
-			Uri resourceLocator = new Uri(ResourceStrings.yk(-342214321), UriKind.Relative);
+			Uri resourceLocator = new Uri(ResourceStrings.Get(-342214321), UriKind.Relative);
 			Application.LoadComponent(this, resourceLocator);
 		}
 

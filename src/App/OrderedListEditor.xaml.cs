@@ -15,7 +15,7 @@ namespace App
         /// list.
         /// </summary>
         private string[] _value;
-        private FontManager _fontManager;
+        private Login.SubtitlePickerWindow _fontManager;
         /// <summary>
         /// A fresh manager is built on each refill and the old one is detached first, so only one
         /// manager handles drops on itemList.
@@ -45,7 +45,7 @@ namespace App
 
         private void ReloadItems()
         {
-            SetItems(AppHost.FileStore.GetFontNames());
+            SetItems(AppConfig.Instance2.GetLanguages());
             FillControls();
         }
 
@@ -101,7 +101,7 @@ namespace App
                 }
             }
 
-            AppHost.FileStore.SetSubtitleFontNames(result.ToArray());
+            AppConfig.Instance2.SetLanguages(result.ToArray());
         }
 
         /// <summary>
@@ -152,8 +152,8 @@ namespace App
         {
             if (_fontManager == null)
             {
-                _fontManager = new FontManager { Owner = Application.Current.MainWindow };
-                _fontManager.SetLanguage(AppHost.FileStore.GetSubtitleFontNames());
+                _fontManager = new Login.SubtitlePickerWindow { Owner = Application.Current.MainWindow };
+                _fontManager.SetSubtitleLinks(AppConfig.Instance2.GetAvailableLanguages());
                 _fontManager.Closed += FontManager_Closed;
             }
 
@@ -164,9 +164,9 @@ namespace App
         {
             // Nothing is added when the picker closes with no selection, whether the name is null
             // or empty.
-            if (!string.IsNullOrEmpty(_fontManager.GetSelectedName()))
+            if (!string.IsNullOrEmpty(_fontManager.GetSelectedLink()))
             {
-                AppHost.FileStore.AddFontName(_fontManager.GetSelectedName());
+                AppConfig.Instance2.AddLanguage(_fontManager.GetSelectedLink());
                 ReloadItems();
             }
 
@@ -214,7 +214,7 @@ namespace App
                     var fonts = new List<string>(GetItems());
                     fonts.RemoveAt(i);
 
-                    AppHost.FileStore.SetSubtitleFontNames(fonts.ToArray());
+                    AppConfig.Instance2.SetLanguages(fonts.ToArray());
 
                     ReloadItems();
                 }

@@ -11,7 +11,7 @@ namespace App
         /// The property is registered as "ProgressRequest" while the CLR wrapper is named Request.
         /// Bindings in XAML must use the registered name.
         /// </summary>
-        public static DependencyProperty RequestProperty = DependencyProperty.Register("ProgressRequest", typeof(FileRequest), typeof(RequestStatusView), new FrameworkPropertyMetadata(ProgressRequestChanged));
+        public static DependencyProperty RequestProperty = DependencyProperty.Register("ProgressRequest", typeof(ConfigFile), typeof(RequestStatusView), new FrameworkPropertyMetadata(ProgressRequestChanged));
 
         /// <summary>
         /// Bubbling routed events let a parent container handle Retry, Ignore and ShowDetails from
@@ -43,7 +43,7 @@ namespace App
             InitializeComponent();
         }
 
-        public FileRequest Request
+        public ConfigFile Request
         {
             get
             {
@@ -52,7 +52,7 @@ namespace App
                 // case.
                 try
                 {
-                    return (FileRequest)GetValue(RequestProperty);
+                    return (ConfigFile)GetValue(RequestProperty);
                 }
                 catch (InvalidOperationException)
                 {
@@ -66,7 +66,7 @@ namespace App
         {
             if (Request != null)
             {
-                Request.PropertyChanged -= ProgressPropertyChanged;
+                Request.Loaded -= ProgressPropertyChanged;
             }
         }
 
@@ -88,26 +88,26 @@ namespace App
             var request = Request;
             if (request != null)
             {
-                messageLabel.Content = request.RequestType;
+                messageLabel.Content = request.GetFileName();
 
-                switch (request.State)
+                switch (request.GetStatus())
                 {
-                    case FileStatus.Succeeded:
+                    case EntryState.Finished:
                         retryButton.Visibility = Visibility.Collapsed;
                         ignoreButton.Visibility = Visibility.Collapsed;
                         progressRing.Visibility = Visibility.Collapsed;
                         break;
-                    case FileStatus.NotAttempted:
+                    case EntryState.None:
                         retryButton.Visibility = Visibility.Collapsed;
                         ignoreButton.Visibility = Visibility.Visible;
                         progressRing.Visibility = Visibility.Collapsed;
                         break;
-                    case FileStatus.InProgress:
+                    case EntryState.Searching:
                         retryButton.Visibility = Visibility.Collapsed;
                         ignoreButton.Visibility = Visibility.Collapsed;
                         progressRing.Visibility = Visibility.Visible;
                         break;
-                    case FileStatus.Failed:
+                    case EntryState.Failed:
                         retryButton.Visibility = Visibility.Visible;
                         ignoreButton.Visibility = Visibility.Collapsed;
                         progressRing.Visibility = Visibility.Collapsed;
@@ -133,11 +133,11 @@ namespace App
             var control = (RequestStatusView)sender;
             if (e.OldValue != null)
             {
-                ((FileRequest)e.OldValue).PropertyChanged -= control.ProgressPropertyChanged;
+                ((ConfigFile)e.OldValue).Loaded -= control.ProgressPropertyChanged;
             }
             if (e.NewValue != null)
             {
-                ((FileRequest)e.NewValue).PropertyChanged += control.ProgressPropertyChanged;
+                ((ConfigFile)e.NewValue).Loaded += control.ProgressPropertyChanged;
             }
         }
 
@@ -152,7 +152,7 @@ namespace App
             // The extra "remove service" button is offered only when the request allows the
             // service to be removed.
             var dialogStyle = MessageDialogStyle.AffirmativeAndNegative;
-            if (Request.CanRemove)
+            if (Request.CanRemove())
             {
                 metroDialogSettings.FirstAuxiliaryButtonText = AppStrings.RemoveWebService;
 
@@ -162,7 +162,7 @@ namespace App
             var message = string.Empty;
             // Chooses the failure text by service. Any service type not listed falls back to the
             // generic automatic-translation message.
-            switch (Request.ServiceType)
+            switch (Request.GetParser())
             {
                 case ConfirmResult.GoogleV2:
                     message = AppStrings.GoogleTranslateFailed;
@@ -189,7 +189,7 @@ namespace App
 
             // The dialog is hosted by the main window. The caller awaits it, so the events are
             // raised only after the user answers.
-            var result = await DialogManager.ShowMessageAsync(Application.Current.MainWindow as MainWindow2, string.Empty, message, dialogStyle, metroDialogSettings);
+            var result = await DialogManager.ShowMessageAsync(Application.Current.MainWindow as MahApps.Metro.Controls.MetroWindow, string.Empty, message, dialogStyle, metroDialogSettings);
             // Negative raises Retry and FirstAuxiliary raises Ignore. Affirmative, or any other
             // result, raises nothing.
             switch (result)

@@ -32,19 +32,19 @@ namespace App
             this.loading = true;
             // The combo's item order must match the LanguageSource numbering, since the index is
             // cast both ways.
-            this.ModeCombo.SelectedIndex = (int) AppHost.FileStore.GetProviderFormat();
+            this.ModeCombo.SelectedIndex = (int) AppConfig.Instance2.GetProviderFormat();
             this.ProviderFormatChanged();
             this.ProviderNameFormatChanged();
 
-            var providerLanguage = AppHost.FileStore.GetProviderLanguage();
+            var providerLanguage = AppConfig.Instance2.GetProviderLanguage();
             // Reset first so a stored language missing from the list is detected below.
             this.LanguageCombo.SelectedIndex = -1;
             foreach (var item in this.LanguageCombo.Items)
             {
                 var comboBoxItem = item as ComboBoxItem;
                 if (comboBoxItem != null
-                    && comboBoxItem.Tag is LanguageCode
-                    && (LanguageCode) comboBoxItem.Tag == providerLanguage)
+                    && comboBoxItem.Tag is EncodingKind
+                    && (EncodingKind) comboBoxItem.Tag == providerLanguage)
                 {
                     this.LanguageCombo.SelectedItem = comboBoxItem;
                     break;
@@ -57,7 +57,7 @@ namespace App
 
             // Index equals the SubtitleFormat value; FormatCombo has no items in the markup, so
             // they must be added elsewhere for this to select anything.
-            this.FormatCombo.SelectedIndex = (int) AppHost.FileStore.GetProviderTranslate();
+            this.FormatCombo.SelectedIndex = (int) AppConfig.Instance2.GetProviderTranslate();
             this.loading = false;
         }
 
@@ -70,7 +70,7 @@ namespace App
 
             if (selected)
             {
-                this.OptionCheck.IsChecked = AppHost.FileStore.GetProviderNameFormat();
+                this.OptionCheck.IsChecked = AppConfig.Instance2.GetProviderNameFormat();
                 this.OptionCheck.ToolTip = null;
             }
             else
@@ -88,17 +88,17 @@ namespace App
             // Used for the preview when no preferred languages are stored.
             var selectedLanguage = "en";
 
-            var languages = AppHost.FileStore.GetLanguages();
+            var languages = AppConfig.Instance2.GetLanguages();
             // The preview uses the first preferred language.
             if (languages != null && languages.Length > 0)
                 selectedLanguage = languages[0];
 
-            switch (AppHost.FileStore.GetProviderFormat())
+            switch (AppConfig.Instance2.GetProviderFormat())
             {
-                case LanguageSource.MovieName:
+                case LanguageSource.Text:
                     format = selectedLanguage;
                     break;
-                case LanguageSource.LanguageRegionDisplayName:
+                case LanguageSource.Language:
                     try
                     {
                         // Cultures the framework does not know fall back to the raw code.
@@ -124,8 +124,8 @@ namespace App
             var selectedValue = (LanguageSource)( (ComboBox)sender ).SelectedIndex;
             // Out-of-range indexes, such as -1 when the selection is cleared, are not saved, but
             // the preview still refreshes.
-            if (Validation.IsValidValue(selectedValue))
-                AppHost.FileStore.SetProviderFormat(selectedValue);
+            if (ScaleModeExtensions.IsValidScaleMode(selectedValue))
+                AppConfig.Instance2.SetProviderFormat(selectedValue);
 
             this.ProviderFormatChanged();
             this.ProviderNameFormatChanged();
@@ -136,10 +136,10 @@ namespace App
         {
             var isChecked = ( (CheckBox) sender ).IsChecked ?? false;
             // Unchecking caused by switching to None must not overwrite the saved choice.
-            if (!isChecked && AppHost.FileStore.GetProviderFormat() == LanguageSource.None)
+            if (!isChecked && AppConfig.Instance2.GetProviderFormat() == LanguageSource.None)
                 return;
 
-            AppHost.FileStore.SetProviderNameFormat(isChecked);
+            AppConfig.Instance2.SetProviderNameFormat(isChecked);
         }
 
         private void LanguageCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -151,15 +151,15 @@ namespace App
             if (comboBox.SelectedItem != null)
             {
                 var comboBoxItem = comboBox.SelectedItem as ComboBoxItem;
-                if (comboBoxItem != null && comboBoxItem.Tag is LanguageCode)
+                if (comboBoxItem != null && comboBoxItem.Tag is EncodingKind)
                 {
-                    AppHost.FileStore.SetProviderLanguage((LanguageCode) comboBoxItem.Tag);
+                    AppConfig.Instance2.SetProviderLanguage((EncodingKind) comboBoxItem.Tag);
                     return;
                 }
             }
 
             // Any selection without a language tag saves None.
-            AppHost.FileStore.SetProviderLanguage(LanguageCode.None);
+            AppConfig.Instance2.SetProviderLanguage(EncodingKind.None);
         }
 
         private void FormatCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -170,7 +170,7 @@ namespace App
             var comboBox = sender as ComboBox;
             // A cleared selection (-1) is ignored, keeping the stored format.
             if (comboBox.SelectedIndex >= 0)
-                AppHost.FileStore.SetProviderTranslate((SubtitleFormat) comboBox.SelectedIndex);
+                AppConfig.Instance2.SetProviderTranslate((DisplayMode) comboBox.SelectedIndex);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace App
         /// <summary>
         /// Held so its Changed handler can be detached when another request replaces it.
         /// </summary>
-        private FileRequest request;
+        private ConfigFile request;
         private EventHandler confirmed;
         private SubtitleChosenHandler subtitleChosen;
 
@@ -42,22 +42,22 @@ namespace App
             this.subtitleChosen -= handler;
         }
 
-        public FileRequest GetRequest()
+        public ConfigFile GetRequest()
         {
             return this.request;
         }
 
-        public void SetRequest(FileRequest value)
+        public void SetRequest(ConfigFile value)
         {
             // Unhook the old request first; otherwise it keeps calling RefreshList after being
             // replaced.
             if (this.request != null)
-                this.request.Changed -= this.Request_Changed;
+                this.request.Loaded -= this.Request_Changed;
 
             this.request = value;
 
             if (this.request != null)
-                this.request.Changed += this.Request_Changed;
+                this.request.Loaded += this.Request_Changed;
 
             // Refresh even for null, which clears the list and hides the loading bar.
             this.RefreshList();
@@ -68,14 +68,14 @@ namespace App
             // A fresh list is built on each refresh; an empty list is bound when there is no
             // request or no results.
             var items = new List<SubtitleItem>();
-            if (this.GetRequest() != null && this.GetRequest().GetFoundSubtitles() != null)
+            if (this.GetRequest() != null && this.GetRequest().GetGroupedItems() != null)
             {
                 // Iterates the stored languages rather than the found dictionary, so items follow
                 // the preference order and found languages not in that list are left out.
-                foreach (var language in AppHost.FileStore.GetLanguages())
+                foreach (var language in AppConfig.Instance2.GetLanguages())
                 {
-                    List<HostContext> subtitles;
-                    if (this.GetRequest().GetFoundSubtitles().TryGetValue(language, out subtitles))
+                    List<Subtitle> subtitles;
+                    if (this.GetRequest().GetGroupedItems().TryGetValue(language, out subtitles))
                     {
                         foreach (var subtitle in subtitles)
                             items.Add(new SubtitleItem { Request = this.GetRequest(), Subtitle = subtitle });
@@ -84,7 +84,7 @@ namespace App
 
                 // While a search runs the list is disabled so nothing can be chosen from partial
                 // results.
-                if (this.GetRequest().GetStatus() == FileStatus.Searching)
+                if (this.GetRequest().GetStatus() == EntryState.Searching)
                 {
                     this.LoadingBar.Visibility = Visibility.Visible;
                     this.SubtitleList.IsEnabled = false;
@@ -165,9 +165,9 @@ namespace App
 
         private sealed class SubtitleItem
         {
-            public FileRequest Request { get; set; }
+            public ConfigFile Request { get; set; }
 
-            public HostContext Subtitle { get; set; }
+            public Subtitle Subtitle { get; set; }
 
             /// <summary>
             /// True when this subtitle is one of the request's chosen values, whatever the key.
@@ -177,8 +177,8 @@ namespace App
                 get
                 {
                     return this.Request != null
-                        && this.Request.GetSelectedSubtitles() != null
-                        && this.Request.GetSelectedSubtitles().ContainsValue(this.Subtitle);
+                        && this.Request.GetItemsByKey() != null
+                        && this.Request.GetItemsByKey().ContainsValue(this.Subtitle);
                 }
             }
 
@@ -227,6 +227,6 @@ namespace App
         /// <summary>
         /// Raised with the chosen subtitle when the user picks one by button or double-click.
         /// </summary>
-        public delegate void SubtitleChosenHandler(object sender, HostContext subtitle);
+        public delegate void SubtitleChosenHandler(object sender, Subtitle subtitle);
     }
 }

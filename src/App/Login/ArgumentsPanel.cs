@@ -15,7 +15,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
 {
     private string[] arguments;
     private SubtitlePickerWindow pickerWindow;
-    private ListViewAnimator<ArgumentItem> animator;
+    private ListViewDragDropManager<ArgumentItem> animator;
     internal System.Windows.Controls.Label headerLabel;
     internal System.Windows.Controls.ListView listView;
     internal System.Windows.Controls.Button editButton;
@@ -44,7 +44,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
     {
         // Config is the source of truth after any edit. SetArguments already rebuilds the list, so
         // this rebuilds it a second time.
-        SetArguments(AppConfig.Instance2.yn());
+        SetArguments(AppConfig.Instance2.GetLanguages());
         RefreshList();
     }
 
@@ -70,17 +70,17 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
         // would keep firing OnOrderChanged against a replaced collection.
         if (animator != null)
         {
-            animator.abk(OnOrderChanged);
-            animator.abg(null);
+            animator.ProcessDrop -= OnOrderChanged;
+            animator.ListView = null;
         }
 
         // A null array yields an empty list rather than a null ItemsSource, so the casts to
         // ObservableCollection elsewhere still succeed.
         listView.ItemsSource = items;
-        animator = new ListViewAnimator<ArgumentItem>(listView);
-        animator.abm(true);
-        animator.abc(0.7);
-        animator.abj(OnOrderChanged);
+        animator = new ListViewDragDropManager<ArgumentItem>(listView);
+        animator.ShowDragAdorner = true;
+        animator.DragAdornerOpacity = 0.7;
+        animator.ProcessDrop += OnOrderChanged;
     }
 
     private void SaveArguments()
@@ -96,7 +96,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
             }
         }
 
-        AppConfig.Instance2.yo(codes.ToArray());
+        AppConfig.Instance2.SetLanguages(codes.ToArray());
     }
 
     private void MoveSelected(int offset)
@@ -140,7 +140,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
         {
             pickerWindow = new SubtitlePickerWindow();
             pickerWindow.Owner = System.Windows.Application.Current.MainWindow;
-            pickerWindow.SetSubtitleLinks(AppConfig.Instance2.yq());
+            pickerWindow.SetSubtitleLinks(AppConfig.Instance2.GetAvailableLanguages());
             pickerWindow.Closed += OnPickerClosed;
         }
 
@@ -156,7 +156,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
         {
             var remaining = new List<string>(GetArguments());
             remaining.RemoveAt(index);
-            AppConfig.Instance2.yo(remaining.ToArray());
+            AppConfig.Instance2.SetLanguages(remaining.ToArray());
             ReloadArguments();
         }
     }
@@ -243,7 +243,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
     {
         if (!String.IsNullOrEmpty(pickerWindow.GetSelectedLink()))
         {
-            AppConfig.Instance2.yp(pickerWindow.GetSelectedLink());
+            AppConfig.Instance2.AddLanguage(pickerWindow.GetSelectedLink());
             ReloadArguments();
         }
 
@@ -309,7 +309,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
             // Cached after the first lookup, but an empty result is looked up again on each call.
             if (String.IsNullOrEmpty(DisplayText))
             {
-                DisplayText = AppConfig.yr(Code);
+                DisplayText = AppConfig.GetLanguageDisplayName(Code);
             }
 
             return DisplayText;

@@ -113,15 +113,15 @@ namespace App.Login {
         internal void ShowItem(Product item) {
             this.currentItem = item;
             this.titleText.Inlines.Clear();
-            Measure measure = null;
+            global::Measure measure = null;
             if(this.currentItem != null) {
                 base.Title = this.currentItem.Name;
                 this.nameLabel.Content = this.currentItem.Name;
-                string title = string.Format(LocalizedStrings.GetLocalizedText21(), this.currentItem.Name);
+                string title = string.Format(SettingsStrings.GetLocalizedText21(), this.currentItem.Name);
                 this.titleText.Text = title;
                 this.descriptionText.Text = this.currentItem.GetPurchaseUrl();
                 if(!string.IsNullOrEmpty(this.currentItem.GetTag())) {
-                    this.pathLabel.Content = string.Format(LocalizedStrings.GetLocalizedText22(), this.currentItem.GetTag());
+                    this.pathLabel.Content = string.Format(SettingsStrings.GetLocalizedText22(), this.currentItem.GetTag());
                 }
                 else {
                     this.pathLabel.Content = null;
@@ -134,7 +134,7 @@ namespace App.Login {
                 }
                 if(this.currentItem.IsTrialActive()) {
                     int daysLeft = this.currentItem.GetTrialDaysLeft();
-                    this.countLabel.Content = string.Format(LocalizedStrings.GetLocalizedText08(), daysLeft);
+                    this.countLabel.Content = string.Format(SettingsStrings.GetLocalizedText08(), daysLeft);
                     this.progressBar.Value = (double) (100 * this.currentItem.GetTrialDaysLeft() / this.currentItem.GetTrialDays());
                     this.UpdateTrialRow(true, daysLeft <= 0);
                 }
@@ -157,20 +157,20 @@ namespace App.Login {
             if(measure != null) {
                 this.detailsPanel.Visibility = System.Windows.Visibility.Visible;
                 if(measure.GetMinimum() > 0.0) {
-                    this.transferCaptionLabel.Content = LocalizedStrings.GetLocalizedText17();
-                    this.transferValueText.Text = Measure.FormatValue(measure.GetMinimum(), measure.GetUnit());
+                    this.transferCaptionLabel.Content = SettingsStrings.GetLocalizedText17();
+                    this.transferValueText.Text = global::Measure.FormatValue(measure.GetMinimum(), measure.GetUnit());
                     this.sizePanel.Visibility = System.Windows.Visibility.Visible;
-                    this.sizeCaptionLabel.Content = LocalizedStrings.GetLocalizedText19();
-                    this.sizeValueText.Text = Measure.FormatValue(measure.GetMaximum(), measure.GetUnit());
+                    this.sizeCaptionLabel.Content = SettingsStrings.GetLocalizedText19();
+                    this.sizeValueText.Text = global::Measure.FormatValue(measure.GetMaximum(), measure.GetUnit());
                 }
                 else {
-                    this.transferCaptionLabel.Content = LocalizedStrings.GetLocalizedText16();
-                    this.transferValueText.Text = Measure.FormatValue(measure.GetMaximum(), measure.GetUnit());
+                    this.transferCaptionLabel.Content = SettingsStrings.GetLocalizedText16();
+                    this.transferValueText.Text = global::Measure.FormatValue(measure.GetMaximum(), measure.GetUnit());
                     this.sizePanel.Visibility = System.Windows.Visibility.Collapsed;
                 }
                 if(measure.GetPercentage() > 0.0) {
                     this.timeRemainingLabel.Visibility = System.Windows.Visibility.Visible;
-                    this.timeRemainingLabel.Content = string.Format(LocalizedStrings.GetLocalizedText18(), (measure.GetPercentage().ToString(StringResolver.Resolve(1282398991)) + StringResolver.Resolve(1282392086)));
+                    this.timeRemainingLabel.Content = string.Format(SettingsStrings.GetLocalizedText18(), (measure.GetPercentage().ToString(StringResolver.Resolve(1282398991)) + StringResolver.Resolve(1282392086)));
                 }
                 else {
                     this.timeRemainingLabel.Visibility = System.Windows.Visibility.Collapsed;

@@ -27,8 +27,8 @@ namespace App.Login
             // A null product clears the title and header instead of formatting them.
             if (_product != null)
             {
-                Title = string.Format(LocalizedTexts.GetLocalizedText03(), _product.Name);
-                HeaderText.Text = string.Format(LocalizedTexts.GetLocalizedText02(), _product.Name);
+                Title = string.Format(SettingsStrings.GetLocalizedText03(), _product.Name);
+                HeaderText.Text = string.Format(SettingsStrings.GetLocalizedText02(), _product.Name);
             }
             else
             {

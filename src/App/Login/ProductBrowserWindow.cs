@@ -73,7 +73,7 @@ internal sealed class ProductBrowserWindow : BaseWindow, global::System.Windows.
         product = value;
         if (product != null)
         {
-            base.Title = String.Format(LocalizedStrings.GetLocalizedText05(), product.Name);
+            base.Title = String.Format(SettingsStrings.GetLocalizedText05(), product.Name);
         }
         else
         {
@@ -139,7 +139,7 @@ internal sealed class ProductBrowserWindow : BaseWindow, global::System.Windows.
             // The browser is hidden while the awaited step runs and shown again afterwards. If the
             // await throws, it stays hidden.
             browser.Visibility = Visibility.Collapsed;
-            await aln(String.Format(LocalizedStrings.GetLocalizedText11(), this.product.Name), path);
+            await ShowMessage(String.Format(SettingsStrings.GetLocalizedText11(), this.product.Name), path);
             browser.Visibility = Visibility.Visible;
         }
     }
@@ -178,7 +178,7 @@ internal sealed class ProductBrowserWindow : BaseWindow, global::System.Windows.
                     // Opens the purchase link outside the app, in the default handler, before alm
                     // runs.
                     Process.Start(product.BuildPurchaseLink(null));
-                    alm();
+                    CloseWindow();
                 };
                 return;
             case 2:

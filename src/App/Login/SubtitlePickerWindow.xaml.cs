@@ -62,7 +62,7 @@ namespace App.Login
             // Names are built from the links before sorting, so names[i] pairs with
             // subtitleLinks[i]; the map is filled before the sort breaks that pairing. Two links
             // with the same name keep only the later link.
-            List<string> names = new List<string>(AppConfig.ys(subtitleLinks));
+            List<string> names = new List<string>(AppConfig.GetLanguageDisplayNames(subtitleLinks));
             linksByName = new Dictionary<string, string>();
             for (int i = 0; i < subtitleLinks.Length; i++)
                 linksByName[names[i]] = subtitleLinks[i];

@@ -116,12 +116,12 @@ namespace App.Login
         {
             if (this.request != null)
             {
-                this.request.api -= new EventHandler(this.OnRequestChanged);
+                this.request.Loaded -= new EventHandler(this.OnRequestChanged);
             }
             this.request = value;
             if (this.request != null)
             {
-                this.request.api += new EventHandler(this.OnRequestChanged);
+                this.request.Loaded += new EventHandler(this.OnRequestChanged);
             }
             this.RefreshList();
         }
@@ -135,12 +135,12 @@ namespace App.Login
             var list = new System.Collections.Generic.List<SubtitleItem>();
             if ((this.GetRequest() != null) && (this.GetRequest().GetGroupedItems() != null))
             {
-                foreach (string key in AppConfig.Instance2.yn())
+                foreach (string key in AppConfig.Instance2.GetLanguages())
                 {
-                    System.Collections.Generic.List<ConfigItem> items;
+                    System.Collections.Generic.List<Subtitle> items;
                     if (this.GetRequest().GetGroupedItems().TryGetValue(key, out items))
                     {
-                        foreach (ConfigItem item in items)
+                        foreach (Subtitle item in items)
                         {
                             list.Add(new SubtitleItem { Request = this.GetRequest(), Subtitle = item });
                         }
@@ -148,7 +148,7 @@ namespace App.Login
                 }
                 // While the request is in the ale state the list is locked and the progress bar
                 // shows. In every other case, including no request, the list is enabled again.
-                if (this.GetRequest().GetStatus() == EntryState.ale)
+                if (this.GetRequest().GetStatus() == EntryState.Searching)
                 {
                     this.progressBar.Visibility = Visibility.Visible;
                     this.subtitleList.IsEnabled = false;
@@ -204,7 +204,7 @@ namespace App.Login
             ConfigFile current = this.GetRequest();
             if ((current != null) && !string.IsNullOrEmpty(current.Filename))
             {
-                await FileItem.aag(current.Filename, null, false);
+                await FileVerifier.VerifyAsync(current.Filename, null, false);
             }
         }
 
@@ -280,14 +280,14 @@ namespace App.Login
             this.contentLoaded = true;
         }
 
-        public delegate void SubtitleSelectedHandler(object p0, ConfigItem p1);
+        public delegate void SubtitleSelectedHandler(object p0, Subtitle p1);
 
         private sealed class SubtitleItem
         {
-            private ConfigItem subtitle;
+            private Subtitle subtitle;
             private ConfigFile request;
 
-            public ConfigItem Subtitle
+            public Subtitle Subtitle
             {
                 get
                 {
@@ -335,12 +335,12 @@ namespace App.Login
                     {
                         // A null code would make the CultureInfo constructor throw
                         // ArgumentNullException, which this catch does not handle.
-                        return new CultureInfo(this.Subtitle.wj()).DisplayName;
+                        return new CultureInfo(this.Subtitle.GetLanguage()).DisplayName;
                     }
                     catch (CultureNotFoundException)
                     {
                     }
-                    return this.Subtitle.wj();
+                    return this.Subtitle.GetLanguage();
                 }
             }
 
@@ -362,7 +362,7 @@ namespace App.Login
             {
                 get
                 {
-                    if ((this.Subtitle != null) && this.Subtitle.wl())
+                    if ((this.Subtitle != null) && this.Subtitle.IsHearingImpaired())
                     {
                         return Visibility.Visible;
                     }

@@ -28,10 +28,10 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         InitializeComponent();
         // The encoding list is built once here, so LoadSettings matches by Tag rather than by
         // index.
-        foreach (EncodingKind kind in SortModes.pe())
+        foreach (EncodingKind kind in LanguageCatalog.All())
         {
             var item = new ComboBoxItem();
-            item.Content = DisplayNames.ale(kind);
+            item.Content = LanguageNames.DisplayName(kind);
             item.Tag = kind;
             cultureComboBox.Items.Add(item);
         }
@@ -40,10 +40,10 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
     public void LoadSettings()
     {
         isLoading = true;
-        sourceComboBox.SelectedIndex = (int)AppConfig.Instance2.zd();
+        sourceComboBox.SelectedIndex = (int)AppConfig.Instance2.GetProviderFormat();
         UpdateOverrideState();
         UpdateSummary();
-        var selectedKind = AppConfig.Instance2.zh();
+        var selectedKind = AppConfig.Instance2.GetProviderLanguage();
         // Cleared first so a stored kind that is not in the list is detectable as no selection.
         cultureComboBox.SelectedIndex = -1;
         foreach (var entry in cultureComboBox.Items)
@@ -62,7 +62,7 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
             cultureComboBox.SelectedIndex = 0;
         }
 
-        optionComboBox.SelectedIndex = (int)AppConfig.Instance2.zj();
+        optionComboBox.SelectedIndex = (int)AppConfig.Instance2.GetProviderTranslate();
         isLoading = false;
     }
 
@@ -73,14 +73,14 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         if (sourceComboBox.SelectedIndex > 0)
         {
             overrideCheckBox.IsEnabled = true;
-            overrideCheckBox.IsChecked = AppConfig.Instance2.zf();
+            overrideCheckBox.IsChecked = AppConfig.Instance2.GetProviderNameFormat();
             overrideCheckBox.ToolTip = null;
         }
         else
         {
             overrideCheckBox.IsEnabled = false;
             overrideCheckBox.IsChecked = false;
-            overrideCheckBox.ToolTip = AppResources.bna();
+            overrideCheckBox.ToolTip = AppStrings.ProviderNameFormatDisabledTooltip();
         }
     }
 
@@ -94,13 +94,13 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         string fileName;
         // This default is used when no preferred codes are configured.
         var code = StringResolver.Resolve(1282399588);
-        var codes = AppConfig.Instance2.yn();
+        var codes = AppConfig.Instance2.GetLanguages();
         if (codes != null && codes.Length > 0)
         {
             code = codes[0];
         }
 
-        switch (AppConfig.Instance2.zd())
+        switch (AppConfig.Instance2.GetProviderFormat())
         {
             case LanguageSource.Text:
                 suffix = code;
@@ -136,9 +136,9 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         var value = isChecked.HasValue ? isChecked.GetValueOrDefault() : false;
         // Under the None source, an unchecked event comes from UpdateOverrideState forcing the box
         // off. That is not saved, so the stored preference survives a later switch back.
-        if (value || AppConfig.Instance2.zd() != LanguageSource.None)
+        if (value || AppConfig.Instance2.GetProviderFormat() != LanguageSource.None)
         {
-            AppConfig.Instance2.zg(value);
+            AppConfig.Instance2.SetProviderNameFormat(value);
         }
     }
 
@@ -154,13 +154,13 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         {
             if (comboBox.SelectedItem is ComboBoxItem item && item.Tag is EncodingKind kind)
             {
-                AppConfig.Instance2.zi(kind);
+                AppConfig.Instance2.SetProviderLanguage(kind);
                 return;
             }
         }
 
         // Any selection without an EncodingKind tag, including a cleared one, stores None.
-        AppConfig.Instance2.zi(EncodingKind.None);
+        AppConfig.Instance2.SetProviderLanguage(EncodingKind.None);
     }
 
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
@@ -194,7 +194,7 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
                     var index = (sender as ComboBox).SelectedIndex;
                     if (ScaleModeExtensions.IsValidScaleMode((LanguageSource)index))
                     {
-                        AppConfig.Instance2.ze((LanguageSource)index);
+                        AppConfig.Instance2.SetProviderFormat((LanguageSource)index);
                     }
 
                     UpdateOverrideState();
@@ -227,7 +227,7 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
                     // DisplayMode's values.
                     if (comboBox.SelectedIndex >= 0)
                     {
-                        AppConfig.Instance2.zk((DisplayMode)comboBox.SelectedIndex);
+                        AppConfig.Instance2.SetProviderTranslate((DisplayMode)comboBox.SelectedIndex);
                     }
                 };
                 return;
