@@ -61,4 +61,109 @@ internal static class AppStrings
     {
         return Get("ProviderNameFormatDisabledTooltip");
     }
+
+    public static string NoSubtitleChosen()
+    {
+        return Get("NoSubtitleChosen");
+    }
+
+    public static string StopAndClose()
+    {
+        return Get("StopAndClose");
+    }
+
+    public static string KeepConverting()
+    {
+        return Get("KeepConverting");
+    }
+
+    public static string ConversionRunningMessage()
+    {
+        return Get("ConversionRunningMessage");
+    }
+
+    public static string SaveVideoTitle()
+    {
+        return Get("SaveVideoTitle");
+    }
+
+    public static string TargetIsSourceMessage()
+    {
+        return Get("TargetIsSourceMessage");
+    }
+
+    public static string OpenSubtitleTitle()
+    {
+        return Get("OpenSubtitleTitle");
+    }
+
+    public static string DownloadingTool()
+    {
+        return Get("DownloadingTool");
+    }
+
+    public static string DownloadOf()
+    {
+        return Get("DownloadOf");
+    }
+
+    public static string ToolDownloadFailed()
+    {
+        return Get("ToolDownloadFailed");
+    }
+
+    public static string EmbeddingSubtitle()
+    {
+        return Get("EmbeddingSubtitle");
+    }
+
+    public static string RemainingFormat()
+    {
+        return Get("RemainingFormat");
+    }
+
+    public static string Ok()
+    {
+        return Get("Ok");
+    }
+
+    public static string ErrorTitle()
+    {
+        return Get("ErrorTitle");
+    }
+
+    public static string ConversionCancelled()
+    {
+        return Get("ConversionCancelled");
+    }
+
+    public static string UnsupportedFormat()
+    {
+        return Get("UnsupportedFormat");
+    }
+
+    public static string SubtitleWriteFailed()
+    {
+        return Get("SubtitleWriteFailed");
+    }
+
+    public static string TargetInUse()
+    {
+        return Get("TargetInUse");
+    }
+
+    public static string SubtitleMissing()
+    {
+        return Get("SubtitleMissing");
+    }
+
+    public static string ToolStartFailed()
+    {
+        return Get("ToolStartFailed");
+    }
+
+    public static string ConversionFailed()
+    {
+        return Get("ConversionFailed");
+    }
 }

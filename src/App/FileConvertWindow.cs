@@ -16,11 +16,11 @@ namespace App
         private string filePath;
         private string outputPath;
         private string targetPath;
-        private DocumentSession session;
+        private AppHost session;
         private bool isBusy;
         private bool closeConfirmed;
-        private ConversionJob job;
-        private FileConverter converter;
+        private ResourceCache job;
+        private ToolProcessRunner converter;
 
         private bool cancelled;
 
@@ -29,7 +29,7 @@ namespace App
             InitializeComponent();
             BorderThickness = new Thickness(1.0);
             BorderBrush = (Brush) null;
-            GlowBrush = FindResource(ResourceStrings.yk(-342215497)) as SolidColorBrush;
+            GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
             // Called with null so the file name text and the Start button state are set up before
             // any file is chosen.
             SetOutputPath((string) null);
@@ -55,7 +55,7 @@ namespace App
                 Title = Path.GetFileName(filePath);
                 // The output path is derived from the session, so a session must be set before a
                 // non-empty path.
-                SetOutputPath(GetSession().lc(filePath));
+                SetOutputPath(GetSession().GetSubtitlePath(filePath));
             }
         }
 
@@ -68,22 +68,22 @@ namespace App
         {
             outputPath = path;
             FileNameText.Text = string.IsNullOrEmpty(path)
-                           ? AppStrings.bzm()
+                           ? AppStrings.NoSubtitleChosen()
                            : Path.GetFileName(path);
             UpdateState();
         }
 
-        public DocumentSession GetSession()
+        public AppHost GetSession()
         {
             return session;
         }
 
-        public void SetSession(DocumentSession value)
+        public void SetSession(AppHost value)
         {
             session = value;
             if (value == null)
                 return;
-            value.me();
+            value.GetToolSourceAsync();
         }
 
         private void UpdateState()
@@ -132,11 +132,11 @@ namespace App
             cancelled = true;
             if (job != null)
             {
-                job.azu();
+                job.Cancel();
             }
 
             if (converter != null)
-                converter.us();
+                converter.CancelProcess();
         }
 
         private async void OnClosing(object sender, CancelEventArgs e)
@@ -146,10 +146,10 @@ namespace App
                 e.Cancel = true;
                 var metroDialogSettings = new MetroDialogSettings
                 {
-                    AffirmativeButtonText = AppStrings.bxv(),
-                    NegativeButtonText = AppStrings.bya()
+                    AffirmativeButtonText = AppStrings.StopAndClose(),
+                    NegativeButtonText = AppStrings.KeepConverting()
                 };
-                if (await DialogManager.ShowMessageAsync(this, string.Empty, AppStrings.bxw(), MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings) == MessageDialogResult.Affirmative)
+                if (await DialogManager.ShowMessageAsync(this, string.Empty, AppStrings.ConversionRunningMessage(), MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings) == MessageDialogResult.Affirmative)
                 {
                     // With the flag set, the nested Close passes this check and the window closes
                     // while the run is still going.
@@ -178,9 +178,9 @@ namespace App
         private async void OnStartClick(object sender, RoutedEventArgs e)
         {
             cancelled = false;
-            targetPath = FileDialogs.aze(AppStrings.cbd(),
-                DocumentSession.lz(),
-                GetSession().lf(GetFilePath(), GetOutputPath()));
+            targetPath = FileDialogs.ShowSaveFileDialog(AppStrings.SaveVideoTitle(),
+                AppHost.GetTargetExtensions(),
+                GetSession().GetDefaultTargetPath(GetFilePath(), GetOutputPath()));
             if (!string.IsNullOrEmpty(targetPath))
             {
                 // Writing onto the opened source file is rejected with an ordinal, case-sensitive
@@ -188,7 +188,7 @@ namespace App
                 if (string.CompareOrdinal(targetPath, GetFilePath()) == 0)
                 {
                     targetPath = (string) null;
-                    ShowError(AppStrings.byh());
+                    ShowError(AppStrings.TargetIsSourceMessage());
                 }
                 else
                 {
@@ -212,7 +212,7 @@ namespace App
             // The browse dialog opens in the folder of the source file when there is one.
             if (!string.IsNullOrEmpty(GetFilePath()))
                 str = Path.GetDirectoryName(GetFilePath());
-            string[] strArray = FileDialogs.azd(AppStrings.cba(), false, DocumentSession.ma(),
+            string[] strArray = FileDialogs.ShowOpenFileDialog(AppStrings.OpenSubtitleTitle(), false, AppHost.GetSubtitleExtensions(),
                 str);
             if (strArray == null)
                 return;
@@ -228,24 +228,24 @@ namespace App
             // Check does nothing if the saved file has since been removed.
             if (string.IsNullOrEmpty(targetPath) || !File.Exists(targetPath))
                 return;
-            await FileVerifier.ami(targetPath, this, false);
+            await FileVerifier.VerifyAsync(targetPath, this, false);
         }
 
         /// <summary>
         /// Returns null when reading or decoding throws a SystemException, for example a missing or
         /// locked file.
         /// </summary>
-        public byte[] DecodeFile(string path)
+        public byte[] GetDocumentBytes(string path)
         {
             try
             {
                 var bytes = File.ReadAllBytes(path);
-                LanguageCode outputEncoding;
-                // If no encoding can be determined, LanguageCode.None is passed to the decoder.
-                if (!EncodingDetector.agr(GetSession().le(path), out outputEncoding))
-                    outputEncoding = LanguageCode.None;
+                EncodingKind outputEncoding;
+                // If no encoding can be determined, EncodingKind.None is passed to the decoder.
+                if (!CodePageResolver.TryGetEncoding(GetSession().GetEncodingName(path), out outputEncoding))
+                    outputEncoding = EncodingKind.None;
                 var decoder = new TextDecoder();
-                return decoder.__n07b9bd0ebd8ed991eca7cafd(bytes, outputEncoding, LanguageCode.UTF8);
+                return decoder.Convert(bytes, outputEncoding, EncodingKind.UTF8);
             }
             catch (SystemException)
             {
@@ -262,38 +262,38 @@ namespace App
             StartButton.IsEnabled = false;
             ProgressBar.Opacity = 1.0;
             ProgressBar.IsIndeterminate = true;
-            Tuple<string, string> keys = await GetSession().me();
+            Tuple<string, string> keys = await GetSession().GetToolSourceAsync();
             string key1 = keys != null ? keys.Item1 : (string) null;
             string key2 = keys != null ? keys.Item2 : (string) null;
-            job = new ConversionJob(key1, key2);
-            // If azv is true, the whole azt/azw stage is skipped and the run goes straight to azx.
-            // If azt is false, the run ends with the generic error.
-            if (!job.azv())
+            job = new ResourceCache(key1, key2);
+            // If IsCacheValid is true, the IsConfigured/DownloadAsync stage is skipped and the run goes straight to GetPathAsync.
+            // If IsConfigured is false, the run ends with the generic error.
+            if (!job.IsCacheValid())
             {
-                if (job.azt())
+                if (job.IsConfigured())
                 {
-                    string fromText = AppStrings.byd();
-                    string toText = AppStrings.bzw();
+                    string fromText = AppStrings.DownloadingTool();
+                    string toText = AppStrings.DownloadOf();
                     StatusLabel.Content = fromText;
-                    job.azr(new ConversionJob.ProgressHandler((progressSender, info) =>
+                    job.AddProgress(new ResourceCache.ProgressHandler((progressSender, info) =>
                     {
                         // A value of zero or below is taken to mean progress is unknown, so the
                         // bar switches back to indeterminate instead of showing 0.
-                        if (info.bbb() > 0.0)
+                        if (info.Fraction() > 0.0)
                         {
                             ProgressBar.IsIndeterminate = false;
-                            ProgressBar.Value = info.bbb();
+                            ProgressBar.Value = info.Fraction();
                         }
                         else
                         {
                             ProgressBar.IsIndeterminate = true;
                         }
 
-                        StatusLabel.Content = info.bbc(fromText, toText) + FormatRemaining(info.baw());
+                        StatusLabel.Content = info.FormatStatus(fromText, toText) + FormatRemaining(info.RemainingSeconds());
                     }));
                     // A failure after the user cancelled shows no dialog. The run still goes on to
-                    // azx below.
-                    if (!await job.azw() && !cancelled)
+                    // GetPathAsync below.
+                    if (!await job.DownloadAsync() && !cancelled)
                     {
                         ShowGenericError();
                         return;
@@ -308,37 +308,37 @@ namespace App
                 }
             }
 
-            string outputName = AppStrings.bys();
-            FileConverter fileConverter = await job.azx();
+            string outputName = AppStrings.EmbeddingSubtitle();
+            ToolProcessRunner fileConverter = await job.GetPathAsync();
             converter = fileConverter;
-            converter.uk(new FileConverter.ProgressCallback((progressSender, progress) =>
+            converter.AddProgressHandler(new ToolProcessRunner.ProgressHandler((progressSender, progress) =>
             {
-                if (progress.wn() > 0.0)
+                if (progress.GetFraction() > 0.0)
                 {
                     ProgressBar.IsIndeterminate = false;
-                    ProgressBar.Value = progress.wn();
+                    ProgressBar.Value = progress.GetFraction();
                 }
                 else
                 {
                     ProgressBar.IsIndeterminate = true;
                 }
 
-                StatusLabel.Content = progress.wo(outputName) + FormatRemaining(progress.wl());
+                StatusLabel.Content = progress.Describe(outputName) + FormatRemaining(progress.GetRemainingSeconds());
             }));
             StatusLabel.Content = outputName;
-            converter.un(GetFilePath());
-            converter.up(targetPath);
-            converter.ur(this);
-            // When ut returns false, the checkbox is forced on, so uv receives true whatever the
+            converter.SetArguments(GetFilePath());
+            converter.SetInputPath(targetPath);
+            converter.SetResourceLoader(this);
+            // When IsContainerFormat returns false, the checkbox is forced on, so ConvertAsync receives true whatever the
             // user chose.
-            if (!converter.ut())
+            if (!converter.IsContainerFormat())
                 OverwriteCheckBox.IsChecked = true;
-            var str = GetSession().ld(GetOutputPath());
+            var str = GetSession().GetLanguageCode(GetOutputPath());
             // A null checkbox state counts as not overwriting.
-            ConvertResult result = await converter.uv(GetOutputPath(), OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value, str);
+            ConversionResult result = await converter.ConvertAsync(GetOutputPath(), OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value, str);
             switch (result)
             {
-                case ConvertResult.Success:
+                case ConversionResult.Success:
                     ResultText.Text = Path.GetFileName(targetPath);
                     var doubleAnimation = new DoubleAnimation();
                     doubleAnimation.From = 0.0;
@@ -365,9 +365,9 @@ namespace App
             if (seconds > 0.0)
             {
                 var timeSpan = TimeSpan.FromSeconds(Math.Round(seconds));
-                return ResourceStrings.yk(-342214023) +
-                       string.Format(AppStrings.cbc(),
-                           timeSpan.ToString(ResourceStrings.yk(-342219789)));
+                return ResourceStrings.Get(-342214023) +
+                       string.Format(AppStrings.RemainingFormat(),
+                           timeSpan.ToString(ResourceStrings.Get(-342219789)));
             }
 
             return string.Empty;
@@ -375,7 +375,7 @@ namespace App
 
         private void ShowGenericError()
         {
-            ShowError(AppStrings.byi());
+            ShowError(AppStrings.ToolDownloadFailed());
         }
 
         private void ShowError(string message)
@@ -386,39 +386,40 @@ namespace App
                 return;
             var metroDialogSettings = new MetroDialogSettings
             {
-                AffirmativeButtonText = AppStrings.bzo()
+                AffirmativeButtonText = AppStrings.Ok()
             };
             // The dialog is not awaited, so the caller carries on while it is shown.
-            DialogManager.ShowMessageAsync(this, AppStrings.byq(),
+            DialogManager.ShowMessageAsync(this, AppStrings.ErrorTitle(),
                 message, MessageDialogStyle.Affirmative, metroDialogSettings);
         }
 
-        private void ShowResultError(ConvertResult result)
+        private void ShowResultError(ConversionResult result)
         {
             // Results without a case here stay null and produce no dialog.
             string str = null;
             switch (result)
             {
-                case ConvertResult.UploadFailed:
-                    str = AppStrings.byp();
+                case ConversionResult.Cancelled:
+                    str = AppStrings.ConversionCancelled();
                     break;
-                case ConvertResult.TranslateTimeoutReached:
-                    str = AppStrings.byo();
+                case ConversionResult.UnsupportedSubtitleFormat:
+                case ConversionResult.UnsupportedOutputFormat:
+                    str = AppStrings.UnsupportedFormat();
                     break;
-                case ConvertResult.ResultDataConversionFailed:
-                    str = AppStrings.byn();
+                case ConversionResult.SubtitleWriteFailed:
+                    str = AppStrings.SubtitleWriteFailed();
                     break;
-                case ConvertResult.MachineTranslationFailed:
-                    str = AppStrings.bym();
+                case ConversionResult.MoveFailed:
+                    str = AppStrings.TargetInUse();
                     break;
-                case ConvertResult.GetCompletionStatusFailed:
-                    str = AppStrings.byk();
+                case ConversionResult.SubtitleNotFound:
+                    str = AppStrings.SubtitleMissing();
                     break;
-                case ConvertResult.DownloadResultFailed:
-                    str = AppStrings.byj();
+                case ConversionResult.ProcessStartFailed:
+                    str = AppStrings.ToolStartFailed();
                     break;
-                case ConvertResult.GeneratedFilesDownloadFailed:
-                    str = AppStrings.byl();
+                case ConversionResult.ProcessFailed:
+                    str = AppStrings.ConversionFailed();
                     break;
             }
 

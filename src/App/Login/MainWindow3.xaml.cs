@@ -18,7 +18,7 @@ namespace App.Login
 
 		private string targetPath;
 
-		private Converter converter;
+		private AppHost converter;
 
 		private bool isBusy;
 
@@ -61,7 +61,7 @@ namespace App.Login
 				return;
 			}
 			base.Title = Path.GetFileName(sourcePath);
-			SetOutputPath(GetConverter().ati(sourcePath));
+			SetOutputPath(GetConverter().GetSubtitlePath(sourcePath));
 		}
 
 		public string GetOutputPath()
@@ -72,21 +72,21 @@ namespace App.Login
 		public void SetOutputPath(string path)
 		{
 			outputPath = path;
-			FileNameText.Text = (string.IsNullOrEmpty(path) ? AppResources.bne() : Path.GetFileName(path));
+			FileNameText.Text = (string.IsNullOrEmpty(path) ? AppStrings.NoSubtitleChosen() : Path.GetFileName(path));
 			UpdateControls();
 		}
 
-		public Converter GetConverter()
+		public AppHost GetConverter()
 		{
 			return converter;
 		}
 
-		public void SetConverter(Converter value)
+		public void SetConverter(AppHost value)
 		{
 			converter = value;
 			if (value != null)
 			{
-				value.auk();
+				value.GetToolSourceAsync();
 			}
 		}
 
@@ -154,10 +154,10 @@ namespace App.Login
 				e.Cancel = true;
 				MetroDialogSettings metroDialogSettings = new MetroDialogSettings
 				{
-					AffirmativeButtonText = AppResources.bln(),
-					NegativeButtonText = AppResources.bls()
+					AffirmativeButtonText = AppStrings.StopAndClose(),
+					NegativeButtonText = AppStrings.KeepConverting()
 				};
-				if (await DialogManager.ShowMessageAsync(this, string.Empty, AppResources.blo(), MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings) == MessageDialogResult.Affirmative)
+				if (await DialogManager.ShowMessageAsync(this, string.Empty, AppStrings.ConversionRunningMessage(), MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings) == MessageDialogResult.Affirmative)
 				{
 					closeConfirmed = true;
 					Close();
@@ -185,7 +185,7 @@ namespace App.Login
 		{
 			if (!string.IsNullOrEmpty(targetPath) && File.Exists(targetPath))
 			{
-				await FileItem.aag(targetPath, this, false);
+				await FileVerifier.VerifyAsync(targetPath, this, false);
 			}
 		}
 
@@ -196,7 +196,7 @@ namespace App.Login
 			{
 				text = Path.GetDirectoryName(GetSourcePath());
 			}
-			string[] array = FileDialogs.ShowOpenFileDialog(AppResources.bos(), false, Converter.aug(), text);
+			string[] array = FileDialogs.ShowOpenFileDialog(AppStrings.OpenSubtitleTitle(), false, AppHost.GetSubtitleExtensions(), text);
 			if (array != null && array.Length != 0)
 			{
 				string text2 = array[0];
@@ -210,7 +210,7 @@ namespace App.Login
 		private async void ConvertButton_Click(object sender, RoutedEventArgs e)
 		{
 			isCancelled = false;
-			targetPath = FileDialogs.ShowSaveFileDialog(AppResources.bov(), Converter.auf(), GetConverter().atl(GetSourcePath(), GetOutputPath()));
+			targetPath = FileDialogs.ShowSaveFileDialog(AppStrings.SaveVideoTitle(), AppHost.GetTargetExtensions(), GetConverter().GetDefaultTargetPath(GetSourcePath(), GetOutputPath()));
 			if (string.IsNullOrEmpty(targetPath))
 			{
 				return;
@@ -220,7 +220,7 @@ namespace App.Login
 			if (string.CompareOrdinal(targetPath, GetSourcePath()) == 0)
 			{
 				targetPath = null;
-				ShowError(AppResources.blz());
+				ShowError(AppStrings.TargetIsSourceMessage());
 				return;
 			}
 			// isBusy stays true across the whole await, and the runner and cache are dropped only
@@ -237,17 +237,17 @@ namespace App.Login
 		/// Returns null when reading or decoding throws a SystemException; the source encoding
 		/// comes from the converter, with None as the fallback.
 		/// </summary>
-		public byte[] ReadTextFile(string path)
+		public byte[] GetDocumentBytes(string path)
 		{
 			try
 			{
 				byte[] array = File.ReadAllBytes(path);
-				if (!CodePageResolver.TryGetEncoding(GetConverter().atk(path), out EncodingKind result))
+				if (!CodePageResolver.TryGetEncoding(GetConverter().GetEncodingName(path), out EncodingKind result))
 				{
 					result = EncodingKind.None;
 				}
 				TextDecoder textDecoder = new TextDecoder();
-				return textDecoder.__n65d7cea00cff5e7487bac72b(array, result, EncodingKind.UTF8);
+				return textDecoder.Convert(array, result, EncodingKind.UTF8);
 			}
 			catch (SystemException)
 			{
@@ -261,7 +261,7 @@ namespace App.Login
 			ConvertButton.IsEnabled = false;
 			ProgressBar.Opacity = 1.0;
 			ProgressBar.IsIndeterminate = true;
-			Tuple<string, string> tuple = await GetConverter().auk();
+			Tuple<string, string> tuple = await GetConverter().GetToolSourceAsync();
 			string item = tuple?.Item1;
 			string item2 = tuple?.Item2;
 			ResourceCache cache = new ResourceCache(item, item2);
@@ -275,8 +275,8 @@ namespace App.Login
 					ShowDownloadError();
 					return;
 				}
-				string text = AppResources.blv();
-				string text2 = AppResources.bno();
+				string text = AppStrings.DownloadingTool();
+				string text2 = AppStrings.DownloadOf();
 				StatusLabel.Content = text;
 				cache.AddProgress(delegate(object _, ResourceCache.ProgressEventArgs args)
 				{
@@ -302,7 +302,7 @@ namespace App.Login
 				}
 				ProgressBar.IsIndeterminate = true;
 			}
-			string caption = AppResources.bmk();
+			string caption = AppStrings.EmbeddingSubtitle();
 			processRunner = await cache.GetPathAsync();
 			processRunner.AddProgressHandler(delegate(object _, ToolProcessRunner.ProgressEventArgs args)
 			{
@@ -327,13 +327,13 @@ namespace App.Login
 			{
 				OverwriteCheckBox.IsChecked = true;
 			}
-			string selectedImageFormatKey = GetConverter().atj(GetOutputPath());
+			string selectedImageFormatKey = GetConverter().GetLanguageCode(GetOutputPath());
 			// IsChecked is a nullable bool; the indeterminate state counts as unchecked.
 			bool value = OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value;
 			ConversionResult result = await processRunner.ConvertAsync(GetOutputPath(), value, selectedImageFormatKey);
 			switch (result)
 			{
-			case ConversionResult.SaveSucceeded:
+			case ConversionResult.Success:
 				ResultText.Text = Path.GetFileName(targetPath);
 				ResultPanel.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation
 				{
@@ -359,14 +359,14 @@ namespace App.Login
 			if (seconds > 0.0)
 			{
 				TimeSpan timeSpan = TimeSpan.FromSeconds(Math.Round(seconds));
-				return StringResolver.Resolve(1282392888) + string.Format(AppResources.bou(), timeSpan.ToString(StringResolver.Resolve(1282398898)));
+				return StringResolver.Resolve(1282392888) + string.Format(AppStrings.RemainingFormat(), timeSpan.ToString(StringResolver.Resolve(1282398898)));
 			}
 			return string.Empty;
 		}
 
 		private void ShowDownloadError()
 		{
-			ShowError(AppResources.bma());
+			ShowError(AppStrings.ToolDownloadFailed());
 		}
 
 		private void ShowError(string message)
@@ -375,10 +375,10 @@ namespace App.Login
 			{
 				MetroDialogSettings settings = new MetroDialogSettings
 				{
-					AffirmativeButtonText = AppResources.bng()
+					AffirmativeButtonText = AppStrings.Ok()
 				};
 				// The dialog is not awaited; the caller continues while it is still open.
-				DialogManager.ShowMessageAsync(this, AppResources.bmi(), message, MessageDialogStyle.Affirmative, settings);
+				DialogManager.ShowMessageAsync(this, AppStrings.ErrorTitle(), message, MessageDialogStyle.Affirmative, settings);
 			}
 		}
 
@@ -387,26 +387,27 @@ namespace App.Login
 			string message = null;
 			switch (result)
 			{
-			case ConversionResult.SaveCancelled:
-				message = AppResources.bmh();
+			case ConversionResult.Cancelled:
+				message = AppStrings.ConversionCancelled();
 				break;
-			case ConversionResult.SaveFailedDueToInvalidArgument:
-				message = AppResources.bmg();
+			case ConversionResult.UnsupportedSubtitleFormat:
+			case ConversionResult.UnsupportedOutputFormat:
+				message = AppStrings.UnsupportedFormat();
 				break;
-			case ConversionResult.SaveFailedDueToWritingFailure:
-				message = AppResources.bmf();
+			case ConversionResult.SubtitleWriteFailed:
+				message = AppStrings.SubtitleWriteFailed();
 				break;
-			case ConversionResult.SaveFailedDueToFileNameInUse:
-				message = AppResources.bme();
+			case ConversionResult.MoveFailed:
+				message = AppStrings.TargetInUse();
 				break;
-			case ConversionResult.SaveFailedDueToMissingContent:
-				message = AppResources.bmc();
+			case ConversionResult.SubtitleNotFound:
+				message = AppStrings.SubtitleMissing();
 				break;
-			case ConversionResult.SaveFailedDueToNetworkFailure:
-				message = AppResources.bmb();
+			case ConversionResult.ProcessStartFailed:
+				message = AppStrings.ToolStartFailed();
 				break;
-			case ConversionResult.SaveFailedDueToTextTranslationError:
-				message = AppResources.bmd();
+			case ConversionResult.ProcessFailed:
+				message = AppStrings.ConversionFailed();
 				break;
 			}
 			ShowError(message);
