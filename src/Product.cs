@@ -29,6 +29,8 @@ public sealed class Product
 
     private string supportUrl;
 
+    private string title;
+
     private Measure[] prices;
 
     internal string licenseKey;
@@ -165,6 +167,19 @@ public sealed class Product
         purchaseUrl = value;
     }
 
+    /// <summary>
+    /// The purchase window's title; its name stands there while none is set.
+    /// </summary>
+    public string GetTitle()
+    {
+        return title;
+    }
+
+    public void SetTitle(string value)
+    {
+        title = value;
+    }
+
     public string GetSupportUrl()
     {
         return supportUrl;
@@ -260,6 +275,15 @@ public sealed class Product
             text += string.Format(StringResolver.Resolve(1282395829), Uri.EscapeDataString(email));
         }
         return text;
+    }
+
+    /// <summary>
+    /// The purchase link with the coupon's code added as its "coupon" query value.
+    /// </summary>
+    public string GetCouponUrl(string code)
+    {
+        string link = BuildPurchaseLink(null);
+        return link + (link.Contains("?") ? "&" : "?") + "coupon=" + Uri.EscapeDataString(code);
     }
 
     public bool IsOfflineMode()

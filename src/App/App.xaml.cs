@@ -18,8 +18,9 @@ using Forms = System.Windows.Forms;
 using MahApps.Metro;
 using Subtitles.Properties;
 using Xamarin;
+using App;
 
-namespace App
+namespace Subtitles
 {
     /// <summary>
     /// Логика взаимодействия для App.xaml
@@ -43,7 +44,7 @@ namespace App
             tooltip.IsOpen = true;
             tooltip.IsOpen = false;
 
-            PathConfig.AppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Subtitles", StringTable.Get(-342220343));
+            PathConfig.AppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Subtitles", ResourceStrings.Get(-342220343));
             ConfigDefaults.SettingsAppDataSuffix = "Subtitles";
         }
 
@@ -97,7 +98,7 @@ namespace App
             // Must be set before any SubtitlesCore code asks for the platform, so it is done here
             // rather than in OnStartup.
             SubtitlesCore.PlayerApp.Platform = this; // this must be done in constructor
-            AppServices.FileStore.AddSettingsChanged((s, e) =>
+            AppConfig.Instance2.AddSettingsChanged((s, e) =>
             {
                 _appHost.ReloadSettings();
                 UpdateApp();
@@ -202,10 +203,10 @@ namespace App
         {
             if (_appHost != null)
             {
-                _appHost.SetConversion(AppServices.FileStore.GetConvertOnOpen());
-                _appHost.SetAfterPlay(AppServices.FileStore.GetAfterPlay());
-                _appHost.SetLimit(AppServices.FileStore.GetConvertLimit());
-                _appHost.SetRepeatOnEnd(AppServices.FileStore.GetRepeatOnEnd());
+                _appHost.SetConversion(AppConfig.Instance2.GetAutoSearch());
+                _appHost.SetAfterPlay(AppConfig.Instance2.GetKeepSubtitles());
+                _appHost.SetLimit(AppConfig.Instance2.GetConvertLimit());
+                _appHost.SetRepeatOnEnd(AppConfig.Instance2.GetRepeatOnEnd());
             }
         }
 
@@ -219,7 +220,7 @@ namespace App
         {
             // Closing hides the window to the tray unless ClosePlease set the flag; the tray
             // double-click and the window's close request both go through ClosePlease.
-            if (_closePlease == false && AppServices.FileStore.GetCloseToTaskbar())
+            if (_closePlease == false && AppConfig.Instance2.GetCloseToTaskbar())
             {
                 GetShellWindow().Hide();
                 e.Cancel = true;
@@ -354,7 +355,7 @@ namespace App
                     }
                     catch (Exception e)
                     {
-                        Console.WriteLine(StringTable.Get(-342214118), e);
+                        Console.WriteLine(ResourceStrings.Get(-342214118), e);
                     }
                 }
             });
@@ -421,7 +422,7 @@ namespace App
                 Dispatcher.Invoke(new Action(async () =>
                 {
                     await GetShellWindow().ShowMessageAsync(
-                        HelpTexts.ErrorTitle(),
+                        AppStrings.ErrorTitle(),
                         message);
                     if (!string.IsNullOrEmpty(linkUrl))
                         Process.Start(linkUrl);
@@ -433,7 +434,7 @@ namespace App
 
         public string GetAppName()
         {
-            return StringTable.Get(-342213966);
+            return ResourceStrings.Get(-342213966);
         }
 
         public string GetProductVersion()
@@ -544,22 +545,22 @@ namespace App
         
         public string[] GetRecentFiles()
         {
-            return AppServices.FileStore.GetRecentFiles();
+            return AppConfig.Instance2.GetRecentFiles();
         }
 
         public string[] GetFavoriteFiles()
         {
-            return AppServices.FileStore.GetFavoriteFiles();
+            return AppConfig.Instance2.GetFavoriteFiles();
         }
 
         public bool IsRecentListEnabled()
         {
-            return AppServices.FileStore.IsRecentListEnabled();
+            return AppConfig.Instance2.IsRecentListEnabled();
         }
 
         public string[] GetLastOpenedFiles()
         {
-            return AppServices.FileStore.GetLastOpenedFiles();
+            return AppConfig.Instance2.GetLastOpenedFiles();
         }
 
         public bool TryGetPendingFile(out string input, out string output)
@@ -569,13 +570,13 @@ namespace App
             return false;
         }
 
-        public void AddFilesToList(List<RecentFile> files)
+        public void AddFilesToList(List<ConfigFile> files)
         {
             if (files != null)
             {
                 foreach (var file in files)
                 {
-                    AppServices.FileStore.AddRecentFile(file.Filename);
+                    AppConfig.Instance2.AddRecentFile(file.Filename);
                     if (Playlist() != null)
                         Playlist().Items.Add(file);
                 }
@@ -587,7 +588,7 @@ namespace App
             }
         }
 
-        public void RemoveFilesFromList(List<RecentFile> files)
+        public void RemoveFilesFromList(List<ConfigFile> files)
         {
             foreach (var file in files)
             {
@@ -612,12 +613,12 @@ namespace App
 
             if (filePaths != null && filePaths.Length > 0)
             {
-                var title = string.Format(HelpTexts.FilesOpenedTitleFormat(), Path.GetFileName(filePath));
+                var title = string.Format(AppStrings.FilesOpenedTitleFormat(), Path.GetFileName(filePath));
                 string text;
                 if (filePaths.Length == 1)
-                    text = string.Format(HelpTexts.SingleFileOpenedFormat(), Path.GetFileName(filePaths[0]));
+                    text = string.Format(AppStrings.SingleFileOpenedFormat(), Path.GetFileName(filePaths[0]));
                 else
-                    text = string.Format(HelpTexts.MultipleFilesOpenedFormat(), filePaths.Length);
+                    text = string.Format(AppStrings.MultipleFilesOpenedFormat(), filePaths.Length);
 
                 if (_taskbarIcon != null)
                     _taskbarIcon.ShowBalloon(title, text);
@@ -628,7 +629,7 @@ namespace App
         {
             if (_taskbarIcon != null)
             {
-                var title = string.Format(HelpTexts.FileChangedTitleFormat(), Path.GetFileName(filePath));
+                var title = string.Format(AppStrings.FileChangedTitleFormat(), Path.GetFileName(filePath));
                 _taskbarIcon.ShowBalloon(title, Path.GetFileName(changedFile));
             }
         }
@@ -665,7 +666,7 @@ namespace App
 
         void InitializeLogging()
         {
-            Logging.SetApplicationName(StringTable.Get(-342214015));
+            Logging.SetApplicationName(ResourceStrings.Get(-342214015));
             Logging.SetEnabled(true);
             Logging.Initialize();
         }
@@ -683,36 +684,36 @@ namespace App
             // the first activation.
             if (_taskbar == null) // lazy load taskbar
             {
-                var ci = new ProgressSettings(StringTable.Get(-342214540), StringTable.Get(-342214545), StringTable.Get(-342214564));
+                var ci = new Product(ResourceStrings.Get(-342214540), ResourceStrings.Get(-342214545), ResourceStrings.Get(-342214564));
                 string userId;
                 string licenseKey;
-                if (ci.IsRegistered() && ci.TryGetRegistration(out userId, out licenseKey) && !string.IsNullOrEmpty(userId))
+                if (ci.IsLicensed() && ci.TryGetStoredLicense(out userId, out licenseKey) && !string.IsNullOrEmpty(userId))
                 {
                     Insights.Identify(userId, (IDictionary<string, string>)null);
                 }
 
-                ci.Name = HelpTexts.ProductName;
-                ci.SetId(StringTable.Get(-342213709));
+                ci.Name = AppStrings.ProductName;
+                ci.SetTag(ResourceStrings.Get(-342213709));
 
-                var firstSegment = new ProgressSegment();
-                firstSegment.SetName(StringTable.Get(-342215522));
+                var firstSegment = new Measure();
+                firstSegment.SetUnit(ResourceStrings.Get(-342215522));
                 // Two segments of 19 each, with a 30 passed to SetPeriod.
-                firstSegment.SetValue(19d);
-                var secondSegment = new ProgressSegment();
-                secondSegment.SetName(StringTable.Get(-342215477));
-                secondSegment.SetValue(19d);
-                ci.SetSegments(new ProgressSegment[] { firstSegment, secondSegment });
+                firstSegment.SetMaximum(19d);
+                var secondSegment = new Measure();
+                secondSegment.SetUnit(ResourceStrings.Get(-342215477));
+                secondSegment.SetMaximum(19d);
+                ci.SetPrices(new Measure[] { firstSegment, secondSegment });
 
-                ci.SetPeriod(30);
-                ci.SetDescription(HelpTexts.ProductDescription());
-                ci.SetTitle(string.Format(HelpTexts.ProductTitleFormat(), ci.Name));
+                ci.SetTrialDays(30);
+                ci.SetPurchaseUrl(AppStrings.ProductDescription());
+                ci.SetTitle(string.Format(AppStrings.ProductTitleFormat(), ci.Name));
                 if (GetShellWindow().Icon != null)
                 {
                     ci.Image = GetShellWindow().Icon;
                 }
-                ci.AddItem(StringTable.Get(-342214682));
-                ci.AddItem(StringTable.Get(-342214718));
-                ci.AddItem(StringTable.Get(-342214850));
+                ci.AddFeature(ResourceStrings.Get(-342214682));
+                ci.AddFeature(ResourceStrings.Get(-342214718));
+                ci.AddFeature(ResourceStrings.Get(-342214850));
 
                 _taskbar = new ProgressController(ci, GetShellWindow());
 
@@ -773,12 +774,12 @@ namespace App
                 if (activeWindow != null)
                 {
                     var percent = string.Format("{0}%", coupon.Percent);
-                    var downloadTitle = string.Format(HelpTexts.DiscountTitleFormat(), HelpTexts.ProductName, percent);
-                    var downloadQuestion = string.Format(HelpTexts.DiscountMessageFormat(), HelpTexts.ProductName, percent);
+                    var downloadTitle = string.Format(AppStrings.DiscountTitleFormat(), AppStrings.ProductName, percent);
+                    var downloadQuestion = string.Format(AppStrings.DiscountMessageFormat(), AppStrings.ProductName, percent);
                     var settings = new MetroDialogSettings()
                     {
-                        AffirmativeButtonText = HelpTexts.Yes(),
-                        NegativeButtonText = HelpTexts.No()
+                        AffirmativeButtonText = AppStrings.Yes,
+                        NegativeButtonText = AppStrings.No
                     };
                     var response = await activeWindow.ShowMessageAsync(downloadTitle, downloadQuestion, MessageDialogStyle.AffirmativeAndNegative, settings);
                     // Accepting opens the coupon URL and returns without shutting down; declining

@@ -166,4 +166,74 @@ internal static class AppStrings
     {
         return Get("ConversionFailed");
     }
+
+    public static string ProductName
+    {
+        get { return Get("ProductName"); }
+    }
+
+    public static string GetOpenDialogTitle()
+    {
+        return Get("GetOpenDialogTitle");
+    }
+
+    public static string GetSingleSubtitleTitle()
+    {
+        return Get("GetSingleSubtitleTitle");
+    }
+
+    public static string GetSubtitleCountTitleFormat()
+    {
+        return Get("GetSubtitleCountTitleFormat");
+    }
+
+    public static string DiscountTitleFormat()
+    {
+        return Get("DiscountTitleFormat");
+    }
+
+    public static string DiscountMessageFormat()
+    {
+        return Get("DiscountMessageFormat");
+    }
+
+    public static string FileChangedTitleFormat()
+    {
+        return Get("FileChangedTitleFormat");
+    }
+
+    public static string FilesOpenedTitleFormat()
+    {
+        return Get("FilesOpenedTitleFormat");
+    }
+
+    public static string SingleFileOpenedFormat()
+    {
+        return Get("SingleFileOpenedFormat");
+    }
+
+    public static string MultipleFilesOpenedFormat()
+    {
+        return Get("MultipleFilesOpenedFormat");
+    }
+
+    public static string ProductDescription()
+    {
+        return Get("ProductDescription");
+    }
+
+    public static string ProductTitleFormat()
+    {
+        return Get("ProductTitleFormat");
+    }
+
+    public static string UpdateAvailableFormat()
+    {
+        return Get("UpdateAvailableFormat");
+    }
+
+    public static string NoUpdateFound()
+    {
+        return Get("NoUpdateFound");
+    }
 }

@@ -12,9 +12,9 @@ namespace App {
 
         private EventHandler closeRequested;
 
-        private DocumentSession fileController;
+        private AppHost fileController;
 
-        private FileRequest contextRequest;
+        private ConfigFile contextRequest;
 
         public MainWindow2() {
             InitializeComponent();
@@ -22,10 +22,10 @@ namespace App {
             base.BorderBrush = null;
             base.GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
             DropZone.AddConfirmedHandler(new EventHandler(OnDetailsConfirmed));
-            DropZone.AddSubtitleChosenHandler(new RequestDetailsPanel.SubtitleChosenHandler(OnSubtitleChosen));
-            Panel.AddClosedHandler(new EventHandler(OnPanelClosed));
-            ContextMenuHelper.Attach(RecentMenu);
-            ContextMenuHelper.Attach(RecentListMenu);
+            DropZone.AddSubtitleChosenHandler(new SubtitleSelectionView.SubtitleChosenHandler(OnSubtitleChosen));
+            Panel.AddSaveRequested(new EventHandler(OnPanelClosed));
+            RecentMenu.PositionPopupWhenLoaded();
+            RecentListMenu.PositionPopupWhenLoaded();
             this.Loaded += new RoutedEventHandler((object sender, RoutedEventArgs e) => {
                 // The commands part exists only after the template is applied, which is why this
                 // waits for Loaded; if it is missing the margin is left as it is.
@@ -84,15 +84,15 @@ namespace App {
             } while (previous != current);
         }
 
-        public DocumentSession GetFileController() {
+        public AppHost GetFileController() {
             return this.fileController;
         }
 
-        public void SetFileController(DocumentSession controller) {
+        public void SetFileController(AppHost controller) {
             this.fileController = controller;
         }
 
-        public FlyoutPanel GetFlyoutPanel() {
+        public Login.SubtitleOptionsView GetFlyoutPanel() {
             return Panel;
         }
 
@@ -148,15 +148,15 @@ namespace App {
         }
 
         private void OnRequestRetryClick(object sender, RoutedEventArgs e) {
-            FileRequest request = (sender as RequestStatusView).Request;
+            ConfigFile request = (sender as RequestStatusView).Request;
             GetFileController().ProcessRequest(request, true);
         }
 
         private void OnRequestCloseClick(object sender, RoutedEventArgs e) {
-            FileRequest request = (sender as RequestStatusView).Request;
+            ConfigFile request = (sender as RequestStatusView).Request;
             // The file goes into the recent list before the request is dropped, so closing an
             // entry can still be reopened from the menu.
-            global::AppHost.FileStore.AddRecentFile(request.Filename);
+            AppConfig.Instance2.AddRecentFile(request.Filename);
             GetFileController().RemoveRequest(request);
         }
 
@@ -166,14 +166,14 @@ namespace App {
                 DetailsFlyout.IsOpen = false;
                 return;
             }
-            FileRequest request = (sender as RequestStatusView).Request;
-            int count = request.GetSubtitleCount();
+            ConfigFile request = (sender as RequestStatusView).Request;
+            int count = request.CountItems();
             // One subtitle gets its own wording; any other count, zero included, is put into the
             // count format.
             if (count == 1) {
-                DetailsFlyout.Header = HelpTexts.GetSingleSubtitleTitle();
+                DetailsFlyout.Header = AppStrings.GetSingleSubtitleTitle();
             } else {
-                DetailsFlyout.Header = string.Format(HelpTexts.GetSubtitleCountTitleFormat(), request.GetSubtitleCount());
+                DetailsFlyout.Header = string.Format(AppStrings.GetSubtitleCountTitleFormat(), request.CountItems());
             }
             DropZone.SetRequest(request);
             DetailsFlyout.IsOpen = true;
@@ -193,7 +193,7 @@ namespace App {
                         contextRequest = view.Request;
                         // Remove is offered only for requests that have finished, whether they
                         // completed or failed.
-                        RemoveMenuItem.IsEnabled = (contextRequest.GetStatus() == FileStatus.Completed || contextRequest.GetStatus() == FileStatus.Failed);
+                        RemoveMenuItem.IsEnabled = (contextRequest.GetStatus() == EntryState.Finished || contextRequest.GetStatus() == EntryState.Failed);
                         break;
                     }
                 }
@@ -228,7 +228,7 @@ namespace App {
                 OptionsFlyout.IsOpen = false;
                 return;
             }
-            Panel.Refresh();
+            Panel.LoadOptions();
             OptionsFlyout.IsOpen = true;
         }
 
@@ -244,7 +244,7 @@ namespace App {
             while (RecentListMenu.Items.Count > 2) {
                 RecentListMenu.Items.RemoveAt(2);
             }
-            string[] recentFiles = global::AppHost.FileStore.GetRecentFiles();
+            string[] recentFiles = AppConfig.Instance2.GetRecentFiles();
             if (recentFiles != null && recentFiles.Length != 0) {
                 // Walks the array backwards and inserts at the top, so the Recent menu keeps array
                 // order, while the Convert list added at the end comes out reversed.
@@ -274,7 +274,7 @@ namespace App {
         private void OnOpenFilesClick(object sender, RoutedEventArgs e) {
             // Multi-select is on here; the result goes straight to the session, which has to
             // accept a cancelled dialog.
-            string[] files = FileDialogs.OpenFiles(HelpTexts.GetOpenDialogTitle(), true, DocumentSession.GetFileFilter(), null);
+            string[] files = FileDialogs.ShowOpenFileDialog(AppStrings.GetOpenDialogTitle(), true, AppHost.GetFileFilter(), null);
             GetFileController().OpenFiles(files);
         }
 
@@ -294,7 +294,7 @@ namespace App {
 
         private void OnConvertFileClick(object sender, RoutedEventArgs e) {
             // Single selection; only the first path is used and a cancelled dialog does nothing.
-            string[] files = FileDialogs.OpenFiles(HelpTexts.GetOpenDialogTitle(), false, DocumentSession.GetFileFilter(), null);
+            string[] files = FileDialogs.ShowOpenFileDialog(AppStrings.GetOpenDialogTitle(), false, AppHost.GetFileFilter(), null);
             if (files != null && files.Length != 0) {
                 OpenConvertWindow(files[0]);
             }
@@ -311,7 +311,7 @@ namespace App {
         }
 
         private void OnClearRecentClick(object sender, RoutedEventArgs e) {
-            global::AppHost.FileStore.ClearRecentFiles();
+            AppConfig.Instance2.ClearRecentFiles();
         }
 
         private void OnCheckUpdatesClick(object sender, RoutedEventArgs e) {
@@ -369,9 +369,9 @@ namespace App {
             DetailsFlyout.IsOpen = false;
         }
 
-        private async void OnSubtitleChosen(object sender, HostContext context) {
+        private async void OnSubtitleChosen(object sender, Subtitle context) {
             // The panel is refreshed only on Ok, by setting its current request again.
-            if (sender is RequestDetailsPanel panel && await GetFileController().ApplySubtitleAsync(panel.GetRequest(), context, true, true) == ConfirmResult.Ok) {
+            if (sender is SubtitleSelectionView panel && await GetFileController().ApplySubtitleAsync(panel.GetRequest(), context, true, true) == ConfirmResult.Ok) {
                 DropZone.SetRequest(DropZone.GetRequest());
             }
         }

@@ -59,7 +59,7 @@ internal sealed class ProgressController
         Update();
     }
 
-    public async Task Refresh()
+    public async void Refresh()
     {
         await product.CheckAsync();
         Update();
@@ -74,6 +74,10 @@ internal sealed class ProgressController
         }
         GetProVersionWindow shown = ShowWindow();
         shown.ShowItem(product);
+        if (!string.IsNullOrEmpty(product.GetTitle()))
+        {
+            shown.Title = product.GetTitle();
+        }
         shown.SetBusy(false);
     }
 

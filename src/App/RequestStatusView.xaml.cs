@@ -7,11 +7,7 @@ namespace App
 {
     public sealed partial class RequestStatusView : UserControl
     {
-        /// <summary>
-        /// The property is registered as "ProgressRequest" while the CLR wrapper is named Request.
-        /// Bindings in XAML must use the registered name.
-        /// </summary>
-        public static DependencyProperty RequestProperty = DependencyProperty.Register("ProgressRequest", typeof(ConfigFile), typeof(RequestStatusView), new FrameworkPropertyMetadata(ProgressRequestChanged));
+        public static DependencyProperty RequestProperty = DependencyProperty.Register("Request", typeof(ConfigFile), typeof(RequestStatusView), new FrameworkPropertyMetadata(ProgressRequestChanged));
 
         /// <summary>
         /// Bubbling routed events let a parent container handle Retry, Ignore and ShowDetails from
@@ -189,7 +185,7 @@ namespace App
 
             // The dialog is hosted by the main window. The caller awaits it, so the events are
             // raised only after the user answers.
-            var result = await DialogManager.ShowMessageAsync(Application.Current.MainWindow as MahApps.Metro.Controls.MetroWindow, string.Empty, message, dialogStyle, metroDialogSettings);
+            var result = await DialogManager.ShowMessageAsync(Application.Current.MainWindow as MainWindow2, string.Empty, message, dialogStyle, metroDialogSettings);
             // Negative raises Retry and FirstAuxiliary raises Ignore. Affirmative, or any other
             // result, raises nothing.
             switch (result)

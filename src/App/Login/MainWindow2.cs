@@ -13,7 +13,7 @@ namespace App.Login {
         {
                 private EventHandler clearRequested;
                 private EventHandler closeRequested;
-                private Converter fileStore;
+                private AppHost fileStore;
                 private ConfigFile selectedRequest;
 
                 public MainWindow2()
@@ -30,7 +30,7 @@ namespace App.Login {
                         // The flyout panel's own close request only hides the flyout; it does not
                         // clear its request.
                         recentItemsPanel.AddCloseRequested(new EventHandler(hide_flyout));
-                        recentItemsPanel.AddSubtitleSelected(new AvailableFilesPanel.SubtitleSelectedHandler(OnSubtitleSelected));
+                        recentItemsPanel.AddSubtitleSelected(new SubtitleSearchView.SubtitleSelectedHandler(OnSubtitleSelected));
 
                         // Saving options closes the options flyout.
                         searchPanel.AddSaveRequested((sender, e) => searchFlyout.IsOpen = false);
@@ -109,12 +109,12 @@ namespace App.Login {
                 /// The store may be null until SetFileStore is called. Drag handling checks for
                 /// null, but the click handlers call it directly.
                 /// </summary>
-                public Converter GetFileStore()
+                public AppHost GetFileStore()
                 {
                         return this.fileStore;
                 }
 
-                public void SetFileStore(Converter value)
+                public void SetFileStore(AppHost value)
                 {
                         this.fileStore = value;
                 }
@@ -180,9 +180,9 @@ namespace App.Login {
                         if (GetFileStore() != null && e.Data.GetDataPresent(DataFormats.FileDrop))
                         {
                                 string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
-                                bool supported = GetFileStore().CanAddFiles(files);
+                                bool supported = GetFileStore().CanOpenFiles(files);
                                 if (supported && addFiles)
-                                        GetFileStore().AddFiles(files);
+                                        GetFileStore().OpenFiles(files);
                                 return supported;
                         }
                         return false;
@@ -190,16 +190,16 @@ namespace App.Login {
 
                 private void OnEntryRetry(object sender, RoutedEventArgs e)
                 {
-                        ConfigFile request = (sender as FileEntryControl).Request;
-                        GetFileStore().Retry(request, true);
+                        ConfigFile request = (sender as RequestStatusView).Request;
+                        GetFileStore().ProcessRequest(request, true);
                 }
 
                 private void OnEntryRemove(object sender, RoutedEventArgs e)
                 {
-                        ConfigFile request = (sender as FileEntryControl).Request;
+                        ConfigFile request = (sender as RequestStatusView).Request;
                         // The path is recorded in recent files before the entry is removed.
                         AppConfig.Instance2.AddRecentFile(request.Filename);
-                        GetFileStore().Remove(request);
+                        GetFileStore().RemoveRequest(request);
                 }
 
                 /// <summary>
@@ -214,14 +214,14 @@ namespace App.Login {
                                 return;
                         }
 
-                        ConfigFile request = (sender as FileEntryControl).Request;
+                        ConfigFile request = (sender as RequestStatusView).Request;
                         int requestsCount = request.CountItems();
                         // Singular header for exactly one item; any other count, including zero,
                         // uses the plural format.
                         if (requestsCount == 1)
-                                this.menuFlyout.Header = AppResources.FileAvailableHeader();
+                                this.menuFlyout.Header = AppStrings.GetSingleSubtitleTitle();
                         else
-                                this.menuFlyout.Header = string.Format(AppResources.FilesAvailableHeaderFormat(), request.CountItems());
+                                this.menuFlyout.Header = string.Format(AppStrings.GetSubtitleCountTitleFormat(), request.CountItems());
 
                         recentItemsPanel.SetRequest(request);
                         this.menuFlyout.IsOpen = true;
@@ -242,9 +242,9 @@ namespace App.Login {
                         if (result != null)
                                 for (DependencyObject i = result.VisualHit; i != null; i = VisualTreeHelper.GetParent(i))
                                 {
-                                        if (i is FileEntryControl)
+                                        if (i is RequestStatusView)
                                         {
-                                                FileEntryControl ctrl = i as FileEntryControl;
+                                                RequestStatusView ctrl = i as RequestStatusView;
                                                 selectedRequest = ctrl.Request;
                                                 // Remove is enabled only for entries that have
                                                 // reached Finished or Failed. If no entry was hit,
@@ -307,7 +307,7 @@ namespace App.Login {
                                         // Each item carries its path in Tag, so the handler reads
                                         // the path from the clicked item instead of capturing the
                                         // loop variable.
-                                        openSubitem.Click += (sender1, e1) => { System.Windows.Controls.MenuItem mi = sender1 as System.Windows.Controls.MenuItem; if (mi != null && mi.Tag != null) { string path = mi.Tag as string; if (!string.IsNullOrEmpty(path)) { GetFileStore().AddFiles(new string[] { path }); } } };
+                                        openSubitem.Click += (sender1, e1) => { System.Windows.Controls.MenuItem mi = sender1 as System.Windows.Controls.MenuItem; if (mi != null && mi.Tag != null) { string path = mi.Tag as string; if (!string.IsNullOrEmpty(path)) { GetFileStore().OpenFiles(new string[] { path }); } } };
                                         openSubitem.Header = Path.GetFileName(file);
                                         openSubitem.Tag = file;
                                         openRecentMenu.Items.Insert(0, openSubitem);
@@ -361,8 +361,8 @@ namespace App.Login {
                 {
                         // Multi-select; the result goes to AddFiles unchecked, so a cancelled
                         // dialog passes whatever the dialog returns.
-                        string[] files = FileDialogs.ShowOpenFileDialog(AppResources.OpenFileTitle(), true, Converter.GetSupportedExtensions(), null);
-                        GetFileStore().AddFiles(files);
+                        string[] files = FileDialogs.ShowOpenFileDialog(AppStrings.GetOpenDialogTitle(), true, AppHost.GetFileFilter(), null);
+                        GetFileStore().OpenFiles(files);
                 }
 
                 private void OnClearRecentClick(object sender, RoutedEventArgs e)
@@ -372,7 +372,7 @@ namespace App.Login {
 
                 private void OnOpenFileClick(object sender, RoutedEventArgs e)
                 {
-                        string[] files = FileDialogs.ShowOpenFileDialog(AppResources.OpenFileTitle(), false, Converter.GetSupportedExtensions(), null);
+                        string[] files = FileDialogs.ShowOpenFileDialog(AppStrings.GetOpenDialogTitle(), false, AppHost.GetFileFilter(), null);
                         if (files != null && files.Length > 0)
                                 open_file(files[0]);
                 }
@@ -406,7 +406,7 @@ namespace App.Login {
                 {
                         if (selectedRequest != null)
                         {
-                                GetFileStore().Remove(selectedRequest);
+                                GetFileStore().RemoveRequest(selectedRequest);
                                 selectedRequest = null;
                         }
                 }
@@ -457,15 +457,15 @@ namespace App.Login {
                 /// Async void because it is an event handler; an exception after the await is not
                 /// observed by the raising panel.
                 /// </summary>
-                private async void OnSubtitleSelected(object sender, ConfigItem e)
+                private async void OnSubtitleSelected(object sender, Subtitle e)
                 {
-                        var coordinator = sender as AvailableFilesPanel;
+                        var coordinator = sender as SubtitleSearchView;
                         if (coordinator != null)
                         {
-                                var dial = await GetFileStore().DownloadAsync(coordinator.GetRequest(), e, true, true);
+                                var dial = await GetFileStore().ApplySubtitleAsync(coordinator.GetRequest(), e, true, true);
                                 // After a download that reports Affirmative, the panel is reset to
                                 // the request it already shows so that it redraws its list.
-                                if (dial == IConfigParser.Affirmative)
+                                if (dial == ConfirmResult.Ok)
                                         recentItemsPanel.SetRequest(recentItemsPanel.GetRequest());
                         }
                 }
