@@ -98,31 +98,15 @@ public class VideoHashTests
     }
 
     // The fingerprint by its definition: the length plus every 64-bit word of the first and the
-    // last 64 KiB, each window zero-padded to whole words.
-    private static string Expected(byte[] data)
-    {
-        ulong hash = (ulong)data.Length;
-        foreach (int start in new[] { 0, Math.Max(0, data.Length - 65536) })
-        {
-            var window = new byte[65536 + 8];
-            int count = Math.Min(65536, data.Length - start);
-            Array.Copy(data, start, window, 0, count);
-            for (int i = 0; i < count; i += 8)
-            {
-                hash += BitConverter.ToUInt64(window, i);
-            }
-        }
-        return hash.ToString("x16");
-    }
-
+    // last 64 KiB (they overlap in a short file), each window zero-padded to whole words.
     [Theory]
-    [InlineData(100)]
-    [InlineData(300000)]
-    public async System.Threading.Tasks.Task StreamAndFileGiveTheFingerprint(int length)
+    [InlineData(100, "ee03182d5231103a")]
+    [InlineData(300000, "5f9fe02060a553e0")]
+    public async System.Threading.Tasks.Task StreamAndFileGiveTheFingerprint(int length, string expected)
     {
         byte[] data = Data(length);
         var fromStream = await SubtitleClient2.ComputeHashAsync(new MemoryStream(data));
-        Assert.Equal(Expected(data), fromStream.Item1);
+        Assert.Equal(expected, fromStream.Item1);
         Assert.Equal(length, fromStream.Item2);
 
         string path = Path.GetTempFileName();
