@@ -697,7 +697,7 @@ namespace Subtitles
 
                 var firstSegment = new Measure();
                 firstSegment.SetUnit(ResourceStrings.Get(-342215522));
-                // Two segments of 19 each, with a 30 passed to SetPeriod.
+                // Two segments of 19 each, with a 30 passed to SetTrialDays.
                 firstSegment.SetMaximum(19d);
                 var secondSegment = new Measure();
                 secondSegment.SetUnit(ResourceStrings.Get(-342215477));

@@ -76,7 +76,7 @@ namespace App
         }
 
         /// <summary>
-        /// Each FileStatus case shows at most one of retry, ignore or the progress ring. A state
+        /// Each EntryState case shows at most one of retry, ignore or the progress ring. A state
         /// not listed here leaves the visibilities unchanged.
         /// </summary>
         private void ProgressPropertyChanged(object sender, EventArgs e)

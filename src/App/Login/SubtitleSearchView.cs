@@ -196,7 +196,7 @@ namespace App.Login
         }
 
         /// <summary>
-        /// Async void because it is a click handler. An exception thrown by aag is raised on the UI
+        /// Async void because it is a click handler. An exception thrown by VerifyAsync is raised on the UI
         /// thread and is not caught here.
         /// </summary>
         private async void SearchButton_Click(object sender, RoutedEventArgs e)
@@ -324,7 +324,7 @@ namespace App.Login
             }
 
             /// <summary>
-            /// Shows the culture display name for the code returned by wj(). An unknown code falls
+            /// Shows the culture display name for the code returned by GetLanguage(). An unknown code falls
             /// back to the raw code.
             /// </summary>
             public string Language
