@@ -122,9 +122,9 @@ public class SessionTests
         session.OpenFiles(new[] { movie });
         ConfigFile request = session.GetRequests().Single();
 
-        WaitUntil(() => request.GetStatus() == EntryState.Failed);
+        WaitUntil(() => reporter.Errors.Count == 1);
+        Assert.Equal(EntryState.Failed, request.GetStatus());
         Assert.NotNull(request.GetError());
-        Assert.Single(reporter.Errors);
         Assert.Same(request.GetError(), reporter.Errors[0]);
     }
 
@@ -142,8 +142,8 @@ public class SessionTests
         int changes = 0;
         requests[0].Loaded += (s, e) => changes++;
         session.ProcessRequest(requests[0], false);
-        WaitUntil(() => requests[0].GetStatus() == EntryState.Failed);
-        Assert.Equal(2, changes);
+        WaitUntil(() => changes == 2);
+        Assert.Equal(EntryState.Failed, requests[0].GetStatus());
         session.ProcessRequest(requests[0], false);
         Assert.Equal(EntryState.Failed, requests[0].GetStatus());
         session.ProcessRequest(requests[0], true);
