@@ -398,13 +398,9 @@ public sealed class AppHost
     /// </summary>
     public string GetEncodingName(string subtitlePath)
     {
-        try
+        if (TextDecoder.IsUtf8(File.ReadAllBytes(subtitlePath)))
         {
-            new UTF8Encoding(false, true).GetString(File.ReadAllBytes(subtitlePath));
             return "utf-8";
-        }
-        catch (DecoderFallbackException)
-        {
         }
         EncodingKind kind = AppConfig.Instance2.GetProviderLanguage();
         return kind == EncodingKind.None || kind == EncodingKind.Unknown ? null : Encoding.GetEncoding((int)kind).WebName;

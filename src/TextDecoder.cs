@@ -8,6 +8,19 @@ using System.Text;
 /// </summary>
 public sealed class TextDecoder
 {
+    internal static bool IsUtf8(byte[] data)
+    {
+        try
+        {
+            new UTF8Encoding(false, true).GetString(data);
+            return true;
+        }
+        catch (DecoderFallbackException)
+        {
+            return false;
+        }
+    }
+
     public byte[] Convert(byte[] data, EncodingKind from, EncodingKind to)
     {
         if (to == EncodingKind.None || to == EncodingKind.Unknown)
@@ -17,16 +30,7 @@ public sealed class TextDecoder
         string text;
         if (from == EncodingKind.None || from == EncodingKind.Unknown)
         {
-            Encoding guess;
-            try
-            {
-                new UTF8Encoding(false, true).GetString(data);
-                guess = Encoding.UTF8;
-            }
-            catch (DecoderFallbackException)
-            {
-                guess = Encoding.Default;
-            }
+            Encoding guess = IsUtf8(data) ? Encoding.UTF8 : Encoding.Default;
             using (var reader = new StreamReader(new MemoryStream(data), guess, true))
             {
                 text = reader.ReadToEnd();
