@@ -234,8 +234,8 @@ internal sealed class SubtitleClient
     private async Task<HttpResponseMessage> PerformRequest(string path,
         IEnumerable<KeyValuePair<string, string>> parameters, bool isPost)
     {
-        // A new HttpClient is created for every request and is never disposed.
-        var client = new HttpClient();
+        // A new HttpClient is created for every request and disposed once its reply has arrived.
+        using var client = new HttpClient();
         // The Authorization header signs the same parameters that GetData encodes into the body or
         // query, so every value must be final before this call.
         var authenticationHeaderValue = new AuthenticationHeaderValue(StringResolver.Resolve(1282403812), CalculateRequestAuthentication(parameters));

@@ -65,7 +65,7 @@ internal sealed class ApiClient
         var postData = await BuildPayloadAsync(text, batch);
         DebugCallback(@"About to post {0}", new object[] { postData });
         // A new client is made per call, so headers set here apply only to this request.
-        var client = new HttpClient();
+        using var client = new HttpClient();
         if (GetHeaders() != null)
         {
             foreach (var kvp in GetHeaders())
@@ -96,8 +96,8 @@ internal sealed class ApiClient
     }
 
     /// <summary>
-    /// Example: text a"b with no batch gives {"params": {"text": "a\"b"}}. Null text formats as an
-    /// empty string between the quotes.
+    /// Example: text a"b with no batch gives {"params": {"text": "a\"b"}}; each batch value follows
+    /// as "text_0", "text_1" and so on. Null text formats as an empty string between the quotes.
     /// </summary>
     internal byte[] BuildPayload(string text, IEnumerable batch)
     {
@@ -108,14 +108,15 @@ internal sealed class ApiClient
         if (batch != null)
         {
             sb.Append(",");
+            int index = 0;
             foreach (var item in batch)
             {
-                sb.Append(" \"text_");
+                sb.AppendFormat(" \"text_{0}\": ", index++);
                 AppendValue(sb, item);
                 sb.Append(",");
             }
          
-            sb.Append("}");
+            sb.Length--;
         }
         sb.Append("}}");
         return Encoding.UTF8.GetBytes(sb.ToString());
@@ -172,11 +173,10 @@ internal sealed class ApiClient
 
     internal void AppendValue(StringBuilder sb, object o)
     {
-        sb.Append("text_");
         Type type = o.GetType();
-        if (type == typeof(int) || type == typeof(short) || type == typeof(int))
+        if (type == typeof(int) || type == typeof(short) || type == typeof(long))
         {
-            sb.AppendFormat(@"{0}", o);
+            sb.AppendFormat(CultureInfo.InvariantCulture, @"{0}", o);
         }
         else if (type == typeof(bool) || type == typeof(bool))
         {
@@ -188,7 +188,7 @@ internal sealed class ApiClient
         }
         else if ((type == typeof(float)) || (type == typeof(double)) || (type == typeof(double)))
         {
-            sb.AppendFormat(@"{0}", o);
+            sb.AppendFormat(CultureInfo.InvariantCulture, @"{0}", o);
         }
         else if (o is IDictionary)
         {
@@ -196,10 +196,13 @@ internal sealed class ApiClient
             sb.Append("{");
             foreach (string key in dict.Keys as IEnumerable<string>)
             {
-                sb.Append("\"");
                 sb.AppendFormat("\"{0}\":", Escape(key));
                 AppendValue(sb, dict[key]);
-                sb.Append("},");
+                sb.Append(",");
+            }
+            if (sb[sb.Length - 1] == ',')
+            {
+                sb.Length--;
             }
             sb.Append("}");
         }
@@ -209,11 +212,14 @@ internal sealed class ApiClient
             foreach (object o1 in o as IEnumerable)
             {
                 AppendValue(sb, o1);
-
+                sb.Append(",");
+            }
+            if (sb[sb.Length - 1] == ',')
+            {
+                sb.Length--;
             }
             sb.Append("]");
         }
-        sb.Append("}");
     }
 
     internal Task<object[]> ParseResponseAsync(string s)

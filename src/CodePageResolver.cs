@@ -132,7 +132,7 @@ internal static class CodePageResolver
                 {
                 if (guess == "windows-1257")
                     {
-                        encoding = EncodingKind.ISO2022JP;
+                        encoding = EncodingKind.CP1257;
                         return true;
                     }
 
@@ -142,7 +142,7 @@ internal static class CodePageResolver
                 {
                     if (guess == "windows-932")
                     {
-                        encoding = EncodingKind.ISO2022JP;
+                        encoding = EncodingKind.ShiftJIS;
                         return true;
                     }
 

@@ -27,6 +27,7 @@ public enum EncodingKind
     CP1254 = 1254,
     CP1255 = 1255,
     CP1256 = 1256,
+    CP1257 = 1257,
     ShiftJIS = 932,
     ISO2022JP = 50220
 }

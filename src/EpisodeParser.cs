@@ -202,14 +202,13 @@ internal sealed class EpisodeParser
         }
 
         int seasonInt;            
-        // Leading zeros are trimmed before parsing, so "05" gives 5; "00" trims to empty and fails
-        // TryParse.
-        if ((!string.IsNullOrEmpty(seasonString)) && (int.TryParse(seasonString.TrimStart(new char[] { '0' }), out seasonInt)))
+        // Leading zeros are allowed, so "05" gives 5 and "00" gives 0.
+        if ((!string.IsNullOrEmpty(seasonString)) && (int.TryParse(seasonString, out seasonInt)))
         {
             season = seasonInt;
 
             int episodeInt;                
-            if ((!string.IsNullOrEmpty(episodeString)) && (int.TryParse(episodeString.TrimStart(new char[] { '0' }), out episodeInt)))
+            if ((!string.IsNullOrEmpty(episodeString)) && (int.TryParse(episodeString, out episodeInt)))
             {
                 episode = episodeInt;
 

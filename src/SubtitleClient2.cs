@@ -641,9 +641,9 @@ public sealed class SubtitleClient2
 
 									SubtitleResult searchResult = new SubtitleResult();
 									searchResult.SetFileIndex(fileIndex);
-									// The rating is the SubAddDate value converted to an int, or 0
+									// The rating is the SubRating value converted to an int, or 0
 									// when absent.
-									searchResult.SetRating(item.TryGetValue("SubAddDate", out outData) ? ConversionExtensions.ToInt(outData) : 0);
+									searchResult.SetRating(item.TryGetValue("SubRating", out outData) ? ConversionExtensions.ToInt(outData) : 0);
 
 									bool hearingImpaired = false;
 									if (item.TryGetValue("SubHearingImpaired", out outData))
@@ -746,7 +746,7 @@ public sealed class SubtitleClient2
 	private bool IsBestResult(IDictionary<string, List<SubtitleResult>> found, SearchQueryMode mode)
 	{
 		//returns true while a further search is needed for any of the requested languages
-		foreach (string lng in GetLanguages())
+		foreach (string lng in GetLanguages() ?? new string[0])
 		{
 			List<SubtitleResult> lst;
 			if (!found.TryGetValue(lng, out lst) || lst.Count == 0)

@@ -320,6 +320,7 @@ internal sealed class ToolProcessRunner
 		}
 		if (startFailed)
 		{
+			this.process.Dispose();
 			this.process = null;
 			await ToolProcessRunner.DeleteFileAsync(subtitlePath);
 			return ConversionResult.ProcessStartFailed;
@@ -384,7 +385,7 @@ internal sealed class ToolProcessRunner
 									progress = new ToolProcessRunner.ProgressEventArgs();
 									progress.SetTotalSeconds(Math.Round(totalSeconds));
 									progress.SetCurrentSeconds(Math.Round(currentSeconds));
-									if (totalSeconds > 0.0 && startTime.HasValue && startTime.HasValue)
+									if (totalSeconds > 0.0 && startTime.HasValue && progress.GetCurrentSeconds() > 0.0)
 									{
 										double fraction;
 										fraction = progress.GetFraction();
@@ -407,6 +408,7 @@ internal sealed class ToolProcessRunner
 		await ToolProcessRunner.DeleteFileAsync(subtitlePath);
 		bool succeeded;
 		succeeded = !this.cancelled && this.process.ExitCode == 0;
+		this.process.Dispose();
 		this.process = null;
 		if (succeeded)
 		{

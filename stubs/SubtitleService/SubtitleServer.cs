@@ -1,6 +1,6 @@
 // STAND-IN: a small local server in place of the subtitle search service, whose address the
-// program hides. It speaks the wire format ApiClient writes (a method name and its parameters in
-// the text BuildPayload/AppendValue make) and answers in the XML shape ApiClient.ParseResponse
+// program hides. It reads the JSON body ApiClient writes ({"params": {"text": method, "text_0":
+// first parameter, ...}}, see BuildPayload) and answers in the XML shape ApiClient.ParseResponse
 // reads. It answers LogIn, SearchSubtitles and DownloadSubtitles from a folder of videos and
 // their subtitles: "Name.mkv" beside "Name.eng.srt", "Name.fre.hi.srt" and so on (the part before
 // ".srt" is the ISO 639-2 language code, ".hi" marks hearing-impaired). A video file in the folder
@@ -16,6 +16,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
 using System.Xml.Linq;
 
 public sealed class SubtitleServer : IDisposable
@@ -85,8 +86,9 @@ public sealed class SubtitleServer : IDisposable
         try
         {
             string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-            var call = new PayloadReader(body).ReadCall(out string method);
-            reply = Reply(Answer(method, call));
+            var call = (IDictionary<string, object>)((IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(body))["params"];
+            var args = Enumerable.Range(0, call.Count - 1).Select(i => call["text_" + i]).ToList();
+            reply = Reply(Answer((string)call["text"], args));
         }
         catch (Exception e)
         {
@@ -302,132 +304,5 @@ public sealed class SubtitleServer : IDisposable
                 break;
         }
         return new XElement("type", inner);
-    }
-
-    /// <summary>
-    /// Reads ApiClient's request text: {"params": {"text": "Method", "text_VALUE, ...}} where each
-    /// VALUE is text_ then a number, true/false, a quoted string, [VALUEs] or {""key":VALUE}, ...}
-    /// and a closing brace.
-    /// </summary>
-    private sealed class PayloadReader
-    {
-        private readonly string text;
-        private int position;
-
-        public PayloadReader(string text)
-        {
-            this.text = text;
-        }
-
-        public List<object> ReadCall(out string method)
-        {
-            Expect("{\"params\": {\"text\": ");
-            method = ReadString();
-            var args = new List<object>();
-            if (TryTake(","))
-            {
-                while (!TryTake("}"))
-                {
-                    Expect("\"text_");
-                    args.Add(ReadValue());
-                    Expect(",");
-                }
-            }
-            Expect("}}");
-            return args;
-        }
-
-        private object ReadValue()
-        {
-            Expect("text_");
-            object value;
-            char c = text[position];
-            if (c == '"')
-            {
-                value = ReadString();
-            }
-            else if (TryTake("["))
-            {
-                var items = new List<object>();
-                while (!TryTake("]"))
-                {
-                    items.Add(ReadValue());
-                }
-                value = items.ToArray();
-            }
-            else if (TryTake("{"))
-            {
-                var members = new Dictionary<string, object>();
-                while (TryTake("\""))
-                {
-                    string key = ReadString();
-                    Expect(":");
-                    members[key] = ReadValue();
-                    Expect("},");
-                }
-                Expect("}");
-                value = members;
-            }
-            else
-            {
-                int end = text.IndexOf('}', position);
-                string word = text.Substring(position, end - position);
-                position = end;
-                value = word == "true" || word == "false" ? (object)(word == "true") : int.Parse(word, CultureInfo.InvariantCulture);
-            }
-            Expect("}");
-            return value;
-        }
-
-        private string ReadString()
-        {
-            Expect("\"");
-            var sb = new StringBuilder();
-            while (text[position] != '"')
-            {
-                char c = text[position++];
-                if (c == '\\')
-                {
-                    c = text[position++];
-                    switch (c)
-                    {
-                        case 'b': c = '\b'; break;
-                        case 'f': c = '\f'; break;
-                        case 'n': c = '\n'; break;
-                        case 'r': c = '\r'; break;
-                        case 't': c = '\t'; break;
-                        case 'u':
-                            c = (char)int.Parse(text.Substring(position, 4), NumberStyles.HexNumber);
-                            position += 4;
-                            break;
-                    }
-                }
-                sb.Append(c);
-            }
-            position++;
-            return sb.ToString();
-        }
-
-        private bool TryTake(string token)
-        {
-            while (text[position] == ' ')
-            {
-                position++;
-            }
-            if (string.CompareOrdinal(text, position, token, 0, token.Length) != 0)
-            {
-                return false;
-            }
-            position += token.Length;
-            return true;
-        }
-
-        private void Expect(string token)
-        {
-            if (!TryTake(token))
-            {
-                throw new FormatException("Expected " + token + " at " + position);
-            }
-        }
     }
 }

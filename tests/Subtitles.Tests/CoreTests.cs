@@ -67,6 +67,8 @@ public class StringRulesTests
         Assert.Equal(EncodingKind.Latin1, kind);
         Assert.True(CodePageResolver.TryGetEncoding("windows-1251", out kind));
         Assert.Equal(EncodingKind.CP1251, kind);
+        Assert.True(CodePageResolver.TryGetEncoding("windows-1257", out kind));
+        Assert.Equal(EncodingKind.CP1257, kind);
         Assert.True(CodePageResolver.TryGetEncoding("utf-8" + "6a4be3c9-9f25-4faa-a5cf-d4a07c03c7c7", out kind));
         Assert.False(CodePageResolver.TryGetEncoding("klingon", out kind));
         Assert.Equal(EncodingKind.Unknown, kind);

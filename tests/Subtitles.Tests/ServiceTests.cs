@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using Xunit;
 
 public class ServiceTests
@@ -73,6 +76,31 @@ public class ServiceTests
             client.SetObserver(observer);
             Assert.Null(await client.FetchAsync("NoSuchMethod"));
             Assert.Contains(observer.Errors, e => e.Contains("400") && e.Contains("Unknown method NoSuchMethod"));
+        }
+    }
+
+    [Fact]
+    public void PayloadIsJsonWhateverTheCulture()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            byte[] body = new ApiClient(new Uri("http://127.0.0.1/")).BuildPayload("Search", new object[]
+            {
+                5000000000L, 1.5, new object[] { "a\"b", 2 }, new Dictionary<string, object> { { "k", true }, { "none", new object[0] } }
+            });
+            var call = (IDictionary<string, object>)((IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(body)))["params"];
+            Assert.Equal("Search", call["text"]);
+            Assert.Equal(5000000000L, call["text_0"]);
+            Assert.Equal(1.5m, call["text_1"]);
+            Assert.Equal(new object[] { "a\"b", 2 }, call["text_2"]);
+            Assert.Equal(true, ((IDictionary<string, object>)call["text_3"])["k"]);
+            Assert.Empty((object[])((IDictionary<string, object>)call["text_3"])["none"]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
         }
     }
 
