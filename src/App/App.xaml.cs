@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -52,7 +53,8 @@ namespace Subtitles
         private IStateService _stateService = new DefaultStateService();
         private ISettingsStore _settingsStore = new DefaultSettingsStore();
         private Dictionary<string, FileSystemWatcher> _watchers = new Dictionary<string, FileSystemWatcher>();
-        private Dictionary<FileSystemWatcher, Action<FileChangeEvent>> _watcherChanges = new Dictionary<FileSystemWatcher, Action<FileChangeEvent>>();
+        // Read by the watchers' events on pool threads while the UI thread adds and removes.
+        private ConcurrentDictionary<FileSystemWatcher, Action<FileChangeEvent>> _watcherChanges = new ConcurrentDictionary<FileSystemWatcher, Action<FileChangeEvent>>();
 
         public App() : base()
         {
@@ -523,7 +525,7 @@ namespace Subtitles
                 return;
             }
             _watchers.Add(path, watcher);
-            _watcherChanges.Add(watcher, changeHandler);
+            _watcherChanges[watcher] = changeHandler;
         }
 
         public void UnwatchFolder(string path)
@@ -534,7 +536,7 @@ namespace Subtitles
                 // Events are stopped before the handler is removed so no late event finds the
                 // watcher without a handler.
                 watcher.EnableRaisingEvents = false; // just in case
-                _watcherChanges.Remove(watcher);
+                _watcherChanges.TryRemove(watcher, out _);
                 watcher.Created -= WatcherChange;
                 watcher.Changed -= WatcherChange;
                 watcher.Deleted -= WatcherChange;

@@ -183,9 +183,9 @@ namespace App
                 GetSession().GetDefaultTargetPath(GetFilePath(), GetOutputPath()));
             if (!string.IsNullOrEmpty(targetPath))
             {
-                // Writing onto the opened source file is rejected with an ordinal, case-sensitive
-                // comparison. Paths that differ only in case pass this check.
-                if (string.CompareOrdinal(targetPath, GetFilePath()) == 0)
+                // Writing onto the opened source file is rejected; letter case does not tell two
+                // paths apart.
+                if (string.Equals(targetPath, GetFilePath(), StringComparison.OrdinalIgnoreCase))
                 {
                     targetPath = (string) null;
                     ShowError(AppStrings.TargetIsSourceMessage());
@@ -263,6 +263,8 @@ namespace App
             ProgressBar.Opacity = 1.0;
             ProgressBar.IsIndeterminate = true;
             Tuple<string, string> keys = await GetSession().GetToolSourceAsync();
+            if (cancelled)
+                return;
             string key1 = keys != null ? keys.Item1 : (string) null;
             string key2 = keys != null ? keys.Item2 : (string) null;
             job = new ResourceCache(key1, key2);
@@ -291,11 +293,11 @@ namespace App
 
                         StatusLabel.Content = info.FormatStatus(fromText, toText) + FormatRemaining(info.RemainingSeconds());
                     }));
-                    // A failure after the user cancelled shows no dialog. The run still goes on to
-                    // GetPathAsync below.
-                    if (!await job.DownloadAsync() && !cancelled)
+                    // A failure after the user cancelled shows no dialog; either way the run ends.
+                    if (!await job.DownloadAsync())
                     {
-                        ShowGenericError();
+                        if (!cancelled)
+                            ShowGenericError();
                         return;
                     }
 

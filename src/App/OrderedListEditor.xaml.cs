@@ -2,6 +2,7 @@ using MahApps.Metro.Controls;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -87,7 +88,7 @@ namespace App
 
         /// <summary>
         /// Saves the names in their current displayed order, which after a drag or Move differs
-        /// from _value.
+        /// from _value until it is taken over here.
         /// </summary>
         private void UpdateValue()
         {
@@ -101,7 +102,8 @@ namespace App
                 }
             }
 
-            AppConfig.Instance2.SetLanguages(result.ToArray());
+            _value = result.ToArray();
+            AppConfig.Instance2.SetLanguages(_value);
         }
 
         /// <summary>
@@ -173,11 +175,23 @@ namespace App
             _fontManager = null;
         }
 
-        private sealed class ListItem
+        private sealed class ListItem : INotifyPropertyChanged
         {
+            private bool isNotFirst;
+            private bool isNotLast;
+            public event PropertyChangedEventHandler PropertyChanged;
             public string Code { get; set; }
-            public bool IsNotFirst { get; set; }
-            public bool IsNotLast { get; set; }
+            // Both flags tell the menu when a drop recomputes them in place.
+            public bool IsNotFirst
+            {
+                get { return isNotFirst; }
+                set { isNotFirst = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsNotFirst))); }
+            }
+            public bool IsNotLast
+            {
+                get { return isNotLast; }
+                set { isNotLast = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsNotLast))); }
+            }
             /// <summary>
             /// Holds the display name the first time ToString runs. An empty result is looked up
             /// again on the next call.

@@ -16,20 +16,21 @@ namespace App {
         }
 
         internal string GetFirstValue() {
-            return this.firstValue;
+            return this.FirstBox != null ? this.FirstBox.Text : this.firstValue;
         }
 
         internal void SetFirstValue(string value) {
             this.firstValue = value;
             // The box is null until InitializeComponent has run; the value is still stored and
-            // read back by the getter.
+            // read back by the getter until then. Once the box exists, the getter reads what it
+            // holds, typed text included.
             if (this.FirstBox != null) {
                 this.FirstBox.Text = value;
             }
         }
 
         internal string GetSecondValue() {
-            return this.secondValue;
+            return this.SecondBox != null ? this.SecondBox.Text : this.secondValue;
         }
 
         internal void SetSecondValue(string value) {

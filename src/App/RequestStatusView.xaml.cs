@@ -72,7 +72,24 @@ namespace App
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            if (Request != null)
+            {
+                Request.Loaded -= ProgressPropertyChanged;
+                Request.Loaded += ProgressPropertyChanged;
+            }
             ProgressPropertyChanged(Request, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// A view taken off the screen stops listening, so its request does not keep it alive;
+        /// Loaded listens again when it comes back.
+        /// </summary>
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (Request != null)
+            {
+                Request.Loaded -= ProgressPropertyChanged;
+            }
         }
 
         /// <summary>

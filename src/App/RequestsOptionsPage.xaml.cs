@@ -40,7 +40,7 @@ namespace App
 
         private void RequestsWatchFolderBrowseButton(object sender, RoutedEventArgs e)
         {
-            var d = new System.Windows.Forms.FolderBrowserDialog();
+            using var d = new System.Windows.Forms.FolderBrowserDialog();
             if (d.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                 return;
 

@@ -87,7 +87,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
     {
         var codes = new List<string>();
         // Saves in the displayed order, which after a drag or Move differs from the arguments
-        // array.
+        // array until it is taken over here.
         foreach (var entry in listView.ItemsSource)
         {
             if (entry is ArgumentItem item)
@@ -96,7 +96,8 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
             }
         }
 
-        AppConfig.Instance2.SetLanguages(codes.ToArray());
+        arguments = codes.ToArray();
+        AppConfig.Instance2.SetLanguages(arguments);
     }
 
     private void MoveSelected(int offset)
@@ -254,12 +255,13 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
     /// Row model for one language code. DisplayText is resolved lazily on first ToString and
     /// cached.
     /// </summary>
-    private sealed class ArgumentItem
+    private sealed class ArgumentItem : System.ComponentModel.INotifyPropertyChanged
     {
         private string code;
         private bool isNotFirst;
         private bool isNotLast;
         public string DisplayText;
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         public ArgumentItem()
         {
@@ -288,6 +290,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
             set
             {
                 isNotFirst = value;
+                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsNotFirst)));
             }
         }
 
@@ -301,6 +304,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
             set
             {
                 isNotLast = value;
+                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsNotLast)));
             }
         }
 

@@ -215,9 +215,8 @@ namespace App.Login
 			{
 				return;
 			}
-			// Writing onto the source file is refused; the comparison is ordinal and
-			// case-sensitive, so a path differing only in letter case is not caught here.
-			if (string.CompareOrdinal(targetPath, GetSourcePath()) == 0)
+			// Writing onto the source file is refused; letter case does not tell two paths apart.
+			if (string.Equals(targetPath, GetSourcePath(), StringComparison.OrdinalIgnoreCase))
 			{
 				targetPath = null;
 				ShowError(AppStrings.TargetIsSourceMessage());
@@ -262,6 +261,10 @@ namespace App.Login
 			ProgressBar.Opacity = 1.0;
 			ProgressBar.IsIndeterminate = true;
 			Tuple<string, string> tuple = await GetConverter().GetToolSourceAsync();
+			if (isCancelled)
+			{
+				return;
+			}
 			string item = tuple?.Item1;
 			string item2 = tuple?.Item2;
 			ResourceCache cache = new ResourceCache(item, item2);
@@ -293,11 +296,14 @@ namespace App.Login
 					}
 					StatusLabel.Content = args.FormatStatus(text, text2) + FormatRemaining(args.RemainingSeconds());
 				});
-				// A failed download caused by a cancel is not shown as an error, but execution
-				// then goes on to GetPathAsync with whatever the cache holds.
-				if (!(await cache.DownloadAsync()) && !isCancelled)
+				// A failed download caused by a cancel is not shown as an error; either way the run
+				// ends.
+				if (!(await cache.DownloadAsync()))
 				{
-					ShowDownloadError();
+					if (!isCancelled)
+					{
+						ShowDownloadError();
+					}
 					return;
 				}
 				ProgressBar.IsIndeterminate = true;

@@ -88,8 +88,8 @@ namespace App.Login
 
         private bool IsRunAtStartupEnabled()
         {
-            // The key is opened read-only and never disposed here.
-            RegistryKey key = this.OpenRunKey(false);
+            // The key is opened read-only and disposed on return.
+            using RegistryKey key = this.OpenRunKey(false);
             if (key != null)
             {
                 try
@@ -113,7 +113,7 @@ namespace App.Login
         {
             // Returns false when the key cannot be opened or a write fails, so the caller can show
             // the real state.
-            RegistryKey key = this.OpenRunKey(true);
+            using RegistryKey key = this.OpenRunKey(true);
             if (key != null)
             {
                 string value = this.GetExecutablePath();
