@@ -14,7 +14,7 @@ public sealed class AppConfig
     private const int RecentFilesCount = 10;
     private EventHandler settingsChanged;
 
-    public static AppConfig Instance2
+    public static AppConfig Instance
     {
         get { return instance; }
     }

@@ -225,7 +225,7 @@ public sealed class AppHost
             created.SetLogger(Logging.GetLogger());
             client = created;
         }
-        client.SetLanguages(AppConfig.Instance2.GetLanguages());
+        client.SetLanguages(AppConfig.Instance.GetLanguages());
         return client;
     }
 
@@ -317,7 +317,7 @@ public sealed class AppHost
                 {
                     throw new IOException(path + " exists");
                 }
-                File.WriteAllBytes(path, new TextDecoder().Convert(data, EncodingKind.None, AppConfig.Instance2.GetProviderLanguage()));
+                File.WriteAllBytes(path, new TextDecoder().Convert(data, EncodingKind.None, AppConfig.Instance.GetProviderLanguage()));
                 if (select)
                 {
                     request.ReplaceEntry(subtitle, path);
@@ -358,7 +358,7 @@ public sealed class AppHost
     /// </summary>
     internal static string GetSavePath(string video, Subtitle subtitle)
     {
-        AppConfig config = AppConfig.Instance2;
+        AppConfig config = AppConfig.Instance;
         string code = subtitle.GetLanguage();
         string name = Path.GetFileNameWithoutExtension(video);
         bool preferred = config.GetLanguages().FirstOrDefault() == code;
@@ -402,7 +402,7 @@ public sealed class AppHost
         {
             return "utf-8";
         }
-        EncodingKind kind = AppConfig.Instance2.GetProviderLanguage();
+        EncodingKind kind = AppConfig.Instance.GetProviderLanguage();
         return kind == EncodingKind.None || kind == EncodingKind.Unknown ? null : Encoding.GetEncoding((int)kind).WebName;
     }
 
@@ -471,7 +471,7 @@ public sealed class AppHost
     /// </summary>
     public void ReloadSettings()
     {
-        string[] folders = AppConfig.Instance2.GetWatchFolders();
+        string[] folders = AppConfig.Instance.GetWatchFolders();
         lock (watched)
         {
             foreach (string folder in watched.Keys.Except(folders).ToList())

@@ -100,7 +100,7 @@ namespace Subtitles
             // Must be set before any SubtitlesCore code asks for the platform, so it is done here
             // rather than in OnStartup.
             SubtitlesCore.PlayerApp.Platform = this; // this must be done in constructor
-            AppConfig.Instance2.AddSettingsChanged((s, e) =>
+            AppConfig.Instance.AddSettingsChanged((s, e) =>
             {
                 _appHost.ReloadSettings();
                 UpdateApp();
@@ -205,10 +205,10 @@ namespace Subtitles
         {
             if (_appHost != null)
             {
-                _appHost.SetConversion(AppConfig.Instance2.GetAutoSearch());
-                _appHost.SetAfterPlay(AppConfig.Instance2.GetKeepSubtitles());
-                _appHost.SetLimit(AppConfig.Instance2.GetConvertLimit());
-                _appHost.SetRepeatOnEnd(AppConfig.Instance2.GetRepeatOnEnd());
+                _appHost.SetConversion(AppConfig.Instance.GetAutoSearch());
+                _appHost.SetAfterPlay(AppConfig.Instance.GetKeepSubtitles());
+                _appHost.SetLimit(AppConfig.Instance.GetConvertLimit());
+                _appHost.SetRepeatOnEnd(AppConfig.Instance.GetRepeatOnEnd());
             }
         }
 
@@ -222,7 +222,7 @@ namespace Subtitles
         {
             // Closing hides the window to the tray unless ClosePlease set the flag; the tray
             // double-click and the window's close request both go through ClosePlease.
-            if (_closePlease == false && AppConfig.Instance2.GetCloseToTaskbar())
+            if (_closePlease == false && AppConfig.Instance.GetCloseToTaskbar())
             {
                 GetShellWindow().Hide();
                 e.Cancel = true;
@@ -547,22 +547,22 @@ namespace Subtitles
         
         public string[] GetRecentFiles()
         {
-            return AppConfig.Instance2.GetRecentFiles();
+            return AppConfig.Instance.GetRecentFiles();
         }
 
         public string[] GetFavoriteFiles()
         {
-            return AppConfig.Instance2.GetFavoriteFiles();
+            return AppConfig.Instance.GetFavoriteFiles();
         }
 
         public bool IsRecentListEnabled()
         {
-            return AppConfig.Instance2.IsRecentListEnabled();
+            return AppConfig.Instance.IsRecentListEnabled();
         }
 
         public string[] GetLastOpenedFiles()
         {
-            return AppConfig.Instance2.GetLastOpenedFiles();
+            return AppConfig.Instance.GetLastOpenedFiles();
         }
 
         public bool TryGetPendingFile(out string input, out string output)
@@ -578,7 +578,7 @@ namespace Subtitles
             {
                 foreach (var file in files)
                 {
-                    AppConfig.Instance2.AddRecentFile(file.Filename);
+                    AppConfig.Instance.AddRecentFile(file.Filename);
                     if (Playlist() != null)
                         Playlist().Items.Add(file);
                 }

@@ -156,7 +156,7 @@ namespace App {
             ConfigFile request = (sender as RequestStatusView).Request;
             // The file goes into the recent list before the request is dropped, so closing an
             // entry can still be reopened from the menu.
-            AppConfig.Instance2.AddRecentFile(request.Filename);
+            AppConfig.Instance.AddRecentFile(request.Filename);
             GetFileController().RemoveRequest(request);
         }
 
@@ -244,7 +244,7 @@ namespace App {
             while (RecentListMenu.Items.Count > 2) {
                 RecentListMenu.Items.RemoveAt(2);
             }
-            string[] recentFiles = AppConfig.Instance2.GetRecentFiles();
+            string[] recentFiles = AppConfig.Instance.GetRecentFiles();
             if (recentFiles != null && recentFiles.Length != 0) {
                 // Walks the array backwards and inserts at the top, so the Recent menu keeps array
                 // order, while the Convert list added at the end comes out reversed.
@@ -311,7 +311,7 @@ namespace App {
         }
 
         private void OnClearRecentClick(object sender, RoutedEventArgs e) {
-            AppConfig.Instance2.ClearRecentFiles();
+            AppConfig.Instance.ClearRecentFiles();
         }
 
         private void OnCheckUpdatesClick(object sender, RoutedEventArgs e) {

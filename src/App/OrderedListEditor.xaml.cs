@@ -46,7 +46,7 @@ namespace App
 
         private void ReloadItems()
         {
-            SetItems(AppConfig.Instance2.GetLanguages());
+            SetItems(AppConfig.Instance.GetLanguages());
             FillControls();
         }
 
@@ -103,7 +103,7 @@ namespace App
             }
 
             _value = result.ToArray();
-            AppConfig.Instance2.SetLanguages(_value);
+            AppConfig.Instance.SetLanguages(_value);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace App
             if (_fontManager == null)
             {
                 _fontManager = new Login.SubtitlePickerWindow { Owner = Application.Current.MainWindow };
-                _fontManager.SetSubtitleLinks(AppConfig.Instance2.GetAvailableLanguages());
+                _fontManager.SetSubtitleLinks(AppConfig.Instance.GetAvailableLanguages());
                 _fontManager.Closed += FontManager_Closed;
             }
 
@@ -168,7 +168,7 @@ namespace App
             // or empty.
             if (!string.IsNullOrEmpty(_fontManager.GetSelectedLink()))
             {
-                AppConfig.Instance2.AddLanguage(_fontManager.GetSelectedLink());
+                AppConfig.Instance.AddLanguage(_fontManager.GetSelectedLink());
                 ReloadItems();
             }
 
@@ -228,7 +228,7 @@ namespace App
                     var fonts = new List<string>(GetItems());
                     fonts.RemoveAt(i);
 
-                    AppConfig.Instance2.SetLanguages(fonts.ToArray());
+                    AppConfig.Instance.SetLanguages(fonts.ToArray());
 
                     ReloadItems();
                 }

@@ -19,7 +19,7 @@ namespace App
             this.FolderList.Items.Clear();
 
             var requests = new List<FolderEntry>();
-            var f = AppConfig.Instance2.GetWatchFolders();
+            var f = AppConfig.Instance.GetWatchFolders();
             if (f != null)
             {
                 foreach (var folder in f)
@@ -45,7 +45,7 @@ namespace App
                 return;
 
             // The list is reloaded instead of appended to, keeping the sort order.
-            AppConfig.Instance2.AddWatchFolder(d.SelectedPath);
+            AppConfig.Instance.AddWatchFolder(d.SelectedPath);
             this.LoadFolders();
         }
 
@@ -59,7 +59,7 @@ namespace App
             var entry = this.FolderList.SelectedItem as FolderEntry;
             if (entry != null)
             {
-                AppConfig.Instance2.RemoveWatchFolder(entry.GetPath());
+                AppConfig.Instance.RemoveWatchFolder(entry.GetPath());
                 // Only the item is removed here; the remaining order is already sorted, so no
                 // reload is needed.
                 this.FolderList.Items.Remove(entry);

@@ -32,11 +32,11 @@ namespace App
             this.loading = true;
             // The combo's item order must match the LanguageSource numbering, since the index is
             // cast both ways.
-            this.ModeCombo.SelectedIndex = (int) AppConfig.Instance2.GetProviderFormat();
+            this.ModeCombo.SelectedIndex = (int) AppConfig.Instance.GetProviderFormat();
             this.ProviderFormatChanged();
             this.ProviderNameFormatChanged();
 
-            var providerLanguage = AppConfig.Instance2.GetProviderLanguage();
+            var providerLanguage = AppConfig.Instance.GetProviderLanguage();
             // Reset first so a stored language missing from the list is detected below.
             this.LanguageCombo.SelectedIndex = -1;
             foreach (var item in this.LanguageCombo.Items)
@@ -57,7 +57,7 @@ namespace App
 
             // Index equals the SubtitleFormat value; FormatCombo has no items in the markup, so
             // they must be added elsewhere for this to select anything.
-            this.FormatCombo.SelectedIndex = (int) AppConfig.Instance2.GetProviderTranslate();
+            this.FormatCombo.SelectedIndex = (int) AppConfig.Instance.GetProviderTranslate();
             this.loading = false;
         }
 
@@ -70,7 +70,7 @@ namespace App
 
             if (selected)
             {
-                this.OptionCheck.IsChecked = AppConfig.Instance2.GetProviderNameFormat();
+                this.OptionCheck.IsChecked = AppConfig.Instance.GetProviderNameFormat();
                 this.OptionCheck.ToolTip = null;
             }
             else
@@ -88,12 +88,12 @@ namespace App
             // Used for the preview when no preferred languages are stored.
             var selectedLanguage = "en";
 
-            var languages = AppConfig.Instance2.GetLanguages();
+            var languages = AppConfig.Instance.GetLanguages();
             // The preview uses the first preferred language.
             if (languages != null && languages.Length > 0)
                 selectedLanguage = languages[0];
 
-            switch (AppConfig.Instance2.GetProviderFormat())
+            switch (AppConfig.Instance.GetProviderFormat())
             {
                 case LanguageSource.Text:
                     format = selectedLanguage;
@@ -125,7 +125,7 @@ namespace App
             // Out-of-range indexes, such as -1 when the selection is cleared, are not saved, but
             // the preview still refreshes.
             if (ScaleModeExtensions.IsValidScaleMode(selectedValue))
-                AppConfig.Instance2.SetProviderFormat(selectedValue);
+                AppConfig.Instance.SetProviderFormat(selectedValue);
 
             this.ProviderFormatChanged();
             this.ProviderNameFormatChanged();
@@ -136,10 +136,10 @@ namespace App
         {
             var isChecked = ( (CheckBox) sender ).IsChecked ?? false;
             // Unchecking caused by switching to None must not overwrite the saved choice.
-            if (!isChecked && AppConfig.Instance2.GetProviderFormat() == LanguageSource.None)
+            if (!isChecked && AppConfig.Instance.GetProviderFormat() == LanguageSource.None)
                 return;
 
-            AppConfig.Instance2.SetProviderNameFormat(isChecked);
+            AppConfig.Instance.SetProviderNameFormat(isChecked);
         }
 
         private void LanguageCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -153,13 +153,13 @@ namespace App
                 var comboBoxItem = comboBox.SelectedItem as ComboBoxItem;
                 if (comboBoxItem != null && comboBoxItem.Tag is EncodingKind)
                 {
-                    AppConfig.Instance2.SetProviderLanguage((EncodingKind) comboBoxItem.Tag);
+                    AppConfig.Instance.SetProviderLanguage((EncodingKind) comboBoxItem.Tag);
                     return;
                 }
             }
 
             // Any selection without a language tag saves None.
-            AppConfig.Instance2.SetProviderLanguage(EncodingKind.None);
+            AppConfig.Instance.SetProviderLanguage(EncodingKind.None);
         }
 
         private void FormatCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -170,7 +170,7 @@ namespace App
             var comboBox = sender as ComboBox;
             // A cleared selection (-1) is ignored, keeping the stored format.
             if (comboBox.SelectedIndex >= 0)
-                AppConfig.Instance2.SetProviderTranslate((DisplayMode) comboBox.SelectedIndex);
+                AppConfig.Instance.SetProviderTranslate((DisplayMode) comboBox.SelectedIndex);
         }
     }
 }

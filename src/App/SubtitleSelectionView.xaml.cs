@@ -72,7 +72,7 @@ namespace App
             {
                 // Iterates the stored languages rather than the found dictionary, so items follow
                 // the preference order and found languages not in that list are left out.
-                foreach (var language in AppConfig.Instance2.GetLanguages())
+                foreach (var language in AppConfig.Instance.GetLanguages())
                 {
                     List<Subtitle> subtitles;
                     if (this.GetRequest().GetGroupedItems().TryGetValue(language, out subtitles))

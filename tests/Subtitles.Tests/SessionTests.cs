@@ -71,10 +71,10 @@ public class SessionTests
 
     private static AppHost NewSession(TestPlatform platform)
     {
-        AppConfig.Instance2.SetLanguages(new[] { "en" });
-        foreach (string folder in AppConfig.Instance2.GetWatchFolders())
+        AppConfig.Instance.SetLanguages(new[] { "en" });
+        foreach (string folder in AppConfig.Instance.GetWatchFolders())
         {
-            AppConfig.Instance2.RemoveWatchFolder(folder);
+            AppConfig.Instance.RemoveWatchFolder(folder);
         }
         return new AppHost(platform, platform);
     }
@@ -172,14 +172,14 @@ public class SessionTests
         Directory.CreateDirectory(Path.Combine(folder, "season"));
         string nested = Touch(Path.Combine(folder, "season"), "episode.avi");
 
-        AppConfig.Instance2.AddWatchFolder(folder);
+        AppConfig.Instance.AddWatchFolder(folder);
         session.ReloadSettings();
         Assert.Equal(new[] { folder }, platform.Watched);
         Assert.True(platform.NotifiedEvent.Wait(10000));
         Assert.Equal(new[] { plain, nested }, platform.Notified.Single().OrderBy(p => p, StringComparer.Ordinal));
         Assert.Equal(new[] { plain, nested }, session.GetRequests().Select(r => r.Filename).OrderBy(p => p, StringComparer.Ordinal));
 
-        AppConfig.Instance2.RemoveWatchFolder(folder);
+        AppConfig.Instance.RemoveWatchFolder(folder);
         session.ReloadSettings();
         Assert.Empty(platform.Watched);
     }
@@ -191,7 +191,7 @@ public class SettingsTests
     [Fact]
     public void KeptInOrderAcrossAReload()
     {
-        AppConfig config = AppConfig.Instance2;
+        AppConfig config = AppConfig.Instance;
         foreach (string folder in config.GetWatchFolders())
         {
             config.RemoveWatchFolder(folder);

@@ -44,7 +44,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
     {
         // Config is the source of truth after any edit. SetArguments already rebuilds the list, so
         // this rebuilds it a second time.
-        SetArguments(AppConfig.Instance2.GetLanguages());
+        SetArguments(AppConfig.Instance.GetLanguages());
         RefreshList();
     }
 
@@ -97,7 +97,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
         }
 
         arguments = codes.ToArray();
-        AppConfig.Instance2.SetLanguages(arguments);
+        AppConfig.Instance.SetLanguages(arguments);
     }
 
     private void MoveSelected(int offset)
@@ -141,7 +141,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
         {
             pickerWindow = new SubtitlePickerWindow();
             pickerWindow.Owner = System.Windows.Application.Current.MainWindow;
-            pickerWindow.SetSubtitleLinks(AppConfig.Instance2.GetAvailableLanguages());
+            pickerWindow.SetSubtitleLinks(AppConfig.Instance.GetAvailableLanguages());
             pickerWindow.Closed += OnPickerClosed;
         }
 
@@ -157,7 +157,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
         {
             var remaining = new List<string>(GetArguments());
             remaining.RemoveAt(index);
-            AppConfig.Instance2.SetLanguages(remaining.ToArray());
+            AppConfig.Instance.SetLanguages(remaining.ToArray());
             ReloadArguments();
         }
     }
@@ -244,7 +244,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
     {
         if (!String.IsNullOrEmpty(pickerWindow.GetSelectedLink()))
         {
-            AppConfig.Instance2.AddLanguage(pickerWindow.GetSelectedLink());
+            AppConfig.Instance.AddLanguage(pickerWindow.GetSelectedLink());
             ReloadArguments();
         }
 

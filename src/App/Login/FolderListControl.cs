@@ -17,7 +17,7 @@ namespace App.Login
         {
             this.folderList.Items.Clear();
             List<FolderEntry> blist = new List<FolderEntry>();
-            string[] strArrays = AppConfig.Instance2.GetWatchFolders();
+            string[] strArrays = AppConfig.Instance.GetWatchFolders();
             // A null result from the settings leaves the list empty.
             if (strArrays != null)
             {
@@ -42,7 +42,7 @@ namespace App.Login
             FolderEntry selectedItem = this.folderList.SelectedItem as FolderEntry;
             if (selectedItem != null)
             {
-                AppConfig.Instance2.RemoveWatchFolder(selectedItem.GetPath());
+                AppConfig.Instance.RemoveWatchFolder(selectedItem.GetPath());
                 // Removes only this item from the list; no reload is needed because the remaining
                 // order is unchanged.
                 this.folderList.Items.Remove(selectedItem);
@@ -55,7 +55,7 @@ namespace App.Login
             if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Reloads the whole list after adding so the new folder lands in sorted position.
-                AppConfig.Instance2.AddWatchFolder(folderBrowserDialog.SelectedPath);
+                AppConfig.Instance.AddWatchFolder(folderBrowserDialog.SelectedPath);
                 this.LoadFolders();
             }
         }

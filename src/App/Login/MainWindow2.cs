@@ -198,7 +198,7 @@ namespace App.Login {
                 {
                         ConfigFile request = (sender as RequestStatusView).Request;
                         // The path is recorded in recent files before the entry is removed.
-                        AppConfig.Instance2.AddRecentFile(request.Filename);
+                        AppConfig.Instance.AddRecentFile(request.Filename);
                         GetFileStore().RemoveRequest(request);
                 }
 
@@ -293,7 +293,7 @@ namespace App.Login {
                         while (contextRecentMenu.Items.Count > 2)
                                 contextRecentMenu.Items.RemoveAt(2);
 
-                        string[] recentFiles = AppConfig.Instance2.GetRecentFiles();
+                        string[] recentFiles = AppConfig.Instance.GetRecentFiles();
                         if (recentFiles != null && recentFiles.Length > 0)
                         {
                                 // Walks backwards because the "Add recent" items are inserted at
@@ -367,7 +367,7 @@ namespace App.Login {
 
                 private void OnClearRecentClick(object sender, RoutedEventArgs e)
                 {
-                        AppConfig.Instance2.ClearRecentFiles();
+                        AppConfig.Instance.ClearRecentFiles();
                 }
 
                 private void OnOpenFileClick(object sender, RoutedEventArgs e)

@@ -79,10 +79,10 @@ namespace App.Login
         public void LoadOptions()
         {
             this.tabControl.SelectedIndex = 0;
-            this.autoSearchCheckBox.IsChecked = new bool?(AppConfig.Instance2.GetAutoSearch());
+            this.autoSearchCheckBox.IsChecked = new bool?(AppConfig.Instance.GetAutoSearch());
             this.runAtStartupCheckBox.IsChecked = new bool?(this.IsRunAtStartupEnabled());
-            this.keepSubtitlesCheckBox.IsChecked = new bool?(AppConfig.Instance2.GetKeepSubtitles());
-            this.languagePanel.SetArguments(AppConfig.Instance2.GetLanguages());
+            this.keepSubtitlesCheckBox.IsChecked = new bool?(AppConfig.Instance.GetKeepSubtitles());
+            this.languagePanel.SetArguments(AppConfig.Instance.GetLanguages());
             this.actionPanel.LoadSettings();
         }
 
@@ -176,7 +176,7 @@ namespace App.Login
         private void AutoSearchCheckBox_Changed(object sender, RoutedEventArgs e)
         {
             CheckBox box = sender as CheckBox;
-            AppConfig.Instance2.SetAutoSearch(box.IsChecked.HasValue ? box.IsChecked.Value : false);
+            AppConfig.Instance.SetAutoSearch(box.IsChecked.HasValue ? box.IsChecked.Value : false);
         }
 
         private void RunAtStartupCheckBox_Changed(object sender, RoutedEventArgs e)
@@ -193,7 +193,7 @@ namespace App.Login
         private void KeepSubtitlesCheckBox_Changed(object sender, RoutedEventArgs e)
         {
             CheckBox box = sender as CheckBox;
-            AppConfig.Instance2.SetKeepSubtitles(box.IsChecked.HasValue ? box.IsChecked.Value : false);
+            AppConfig.Instance.SetKeepSubtitles(box.IsChecked.HasValue ? box.IsChecked.Value : false);
         }
 
         [DebuggerNonUserCode, GeneratedCode("PresentationBuildTasks", "4.0.0.0")]

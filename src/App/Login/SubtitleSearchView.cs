@@ -127,7 +127,7 @@ namespace App.Login
         }
 
         /// <summary>
-        /// Rebuilds the list in the order of the languages returned by yn(). Groups whose key is
+        /// Rebuilds the list in the order of the languages returned by GetLanguages(). Groups whose key is
         /// not in that sequence are not shown, and a key listed twice adds its items twice.
         /// </summary>
         private void RefreshList()
@@ -135,7 +135,7 @@ namespace App.Login
             var list = new System.Collections.Generic.List<SubtitleItem>();
             if ((this.GetRequest() != null) && (this.GetRequest().GetGroupedItems() != null))
             {
-                foreach (string key in AppConfig.Instance2.GetLanguages())
+                foreach (string key in AppConfig.Instance.GetLanguages())
                 {
                     System.Collections.Generic.List<Subtitle> items;
                     if (this.GetRequest().GetGroupedItems().TryGetValue(key, out items))

@@ -40,10 +40,10 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
     public void LoadSettings()
     {
         isLoading = true;
-        sourceComboBox.SelectedIndex = (int)AppConfig.Instance2.GetProviderFormat();
+        sourceComboBox.SelectedIndex = (int)AppConfig.Instance.GetProviderFormat();
         UpdateOverrideState();
         UpdateSummary();
-        var selectedKind = AppConfig.Instance2.GetProviderLanguage();
+        var selectedKind = AppConfig.Instance.GetProviderLanguage();
         // Cleared first so a stored kind that is not in the list is detectable as no selection.
         cultureComboBox.SelectedIndex = -1;
         foreach (var entry in cultureComboBox.Items)
@@ -62,7 +62,7 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
             cultureComboBox.SelectedIndex = 0;
         }
 
-        optionComboBox.SelectedIndex = (int)AppConfig.Instance2.GetProviderTranslate();
+        optionComboBox.SelectedIndex = (int)AppConfig.Instance.GetProviderTranslate();
         isLoading = false;
     }
 
@@ -73,7 +73,7 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         if (sourceComboBox.SelectedIndex > 0)
         {
             overrideCheckBox.IsEnabled = true;
-            overrideCheckBox.IsChecked = AppConfig.Instance2.GetProviderNameFormat();
+            overrideCheckBox.IsChecked = AppConfig.Instance.GetProviderNameFormat();
             overrideCheckBox.ToolTip = null;
         }
         else
@@ -94,13 +94,13 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         string fileName;
         // This default is used when no preferred codes are configured.
         var code = StringResolver.Resolve(1282399588);
-        var codes = AppConfig.Instance2.GetLanguages();
+        var codes = AppConfig.Instance.GetLanguages();
         if (codes != null && codes.Length > 0)
         {
             code = codes[0];
         }
 
-        switch (AppConfig.Instance2.GetProviderFormat())
+        switch (AppConfig.Instance.GetProviderFormat())
         {
             case LanguageSource.Text:
                 suffix = code;
@@ -136,9 +136,9 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         var value = isChecked.HasValue ? isChecked.GetValueOrDefault() : false;
         // Under the None source, an unchecked event comes from UpdateOverrideState forcing the box
         // off. That is not saved, so the stored preference survives a later switch back.
-        if (value || AppConfig.Instance2.GetProviderFormat() != LanguageSource.None)
+        if (value || AppConfig.Instance.GetProviderFormat() != LanguageSource.None)
         {
-            AppConfig.Instance2.SetProviderNameFormat(value);
+            AppConfig.Instance.SetProviderNameFormat(value);
         }
     }
 
@@ -154,13 +154,13 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
         {
             if (comboBox.SelectedItem is ComboBoxItem item && item.Tag is EncodingKind kind)
             {
-                AppConfig.Instance2.SetProviderLanguage(kind);
+                AppConfig.Instance.SetProviderLanguage(kind);
                 return;
             }
         }
 
         // Any selection without an EncodingKind tag, including a cleared one, stores None.
-        AppConfig.Instance2.SetProviderLanguage(EncodingKind.None);
+        AppConfig.Instance.SetProviderLanguage(EncodingKind.None);
     }
 
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
@@ -194,7 +194,7 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
                     var index = (sender as ComboBox).SelectedIndex;
                     if (ScaleModeExtensions.IsValidScaleMode((LanguageSource)index))
                     {
-                        AppConfig.Instance2.SetProviderFormat((LanguageSource)index);
+                        AppConfig.Instance.SetProviderFormat((LanguageSource)index);
                     }
 
                     UpdateOverrideState();
@@ -227,7 +227,7 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
                     // DisplayMode's values.
                     if (comboBox.SelectedIndex >= 0)
                     {
-                        AppConfig.Instance2.SetProviderTranslate((DisplayMode)comboBox.SelectedIndex);
+                        AppConfig.Instance.SetProviderTranslate((DisplayMode)comboBox.SelectedIndex);
                     }
                 };
                 return;
