@@ -28,13 +28,13 @@ namespace App
         {
             InitializeComponent();
             BorderThickness = new Thickness(1.0);
-            BorderBrush = (Brush) null;
+            BorderBrush = null;
             GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
             // Called with null so the file name text and the Start button state are set up before
             // any file is chosen.
-            SetOutputPath((string) null);
-            Closing += new CancelEventHandler(OnClosing);
-            Closed += new EventHandler(OnClosed);
+            SetOutputPath(null);
+            Closing += OnClosing;
+            Closed += OnClosed;
         }
 
         public string GetFilePath()
@@ -47,8 +47,8 @@ namespace App
             filePath = path;
             if (string.IsNullOrEmpty(path))
             {
-                Title = (string) null;
-                SetOutputPath((string) null);
+                Title = null;
+                SetOutputPath(null);
             }
             else
             {
@@ -105,11 +105,9 @@ namespace App
 
             BrowseButton.IsEnabled = !isBusy;
             OverwriteCheckBox.IsEnabled = !isBusy;
-            double? to = doubleAnimation.To;
-            double? from = doubleAnimation.From;
             // No animation is started when the target opacity is already reached. This avoids
             // restarting the same fade on every path or file change.
-            if (to != from)
+            if (doubleAnimation.To != doubleAnimation.From)
             {
                 doubleAnimation.Duration = TimeSpan.FromSeconds(0.25);
                 CancelButton.BeginAnimation(UIElement.OpacityProperty, doubleAnimation);
@@ -120,10 +118,10 @@ namespace App
             // the selected files.
             if (ResultPanel.Opacity > 0.0)
             {
-                var doubleAnimation2 = new DoubleAnimation();
-                doubleAnimation2.From = ResultPanel.Opacity;
-                doubleAnimation2.To = 0.0;
-                ResultPanel.BeginAnimation(UIElement.OpacityProperty, doubleAnimation2);
+                var resultAnimation = new DoubleAnimation();
+                resultAnimation.From = ResultPanel.Opacity;
+                resultAnimation.To = 0.0;
+                ResultPanel.BeginAnimation(UIElement.OpacityProperty, resultAnimation);
             }
         }
 
@@ -163,8 +161,8 @@ namespace App
         {
             // The handlers are detached before cancelling so nothing re-enters them once the
             // window is gone.
-            Closing -= new CancelEventHandler(OnClosing);
-            Closed -= new EventHandler(OnClosed);
+            Closing -= OnClosing;
+            Closed -= OnClosed;
             // The window does not wait for a running job or converter, so they are told to stop
             // here.
             CancelOperations();
@@ -187,7 +185,7 @@ namespace App
                 // paths apart.
                 if (string.Equals(targetPath, GetFilePath(), StringComparison.OrdinalIgnoreCase))
                 {
-                    targetPath = (string) null;
+                    targetPath = null;
                     ShowError(AppStrings.TargetIsSourceMessage());
                 }
                 else
@@ -208,15 +206,15 @@ namespace App
 
         private void OnBrowseClick(object sender, RoutedEventArgs e)
         {
-            var str = (string) null;
+            string folder = null;
             // The browse dialog opens in the folder of the source file when there is one.
             if (!string.IsNullOrEmpty(GetFilePath()))
-                str = Path.GetDirectoryName(GetFilePath());
-            string[] strArray = FileDialogs.ShowOpenFileDialog(AppStrings.OpenSubtitleTitle(), false, AppHost.GetSubtitleExtensions(),
-                str);
-            if (strArray == null)
+                folder = Path.GetDirectoryName(GetFilePath());
+            string[] files = FileDialogs.ShowOpenFileDialog(AppStrings.OpenSubtitleTitle(), false, AppHost.GetSubtitleExtensions(),
+                folder);
+            if (files == null)
                 return;
-            string selected = strArray.FirstOrDefault();
+            string selected = files.FirstOrDefault();
             // A cancelled or empty selection keeps the current output path.
             if (string.IsNullOrEmpty(selected))
                 return;
@@ -265,9 +263,7 @@ namespace App
             Tuple<string, string> keys = await GetSession().GetToolSourceAsync();
             if (cancelled)
                 return;
-            string key1 = keys != null ? keys.Item1 : (string) null;
-            string key2 = keys != null ? keys.Item2 : (string) null;
-            job = new ResourceCache(key1, key2);
+            job = new ResourceCache(keys?.Item1, keys?.Item2);
             // If IsCacheValid is true, the IsConfigured/DownloadAsync stage is skipped and the run goes straight to GetPathAsync.
             // If IsConfigured is false, the run ends with the generic error.
             if (!job.IsCacheValid())
@@ -277,7 +273,7 @@ namespace App
                     string fromText = AppStrings.DownloadingTool();
                     string toText = AppStrings.DownloadOf();
                     StatusLabel.Content = fromText;
-                    job.AddProgress(new ResourceCache.ProgressHandler((progressSender, info) =>
+                    job.AddProgress((progressSender, info) =>
                     {
                         // A value of zero or below is taken to mean progress is unknown, so the
                         // bar switches back to indeterminate instead of showing 0.
@@ -292,7 +288,7 @@ namespace App
                         }
 
                         StatusLabel.Content = info.FormatStatus(fromText, toText) + FormatRemaining(info.RemainingSeconds());
-                    }));
+                    });
                     // A failure after the user cancelled shows no dialog; either way the run ends.
                     if (!await job.DownloadAsync())
                     {
@@ -311,9 +307,8 @@ namespace App
             }
 
             string outputName = AppStrings.EmbeddingSubtitle();
-            ToolProcessRunner fileConverter = await job.GetPathAsync();
-            converter = fileConverter;
-            converter.AddProgressHandler(new ToolProcessRunner.ProgressHandler((progressSender, progress) =>
+            converter = await job.GetPathAsync();
+            converter.AddProgressHandler((progressSender, progress) =>
             {
                 if (progress.GetFraction() > 0.0)
                 {
@@ -326,7 +321,7 @@ namespace App
                 }
 
                 StatusLabel.Content = progress.Describe(outputName) + FormatRemaining(progress.GetRemainingSeconds());
-            }));
+            });
             StatusLabel.Content = outputName;
             converter.SetArguments(GetFilePath());
             converter.SetInputPath(targetPath);
@@ -335,9 +330,9 @@ namespace App
             // user chose.
             if (!converter.IsContainerFormat())
                 OverwriteCheckBox.IsChecked = true;
-            var str = GetSession().GetLanguageCode(GetOutputPath());
+            var languageCode = GetSession().GetLanguageCode(GetOutputPath());
             // A null checkbox state counts as not overwriting.
-            ConversionResult result = await converter.ConvertAsync(GetOutputPath(), OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value, str);
+            ConversionResult result = await converter.ConvertAsync(GetOutputPath(), OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value, languageCode);
             switch (result)
             {
                 case ConversionResult.Success:
@@ -350,11 +345,7 @@ namespace App
                 default:
                     // A non-success result after a cancel ends silently.
                     if (!cancelled)
-                    {
                         ShowResultError(result);
-                        break;
-                    }
-
                     break;
             }
         }
@@ -398,34 +389,34 @@ namespace App
         private void ShowResultError(ConversionResult result)
         {
             // Results without a case here stay null and produce no dialog.
-            string str = null;
+            string message = null;
             switch (result)
             {
                 case ConversionResult.Cancelled:
-                    str = AppStrings.ConversionCancelled();
+                    message = AppStrings.ConversionCancelled();
                     break;
                 case ConversionResult.UnsupportedSubtitleFormat:
                 case ConversionResult.UnsupportedOutputFormat:
-                    str = AppStrings.UnsupportedFormat();
+                    message = AppStrings.UnsupportedFormat();
                     break;
                 case ConversionResult.SubtitleWriteFailed:
-                    str = AppStrings.SubtitleWriteFailed();
+                    message = AppStrings.SubtitleWriteFailed();
                     break;
                 case ConversionResult.MoveFailed:
-                    str = AppStrings.TargetInUse();
+                    message = AppStrings.TargetInUse();
                     break;
                 case ConversionResult.SubtitleNotFound:
-                    str = AppStrings.SubtitleMissing();
+                    message = AppStrings.SubtitleMissing();
                     break;
                 case ConversionResult.ProcessStartFailed:
-                    str = AppStrings.ToolStartFailed();
+                    message = AppStrings.ToolStartFailed();
                     break;
                 case ConversionResult.ProcessFailed:
-                    str = AppStrings.ConversionFailed();
+                    message = AppStrings.ConversionFailed();
                     break;
             }
 
-            ShowError(str);
+            ShowError(message);
         }
     }
 }

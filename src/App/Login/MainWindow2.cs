@@ -13,7 +13,7 @@ namespace App.Login {
         {
                 private EventHandler clearRequested;
                 private EventHandler closeRequested;
-                private AppHost fileStore;
+                private AppHost fileController;
                 private ConfigFile selectedRequest;
 
                 public MainWindow2()
@@ -106,17 +106,17 @@ namespace App.Login {
                 }
 
                 /// <summary>
-                /// The store may be null until SetFileStore is called. Drag handling checks for
+                /// The controller may be null until SetFileController is called. Drag handling checks for
                 /// null, but the click handlers call it directly.
                 /// </summary>
-                public AppHost GetFileStore()
+                public AppHost GetFileController()
                 {
-                        return this.fileStore;
+                        return this.fileController;
                 }
 
-                public void SetFileStore(AppHost value)
+                public void SetFileController(AppHost value)
                 {
-                        this.fileStore = value;
+                        this.fileController = value;
                 }
 
                 public SubtitleOptionsView GetSearchPanel()
@@ -172,17 +172,17 @@ namespace App.Login {
 
                 /// <summary>
                 /// Used both for drag feedback (addFiles false, query only) and for the actual drop
-                /// (addFiles true). It returns false when no store is set or the data is not a file
+                /// (addFiles true). It returns false when no controller is set or the data is not a file
                 /// list.
                 /// </summary>
                 private bool TryHandleDrop(object sender, DragEventArgs e, bool addFiles)
                 {
-                        if (GetFileStore() != null && e.Data.GetDataPresent(DataFormats.FileDrop))
+                        if (GetFileController() != null && e.Data.GetDataPresent(DataFormats.FileDrop))
                         {
                                 string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
-                                bool supported = GetFileStore().CanOpenFiles(files);
+                                bool supported = GetFileController().CanOpenFiles(files);
                                 if (supported && addFiles)
-                                        GetFileStore().OpenFiles(files);
+                                        GetFileController().OpenFiles(files);
                                 return supported;
                         }
                         return false;
@@ -191,7 +191,7 @@ namespace App.Login {
                 private void OnEntryRetry(object sender, RoutedEventArgs e)
                 {
                         ConfigFile request = (sender as RequestStatusView).Request;
-                        GetFileStore().ProcessRequest(request, true);
+                        GetFileController().ProcessRequest(request, true);
                 }
 
                 private void OnEntryRemove(object sender, RoutedEventArgs e)
@@ -199,7 +199,7 @@ namespace App.Login {
                         ConfigFile request = (sender as RequestStatusView).Request;
                         // The path is recorded in recent files before the entry is removed.
                         AppConfig.Instance.AddRecentFile(request.Filename);
-                        GetFileStore().RemoveRequest(request);
+                        GetFileController().RemoveRequest(request);
                 }
 
                 /// <summary>
@@ -229,7 +229,7 @@ namespace App.Login {
 
                 private void OnClearFinishedClick(object sender, RoutedEventArgs e)
                 {
-                        GetFileStore().ClearFinished();
+                        GetFileController().ClearFinished();
                 }
 
                 private void OnFileListContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
@@ -307,7 +307,7 @@ namespace App.Login {
                                         // Each item carries its path in Tag, so the handler reads
                                         // the path from the clicked item instead of capturing the
                                         // loop variable.
-                                        openSubitem.Click += (sender1, e1) => { System.Windows.Controls.MenuItem mi = sender1 as System.Windows.Controls.MenuItem; if (mi != null && mi.Tag != null) { string path = mi.Tag as string; if (!string.IsNullOrEmpty(path)) { GetFileStore().OpenFiles(new string[] { path }); } } };
+                                        openSubitem.Click += (sender1, e1) => { System.Windows.Controls.MenuItem mi = sender1 as System.Windows.Controls.MenuItem; if (mi != null && mi.Tag != null) { string path = mi.Tag as string; if (!string.IsNullOrEmpty(path)) { GetFileController().OpenFiles(new string[] { path }); } } };
                                         openSubitem.Header = Path.GetFileName(file);
                                         openSubitem.Tag = file;
                                         openRecentMenu.Items.Insert(0, openSubitem);
@@ -362,7 +362,7 @@ namespace App.Login {
                         // Multi-select; the result goes to AddFiles unchecked, so a cancelled
                         // dialog passes whatever the dialog returns.
                         string[] files = FileDialogs.ShowOpenFileDialog(AppStrings.GetOpenDialogTitle(), true, AppHost.GetFileFilter(), null);
-                        GetFileStore().OpenFiles(files);
+                        GetFileController().OpenFiles(files);
                 }
 
                 private void OnClearRecentClick(object sender, RoutedEventArgs e)
@@ -406,13 +406,13 @@ namespace App.Login {
                 {
                         if (selectedRequest != null)
                         {
-                                GetFileStore().RemoveRequest(selectedRequest);
+                                GetFileController().RemoveRequest(selectedRequest);
                                 selectedRequest = null;
                         }
                 }
 
                 /// <summary>
-                /// Opens a separate non-modal window per file, sharing this window's store.
+                /// Opens a separate non-modal window per file, sharing this window's controller.
                 /// </summary>
                 private void open_file(string file)
                 {
@@ -421,7 +421,7 @@ namespace App.Login {
 
                         MainWindow3 dlg = new MainWindow3();
                         dlg.Owner = this;
-                        dlg.SetConverter(GetFileStore());
+                        dlg.SetSession(GetFileController());
                         dlg.SetSourcePath(file);
                         dlg.Show();
                 }
@@ -462,7 +462,7 @@ namespace App.Login {
                         var coordinator = sender as SubtitleSearchView;
                         if (coordinator != null)
                         {
-                                var dial = await GetFileStore().ApplySubtitleAsync(coordinator.GetRequest(), e, true, true);
+                                var dial = await GetFileController().ApplySubtitleAsync(coordinator.GetRequest(), e, true, true);
                                 // After a download that reports Affirmative, the panel is reset to
                                 // the request it already shows so that it redraws its list.
                                 if (dial == ConfirmResult.Ok)

@@ -18,7 +18,7 @@ namespace App.Login
 
 		private string targetPath;
 
-		private AppHost converter;
+		private AppHost session;
 
 		private bool isBusy;
 
@@ -33,11 +33,11 @@ namespace App.Login
 		public MainWindow3()
 		{
 			InitializeComponent();
-			base.BorderThickness = new Thickness(1.0);
-			base.BorderBrush = null;
+			BorderThickness = new Thickness(1.0);
+			BorderBrush = null;
 			// The glow brush is looked up at run time; if the resource is missing or not a
 			// SolidColorBrush, the "as" cast yields null and the window has no glow.
-			base.GlowBrush = FindResource(StringResolver.Resolve(1282395638)) as SolidColorBrush;
+			GlowBrush = FindResource(StringResolver.Resolve(1282395638)) as SolidColorBrush;
 			SetOutputPath(null);
 			Closing += OnClosing;
 			Closed += OnClosed;
@@ -56,12 +56,12 @@ namespace App.Login
 			sourcePath = path;
 			if (string.IsNullOrEmpty(path))
 			{
-				base.Title = null;
+				Title = null;
 				SetOutputPath(null);
 				return;
 			}
-			base.Title = Path.GetFileName(sourcePath);
-			SetOutputPath(GetConverter().GetSubtitlePath(sourcePath));
+			Title = Path.GetFileName(sourcePath);
+			SetOutputPath(GetSession().GetSubtitlePath(sourcePath));
 		}
 
 		public string GetOutputPath()
@@ -76,14 +76,14 @@ namespace App.Login
 			UpdateControls();
 		}
 
-		public AppHost GetConverter()
+		public AppHost GetSession()
 		{
-			return converter;
+			return session;
 		}
 
-		public void SetConverter(AppHost value)
+		public void SetSession(AppHost value)
 		{
-			converter = value;
+			session = value;
 			if (value != null)
 			{
 				value.GetToolSourceAsync();
@@ -106,11 +106,9 @@ namespace App.Login
 			}
 			BrowseButton.IsEnabled = !isBusy;
 			OverwriteCheckBox.IsEnabled = !isBusy;
-			double? to = doubleAnimation.To;
-			double? from = doubleAnimation.From;
 			// Starting the fade only when the target opacity differs keeps repeated calls from
 			// restarting an animation that is already at its goal.
-			if (!(to.GetValueOrDefault() == from.GetValueOrDefault() & to.HasValue == from.HasValue))
+			if (doubleAnimation.To != doubleAnimation.From)
 			{
 				doubleAnimation.Duration = TimeSpan.FromSeconds(0.25);
 				CancelButton.BeginAnimation(UIElement.OpacityProperty, doubleAnimation);
@@ -120,10 +118,10 @@ namespace App.Login
 			// next to a new selection or a running conversion.
 			if (ResultPanel.Opacity > 0.0)
 			{
-				DoubleAnimation doubleAnimation2 = new DoubleAnimation();
-				doubleAnimation2.From = ResultPanel.Opacity;
-				doubleAnimation2.To = 0.0;
-				ResultPanel.BeginAnimation(UIElement.OpacityProperty, doubleAnimation2);
+				DoubleAnimation resultAnimation = new DoubleAnimation();
+				resultAnimation.From = ResultPanel.Opacity;
+				resultAnimation.To = 0.0;
+				ResultPanel.BeginAnimation(UIElement.OpacityProperty, resultAnimation);
 			}
 		}
 
@@ -191,18 +189,18 @@ namespace App.Login
 
 		private void BrowseButton_Click(object sender, RoutedEventArgs e)
 		{
-			string text = null;
+			string folder = null;
 			if (!string.IsNullOrEmpty(GetSourcePath()))
 			{
-				text = Path.GetDirectoryName(GetSourcePath());
+				folder = Path.GetDirectoryName(GetSourcePath());
 			}
-			string[] array = FileDialogs.ShowOpenFileDialog(AppStrings.OpenSubtitleTitle(), false, AppHost.GetSubtitleExtensions(), text);
-			if (array != null && array.Length != 0)
+			string[] files = FileDialogs.ShowOpenFileDialog(AppStrings.OpenSubtitleTitle(), false, AppHost.GetSubtitleExtensions(), folder);
+			if (files != null && files.Length != 0)
 			{
-				string text2 = array[0];
-				if (!string.IsNullOrEmpty(text2))
+				string selected = files[0];
+				if (!string.IsNullOrEmpty(selected))
 				{
-					SetOutputPath(text2);
+					SetOutputPath(selected);
 				}
 			}
 		}
@@ -210,7 +208,7 @@ namespace App.Login
 		private async void ConvertButton_Click(object sender, RoutedEventArgs e)
 		{
 			isCancelled = false;
-			targetPath = FileDialogs.ShowSaveFileDialog(AppStrings.SaveVideoTitle(), AppHost.GetTargetExtensions(), GetConverter().GetDefaultTargetPath(GetSourcePath(), GetOutputPath()));
+			targetPath = FileDialogs.ShowSaveFileDialog(AppStrings.SaveVideoTitle(), AppHost.GetTargetExtensions(), GetSession().GetDefaultTargetPath(GetSourcePath(), GetOutputPath()));
 			if (string.IsNullOrEmpty(targetPath))
 			{
 				return;
@@ -234,19 +232,18 @@ namespace App.Login
 
 		/// <summary>
 		/// Returns null when reading or decoding throws a SystemException; the source encoding
-		/// comes from the converter, with None as the fallback.
+		/// comes from the session, with None as the fallback.
 		/// </summary>
 		public byte[] GetDocumentBytes(string path)
 		{
 			try
 			{
-				byte[] array = File.ReadAllBytes(path);
-				if (!CodePageResolver.TryGetEncoding(GetConverter().GetEncodingName(path), out EncodingKind result))
+				byte[] bytes = File.ReadAllBytes(path);
+				if (!CodePageResolver.TryGetEncoding(GetSession().GetEncodingName(path), out EncodingKind encoding))
 				{
-					result = EncodingKind.None;
+					encoding = EncodingKind.None;
 				}
-				TextDecoder textDecoder = new TextDecoder();
-				return textDecoder.Convert(array, result, EncodingKind.UTF8);
+				return new TextDecoder().Convert(bytes, encoding, EncodingKind.UTF8);
 			}
 			catch (SystemException)
 			{
@@ -260,14 +257,12 @@ namespace App.Login
 			ConvertButton.IsEnabled = false;
 			ProgressBar.Opacity = 1.0;
 			ProgressBar.IsIndeterminate = true;
-			Tuple<string, string> tuple = await GetConverter().GetToolSourceAsync();
+			Tuple<string, string> tuple = await GetSession().GetToolSourceAsync();
 			if (isCancelled)
 			{
 				return;
 			}
-			string item = tuple?.Item1;
-			string item2 = tuple?.Item2;
-			ResourceCache cache = new ResourceCache(item, item2);
+			ResourceCache cache = new ResourceCache(tuple?.Item1, tuple?.Item2);
 			resourceCache = cache;
 			// The tool is fetched only when the cached copy is not valid; an unconfigured cache
 			// cannot download, so that case fails at once.
@@ -278,9 +273,9 @@ namespace App.Login
 					ShowDownloadError();
 					return;
 				}
-				string text = AppStrings.DownloadingTool();
-				string text2 = AppStrings.DownloadOf();
-				StatusLabel.Content = text;
+				string fromText = AppStrings.DownloadingTool();
+				string toText = AppStrings.DownloadOf();
+				StatusLabel.Content = fromText;
 				cache.AddProgress(delegate(object _, ResourceCache.ProgressEventArgs args)
 				{
 					// A fraction of zero means progress is unknown, so the bar switches to
@@ -294,7 +289,7 @@ namespace App.Login
 					{
 						ProgressBar.IsIndeterminate = true;
 					}
-					StatusLabel.Content = args.FormatStatus(text, text2) + FormatRemaining(args.RemainingSeconds());
+					StatusLabel.Content = args.FormatStatus(fromText, toText) + FormatRemaining(args.RemainingSeconds());
 				});
 				// A failed download caused by a cancel is not shown as an error; either way the run
 				// ends.
@@ -333,10 +328,10 @@ namespace App.Login
 			{
 				OverwriteCheckBox.IsChecked = true;
 			}
-			string selectedImageFormatKey = GetConverter().GetLanguageCode(GetOutputPath());
+			string languageCode = GetSession().GetLanguageCode(GetOutputPath());
 			// IsChecked is a nullable bool; the indeterminate state counts as unchecked.
-			bool value = OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value;
-			ConversionResult result = await processRunner.ConvertAsync(GetOutputPath(), value, selectedImageFormatKey);
+			bool overwrite = OverwriteCheckBox.IsChecked.HasValue && OverwriteCheckBox.IsChecked.Value;
+			ConversionResult result = await processRunner.ConvertAsync(GetOutputPath(), overwrite, languageCode);
 			switch (result)
 			{
 			case ConversionResult.Success:
