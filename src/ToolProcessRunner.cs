@@ -306,7 +306,7 @@ internal sealed class ToolProcessRunner
 		this.process.EnableRaisingEvents = true;
 		this.process.StartInfo = startInfo;
 		exitWatcher.exited = false;
-		this.process.Exited += new EventHandler(exitWatcher.OnExited);
+		this.process.Exited += exitWatcher.OnExited;
 		DateTime? startTime;
 		startTime = default(DateTime?);
 		bool startFailed = false;

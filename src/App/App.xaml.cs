@@ -181,7 +181,7 @@ namespace Subtitles
                     else
                         GetShellWindow().WindowState = WindowState.Minimized;
                 };
-                _taskbarIcon.DoubleClick += new EventHandler(OnTaskbarIconDoubleClick);
+                _taskbarIcon.DoubleClick += OnTaskbarIconDoubleClick;
 
                 // The file from the command line is opened only when the purchase check allows it,
                 // and cleared so it is not opened again.

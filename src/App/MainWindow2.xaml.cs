@@ -21,12 +21,12 @@ namespace App {
             base.BorderThickness = new Thickness(1.0);
             base.BorderBrush = null;
             base.GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
-            DropZone.AddConfirmedHandler(new EventHandler(OnDetailsConfirmed));
-            DropZone.AddSubtitleChosenHandler(new SubtitleSelectionView.SubtitleChosenHandler(OnSubtitleChosen));
-            Panel.AddSaveRequested(new EventHandler(OnPanelClosed));
+            DropZone.AddConfirmedHandler(OnDetailsConfirmed);
+            DropZone.AddSubtitleChosenHandler(OnSubtitleChosen);
+            Panel.AddSaveRequested(OnPanelClosed);
             RecentMenu.PositionPopupWhenLoaded();
             RecentListMenu.PositionPopupWhenLoaded();
-            this.Loaded += new RoutedEventHandler((object sender, RoutedEventArgs e) => {
+            this.Loaded += (sender, e) => {
                 // The commands part exists only after the template is applied, which is why this
                 // waits for Loaded; if it is missing the margin is left as it is.
                 if (Template.FindName(ResourceStrings.Get(-342213384), this) is ContentControl commands) {
@@ -34,7 +34,7 @@ namespace App {
                     margin.Left = 3.0;
                     commands.Margin = margin;
                 }
-            });
+            };
         }
 
         public void AddRefreshRequested(EventHandler handler) {
@@ -251,12 +251,12 @@ namespace App {
                 for (int index = recentFiles.Length - 1; index >= 0; index--) {
                     string path = recentFiles[index];
                     MenuItem openItem = new MenuItem();
-                    openItem.Click += new RoutedEventHandler(OnRecentFileClick);
+                    openItem.Click += OnRecentFileClick;
                     openItem.Header = System.IO.Path.GetFileName(path);
                     openItem.Tag = path;
                     RecentMenu.Items.Insert(0, openItem);
                     MenuItem convertItem = new MenuItem();
-                    convertItem.Click += new RoutedEventHandler(OnRecentConvertClick);
+                    convertItem.Click += OnRecentConvertClick;
                     convertItem.Header = System.IO.Path.GetFileName(path);
                     convertItem.Tag = path;
                     RecentListMenu.Items.Add(convertItem);

@@ -29,8 +29,8 @@ namespace App.Login {
 
                         // The flyout panel's own close request only hides the flyout; it does not
                         // clear its request.
-                        recentItemsPanel.AddCloseRequested(new EventHandler(hide_flyout));
-                        recentItemsPanel.AddSubtitleSelected(new SubtitleSearchView.SubtitleSelectedHandler(OnSubtitleSelected));
+                        recentItemsPanel.AddCloseRequested(hide_flyout);
+                        recentItemsPanel.AddSubtitleSelected(OnSubtitleSelected);
 
                         // Saving options closes the options flyout.
                         searchPanel.AddSaveRequested((sender, e) => searchFlyout.IsOpen = false);
@@ -307,13 +307,13 @@ namespace App.Login {
                                         // Each item carries its path in Tag, so the handler reads
                                         // the path from the clicked item instead of capturing the
                                         // loop variable.
-                                        openSubitem.Click += (sender1, e1) => { System.Windows.Controls.MenuItem mi = sender1 as System.Windows.Controls.MenuItem; if (mi != null && mi.Tag != null) { string path = mi.Tag as string; if (!string.IsNullOrEmpty(path)) { GetFileController().OpenFiles(new string[] { path }); } } };
+                                        openSubitem.Click += (itemSender, itemArgs) => { System.Windows.Controls.MenuItem mi = itemSender as System.Windows.Controls.MenuItem; if (mi != null && mi.Tag != null) { string path = mi.Tag as string; if (!string.IsNullOrEmpty(path)) { GetFileController().OpenFiles(new string[] { path }); } } };
                                         openSubitem.Header = Path.GetFileName(file);
                                         openSubitem.Tag = file;
                                         openRecentMenu.Items.Insert(0, openSubitem);
 
                                         System.Windows.Controls.MenuItem recentSubitem = new System.Windows.Controls.MenuItem();
-                                        recentSubitem.Click += new RoutedEventHandler(OnRecentFileClick);
+                                        recentSubitem.Click += OnRecentFileClick;
                                         recentSubitem.Header = Path.GetFileName(file);
                                         recentSubitem.Tag = file;
                                         contextRecentMenu.Items.Add(recentSubitem);

@@ -116,12 +116,12 @@ namespace App.Login
         {
             if (this.request != null)
             {
-                this.request.Loaded -= new EventHandler(this.OnRequestChanged);
+                this.request.Loaded -= this.OnRequestChanged;
             }
             this.request = value;
             if (this.request != null)
             {
-                this.request.Loaded += new EventHandler(this.OnRequestChanged);
+                this.request.Loaded += this.OnRequestChanged;
             }
             this.RefreshList();
         }
