@@ -209,9 +209,9 @@ internal sealed class ApiClient
         else if (o is IEnumerable)
         {
             sb.Append("[");
-            foreach (object o1 in o as IEnumerable)
+            foreach (object item in o as IEnumerable)
             {
-                AppendValue(sb, o1);
+                AppendValue(sb, item);
                 sb.Append(",");
             }
             if (sb[sb.Length - 1] == ',')
@@ -255,10 +255,10 @@ internal sealed class ApiClient
         if (detection == null)
             return null;
         List<object> oList = new List<object>();
-        foreach (var detection2 in detection.Elements("result"))
+        foreach (var result in detection.Elements("result"))
         {
-            var type1 = detection2.Element("type");
-            object n = ParseElement(type1);
+            var type = result.Element("type");
+            object n = ParseElement(type);
             oList.Add(n);
         }
         return oList.ToArray();
@@ -276,28 +276,28 @@ internal sealed class ApiClient
         }
         if (xNode.HasElements)
         {
-            var nodeType = xNode.Elements().GetEnumerator();
-            nodeType.MoveNext();
-            var node0 = nodeType.Current;
-            string nodeName = node0.Name.ToString();
+            var children = xNode.Elements().GetEnumerator();
+            children.MoveNext();
+            var valueElement = children.Current;
+            string nodeName = valueElement.Name.ToString();
             switch (nodeName)
             {
                 case @"number":
                     // The invariant format keeps parsing independent of the user's locale
                     // settings.
-                    return int.Parse(node0.Value, NumberFormatInfo.InvariantInfo);
+                    return int.Parse(valueElement.Value, NumberFormatInfo.InvariantInfo);
                 case @"boolean":
                     // Matching is case-insensitive. Only true, 1 and t count as true; any other
                     // text is false.
-                    string v = node0.Value.ToUpper();
+                    string v = valueElement.Value.ToUpper();
                     return (v == @"TRUE" || v == @"1" || v == @"T");
                 case @"double":
-                    return double.Parse(node0.Value, NumberFormatInfo.InvariantInfo);
+                    return double.Parse(valueElement.Value, NumberFormatInfo.InvariantInfo);
                 case @"string":
-                    return node0.Value;
+                    return valueElement.Value;
                 case @"array":
                     // Only the type elements under the first item element are read.
-                    var node = node0.Element(@"item");
+                    var node = valueElement.Element(@"item");
                     List<Object> l = new List<object>();
                     if (node != null)
                     {
@@ -312,7 +312,7 @@ internal sealed class ApiClient
                     return l.ToArray();
                 case @"struct":
                     Dictionary<String, Object> d = new Dictionary<string, object>();
-                    foreach (var member in node0.Elements("member"))
+                    foreach (var member in valueElement.Elements("member"))
                     {
                         var key = member.Element("name");
                         var t = member.Element("type");
@@ -324,11 +324,11 @@ internal sealed class ApiClient
             }
             if (nodeName == StringResolver.Resolve(1282398008) || nodeName == StringResolver.Resolve(1282398002))
             {
-                return int.Parse(node0.Value, NumberFormatInfo.InvariantInfo);
+                return int.Parse(valueElement.Value, NumberFormatInfo.InvariantInfo);
             }
             // An unrecognised type name stops the whole parse with an exception rather than being
             // skipped.
-            throw new ElementException(string.Format(@"Unknown xml element type: {0}", node0.Name));
+            throw new ElementException(string.Format(@"Unknown xml element type: {0}", valueElement.Name));
         }
         return null;
     }

@@ -133,14 +133,14 @@ internal sealed class EpisodeParser
 
     private bool IsMatch(string fileName)
     {
-        int value1;
-        int value2; 
-        string value3;
-        string value4;    
+        int fileSeason;
+        int fileEpisode; 
+        string fileMarker;
+        string fileTitle;    
 
         // Requires parsed season and episode, equal numbers, and titles equal after StripNoise and
         // case folding.
-        return (((this.GetSeason() >= 0) && (this.GetEpisode() >= 0)) && (!string.IsNullOrEmpty(this.GetTitle())) && ((Match(fileName, out value1, out value2, out value3, out value4)) && ((this.GetSeason() == value1) && (this.GetEpisode() == value2) && (!string.IsNullOrEmpty(value4)) && ((StringExtensions.StripNoise(this.GetTitle()).ToLowerInvariant()  == StringExtensions.StripNoise(value4).ToLowerInvariant())))));
+        return (((this.GetSeason() >= 0) && (this.GetEpisode() >= 0)) && (!string.IsNullOrEmpty(this.GetTitle())) && ((Match(fileName, out fileSeason, out fileEpisode, out fileMarker, out fileTitle)) && ((this.GetSeason() == fileSeason) && (this.GetEpisode() == fileEpisode) && (!string.IsNullOrEmpty(fileTitle)) && ((StringExtensions.StripNoise(this.GetTitle()).ToLowerInvariant()  == StringExtensions.StripNoise(fileTitle).ToLowerInvariant())))));
     }
 
     private static bool Match(string file, out int season, out int episode, out string show, out string name)

@@ -11,15 +11,15 @@ internal static class LicenseFiles
     /// </summary>
     public static bool Install(string path)
     {
-        string text = GetBaseFolder(path);
+        string baseFolder = GetBaseFolder(path);
         // File.Exists is false for a directory, so CreateDirectory always runs. It does nothing
         // when the folder already exists.
-        if (!File.Exists(text))
+        if (!File.Exists(baseFolder))
         {
-            Directory.CreateDirectory(text);
+            Directory.CreateDirectory(baseFolder);
         }
-        string text2 = GetConfigFile(path);
-        if (!File.Exists(text2))
+        string configFile = GetConfigFile(path);
+        if (!File.Exists(configFile))
         {
             MemoryStream memoryStream = new MemoryStream();
             System.IO.Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(StringResolver.Resolve(1282398745));
@@ -31,7 +31,7 @@ internal static class LicenseFiles
             {
                 manifestResourceStream?.Dispose();
             }
-            string text3 = System.Text.Encoding.UTF8.GetString(memoryStream.ToArray());
+            string content = System.Text.Encoding.UTF8.GetString(memoryStream.ToArray());
             string storageFolder = GetStorageFolder(path);
             if (!File.Exists(storageFolder))
             {
@@ -39,9 +39,9 @@ internal static class LicenseFiles
             }
             // Fills the template placeholders with the default root and the storage folder, then
             // writes the result as UTF-8.
-            text3 = text3.Replace(StringResolver.Resolve(1282398734), GetDefaultRoot());
-            text3 = text3.Replace(StringResolver.Resolve(1282399231), storageFolder);
-            File.WriteAllBytes(text2, System.Text.Encoding.UTF8.GetBytes(text3));
+            content = content.Replace(StringResolver.Resolve(1282398734), GetDefaultRoot());
+            content = content.Replace(StringResolver.Resolve(1282399231), storageFolder);
+            File.WriteAllBytes(configFile, System.Text.Encoding.UTF8.GetBytes(content));
         }
         return true;
     }

@@ -309,7 +309,7 @@ public sealed class SubtitleClient2
 
 		if (hashInfo != null)
 		{
-			var parm1 = new Dictionary<string, object>
+			var hashParams = new Dictionary<string, object>
 			{
 				{ "moviehash", hashInfo.Item1 },
 				{ "moviebytesize", Convert.ToString(hashInfo.Item2) }
@@ -318,33 +318,33 @@ public sealed class SubtitleClient2
 			// Searches run from strongest to weakest evidence: file fingerprint, then file name,
 			// then title, season and episode. Each later step runs only while IsBestResult still
 			// reports a gap.
-			var foundSubsHash = await SendSearchRequestAsync(movie, parm1);
+			var foundSubsHash = await SendSearchRequestAsync(movie, hashParams);
 
-			LogSearchResults(movieName, "0 moviehash", parm1, foundSubsHash);
+			LogSearchResults(movieName, "0 moviehash", hashParams, foundSubsHash);
 
 			MergeDictionaries(foundSubtitles, foundSubsHash);
 		}
 
 		if (movieName != String.Empty && IsBestResult(foundSubtitles, searchQueryMode))
 		{
-			Dictionary<string, object> parm2 = new Dictionary<string, object>();
-			parm2.Add("query", movieName);
+			Dictionary<string, object> queryParams = new Dictionary<string, object>();
+			queryParams.Add("query", movieName);
 
-			var foundSubsName = await SendSearchRequestAsync(movie, parm2);
-			LogSearchResults(movieName, "query", parm2, foundSubsName);
+			var foundSubsName = await SendSearchRequestAsync(movie, queryParams);
+			LogSearchResults(movieName, "query", queryParams, foundSubsName);
 			MergeDictionaries(foundSubtitles, foundSubsName);
 
 			// A season or episode below zero counts as not parsed, so the episode search needs
 			// both numbers.
 			if (IsBestResult(foundSubtitles, searchQueryMode) && movie != null && !String.IsNullOrEmpty(movie.GetTitle()) && movie.GetSeason() >= 0 && movie.GetEpisode() >= 0)
 			{
-				Dictionary<string, object> parm3 = new Dictionary<string, object>();
-				parm3.Add(StringResolver.Resolve(1282399347), movie.GetTitle());
-				parm3.Add(StringResolver.Resolve(1282399343), movie.GetSeason());
-				parm3.Add(StringResolver.Resolve(1282399322), movie.GetEpisode());
+				Dictionary<string, object> episodeParams = new Dictionary<string, object>();
+				episodeParams.Add(StringResolver.Resolve(1282399347), movie.GetTitle());
+				episodeParams.Add(StringResolver.Resolve(1282399343), movie.GetSeason());
+				episodeParams.Add(StringResolver.Resolve(1282399322), movie.GetEpisode());
 
-				var foundSubsEpisode = await SendSearchRequestAsync(movie, parm3);
-				LogSearchResults(movieName, StringResolver.Resolve(1282399304), parm3, foundSubsEpisode);
+				var foundSubsEpisode = await SendSearchRequestAsync(movie, episodeParams);
+				LogSearchResults(movieName, StringResolver.Resolve(1282399304), episodeParams, foundSubsEpisode);
 				MergeDictionaries(foundSubtitles, foundSubsEpisode);
 			}
 		}
@@ -681,28 +681,28 @@ public sealed class SubtitleClient2
 	/// <summary>
 	/// Merge dictionaries
 	/// </summary>
-	/// <param name="dict1"></param>
-	/// <param name="dict2"></param>
-	private static void MergeDictionaries(IDictionary<string, List<SubtitleResult>> dict1, IDictionary<string, List<SubtitleResult>> dict2)
+	/// <param name="target"></param>
+	/// <param name="source"></param>
+	private static void MergeDictionaries(IDictionary<string, List<SubtitleResult>> target, IDictionary<string, List<SubtitleResult>> source)
 	{
-		if (dict2 == null)
+		if (source == null)
 		{
 			return;
 		}
 
 		//iterating through all found subs
-		foreach (string lng in dict2.Keys)
+		foreach (string lng in source.Keys)
 		{
 			List<SubtitleResult> lst;
-			if (!dict1.TryGetValue(lng, out lst))
+			if (!target.TryGetValue(lng, out lst))
 			{
 				lst = new List<SubtitleResult>();
-				dict1[lng] = lst;
+				target[lng] = lst;
 			}
 
 			// Lists from later searches are appended, so one subtitle found by several searches
 			// appears once per search.
-			lst.AddRange(dict2[lng]);
+			lst.AddRange(source[lng]);
 		}
 	}
 

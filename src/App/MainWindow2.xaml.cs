@@ -21,9 +21,9 @@ namespace App {
             base.BorderThickness = new Thickness(1.0);
             base.BorderBrush = null;
             base.GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
-            DropZone.AddConfirmedHandler(OnDetailsConfirmed);
-            DropZone.AddSubtitleChosenHandler(OnSubtitleChosen);
-            Panel.AddSaveRequested(OnPanelClosed);
+            DetailsPanel.AddConfirmedHandler(OnDetailsConfirmed);
+            DetailsPanel.AddSubtitleChosenHandler(OnSubtitleChosen);
+            OptionsPanel.AddSaveRequested(OnPanelClosed);
             RecentMenu.PositionPopupWhenLoaded();
             RecentListMenu.PositionPopupWhenLoaded();
             this.Loaded += (sender, e) => {
@@ -92,8 +92,8 @@ namespace App {
             this.fileController = controller;
         }
 
-        public Login.SubtitleOptionsView GetFlyoutPanel() {
-            return Panel;
+        public Login.SubtitleOptionsView GetOptionsPanel() {
+            return OptionsPanel;
         }
 
         public bool IsListCollapsed() {
@@ -175,7 +175,7 @@ namespace App {
             } else {
                 DetailsFlyout.Header = string.Format(AppStrings.GetSubtitleCountTitleFormat(), request.CountItems());
             }
-            DropZone.SetRequest(request);
+            DetailsPanel.SetRequest(request);
             DetailsFlyout.IsOpen = true;
         }
 
@@ -228,7 +228,7 @@ namespace App {
                 OptionsFlyout.IsOpen = false;
                 return;
             }
-            Panel.LoadOptions();
+            OptionsPanel.LoadOptions();
             OptionsFlyout.IsOpen = true;
         }
 
@@ -372,7 +372,7 @@ namespace App {
         private async void OnSubtitleChosen(object sender, Subtitle context) {
             // The panel is refreshed only on Ok, by setting its current request again.
             if (sender is SubtitleSelectionView panel && await GetFileController().ApplySubtitleAsync(panel.GetRequest(), context, true, true) == ConfirmResult.Ok) {
-                DropZone.SetRequest(DropZone.GetRequest());
+                DetailsPanel.SetRequest(DetailsPanel.GetRequest());
             }
         }
 

@@ -16,24 +16,24 @@ namespace App.Login
         private void LoadFolders()
         {
             this.folderList.Items.Clear();
-            List<FolderEntry> blist = new List<FolderEntry>();
-            string[] strArrays = AppConfig.Instance.GetWatchFolders();
+            List<FolderEntry> entries = new List<FolderEntry>();
+            string[] folders = AppConfig.Instance.GetWatchFolders();
             // A null result from the settings leaves the list empty.
-            if (strArrays != null)
+            if (folders != null)
             {
-                foreach (string str in strArrays)
+                foreach (string folder in folders)
                 {
                     FolderEntry entry = new FolderEntry();
-                    entry.SetPath(str);
-                    blist.Add(entry);
+                    entry.SetPath(folder);
+                    entries.Add(entry);
                 }
             }
             // Sorts by the shown text rather than the stored path, so the order follows what the
             // user sees.
-            blist.Sort((a, b) => string.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCulture));
-            foreach (FolderEntry huu in blist)
+            entries.Sort((a, b) => string.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCulture));
+            foreach (FolderEntry entry in entries)
             {
-                this.folderList.Items.Add(huu);
+                this.folderList.Items.Add(entry);
             }
         }
 
@@ -89,18 +89,18 @@ namespace App.Login
                 // Shows the path relative to a resolved, environment-expanded prefix. The path is
                 // kept whole when the prefix is empty, is not an ordinal prefix of the path, or
                 // equals the whole path, so a bare remainder is never empty.
-                string str = Environment.ExpandEnvironmentVariables(StringResolver.Resolve(1282393317));
-                if (string.IsNullOrEmpty(str) || !this.GetPath().StartsWith(str, StringComparison.Ordinal) || this.GetPath().Length <= str.Length)
+                string prefix = Environment.ExpandEnvironmentVariables(StringResolver.Resolve(1282393317));
+                if (string.IsNullOrEmpty(prefix) || !this.GetPath().StartsWith(prefix, StringComparison.Ordinal) || this.GetPath().Length <= prefix.Length)
                 {
                     return this.GetPath();
                 }
-                string str1 = this.GetPath().Substring(str.Length);
+                string relative = this.GetPath().Substring(prefix.Length);
                 // Drops one leading separator so the remainder reads as a relative name.
-                if (str1.StartsWith(StringResolver.Resolve(1282393281), StringComparison.Ordinal))
+                if (relative.StartsWith(StringResolver.Resolve(1282393281), StringComparison.Ordinal))
                 {
-                    str1 = str1.Substring(1);
+                    relative = relative.Substring(1);
                 }
-                return str1;
+                return relative;
             }
         }
     }

@@ -29,11 +29,11 @@ namespace App.Login {
 
                         // The flyout panel's own close request only hides the flyout; it does not
                         // clear its request.
-                        recentItemsPanel.AddCloseRequested(hide_flyout);
-                        recentItemsPanel.AddSubtitleSelected(OnSubtitleSelected);
+                        searchPanel.AddCloseRequested(hide_flyout);
+                        searchPanel.AddSubtitleSelected(OnSubtitleSelected);
 
                         // Saving options closes the options flyout.
-                        searchPanel.AddSaveRequested((sender, e) => searchFlyout.IsOpen = false);
+                        optionsPanel.AddSaveRequested((sender, e) => optionsFlyout.IsOpen = false);
 
                         // Both recent submenus are generated at runtime, so their popups are
                         // positioned once they have loaded.
@@ -119,9 +119,9 @@ namespace App.Login {
                         this.fileController = value;
                 }
 
-                public SubtitleOptionsView GetSearchPanel()
+                public SubtitleOptionsView GetOptionsPanel()
                 {
-                        return this.searchPanel;
+                        return this.optionsPanel;
                 }
 
                 public bool IsListHidden()
@@ -208,9 +208,9 @@ namespace App.Login {
                 /// </summary>
                 private void OnEntryShowFiles(object sender, RoutedEventArgs e)
                 {
-                        if (this.menuFlyout.IsOpen)
+                        if (this.searchFlyout.IsOpen)
                         {
-                                this.menuFlyout.IsOpen = false;
+                                this.searchFlyout.IsOpen = false;
                                 return;
                         }
 
@@ -219,12 +219,12 @@ namespace App.Login {
                         // Singular header for exactly one item; any other count, including zero,
                         // uses the plural format.
                         if (requestsCount == 1)
-                                this.menuFlyout.Header = AppStrings.GetSingleSubtitleTitle();
+                                this.searchFlyout.Header = AppStrings.GetSingleSubtitleTitle();
                         else
-                                this.menuFlyout.Header = string.Format(AppStrings.GetSubtitleCountTitleFormat(), request.CountItems());
+                                this.searchFlyout.Header = string.Format(AppStrings.GetSubtitleCountTitleFormat(), request.CountItems());
 
-                        recentItemsPanel.SetRequest(request);
-                        this.menuFlyout.IsOpen = true;
+                        searchPanel.SetRequest(request);
+                        this.searchFlyout.IsOpen = true;
                 }
 
                 private void OnClearFinishedClick(object sender, RoutedEventArgs e)
@@ -388,14 +388,14 @@ namespace App.Login {
                 /// </summary>
                 private void OnSearchButtonClick(object sender, RoutedEventArgs e)
                 {
-                        if (searchFlyout.IsOpen)
+                        if (optionsFlyout.IsOpen)
                         {
-                                searchFlyout.IsOpen = false;
+                                optionsFlyout.IsOpen = false;
                                 return;
                         }
 
-                        searchPanel.LoadOptions();
-                        searchFlyout.IsOpen = true;
+                        optionsPanel.LoadOptions();
+                        optionsFlyout.IsOpen = true;
                 }
 
                 /// <summary>
@@ -450,7 +450,7 @@ namespace App.Login {
 
                 private void hide_flyout(object sender, EventArgs e)
                 {
-                        menuFlyout.IsOpen = false;
+                        searchFlyout.IsOpen = false;
                 }
 
                 /// <summary>
@@ -459,14 +459,14 @@ namespace App.Login {
                 /// </summary>
                 private async void OnSubtitleSelected(object sender, Subtitle e)
                 {
-                        var coordinator = sender as SubtitleSearchView;
-                        if (coordinator != null)
+                        var panel = sender as SubtitleSearchView;
+                        if (panel != null)
                         {
-                                var dial = await GetFileController().ApplySubtitleAsync(coordinator.GetRequest(), e, true, true);
-                                // After a download that reports Affirmative, the panel is reset to
+                                var result = await GetFileController().ApplySubtitleAsync(panel.GetRequest(), e, true, true);
+                                // After a download that reports Ok, the panel is reset to
                                 // the request it already shows so that it redraws its list.
-                                if (dial == ConfirmResult.Ok)
-                                        recentItemsPanel.SetRequest(recentItemsPanel.GetRequest());
+                                if (result == ConfirmResult.Ok)
+                                        searchPanel.SetRequest(searchPanel.GetRequest());
                         }
                 }
 

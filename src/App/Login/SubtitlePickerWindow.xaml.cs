@@ -67,8 +67,8 @@ namespace App.Login
             for (int i = 0; i < subtitleLinks.Length; i++)
                 linksByName[names[i]] = subtitleLinks[i];
             names.Sort();
-            foreach (string nm in names)
-                SubtitleList.Items.Add(nm);
+            foreach (string name in names)
+                SubtitleList.Items.Add(name);
         }
 
         /// <summary>

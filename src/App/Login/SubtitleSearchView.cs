@@ -280,7 +280,7 @@ namespace App.Login
             this.contentLoaded = true;
         }
 
-        public delegate void SubtitleSelectedHandler(object p0, Subtitle p1);
+        public delegate void SubtitleSelectedHandler(object sender, Subtitle subtitle);
 
         private sealed class SubtitleItem
         {
