@@ -1,6 +1,6 @@
 using System.Linq;
 
-internal static class ByteArrayExtensions
+internal static partial class ByteArrayExtensions
 {
     /// <summary>
     /// Writes two lowercase hex digits per byte, e.g. {0x0A, 0xFF} gives "0aff".
@@ -11,8 +11,7 @@ internal static class ByteArrayExtensions
 
         foreach (byte b in array)
         {
-            string intermediate = b.ToString("x2");
-            sb.Append(intermediate);
+            sb.Append(b.ToString("x2"));
         }
 
         return sb.ToString(); 

@@ -1,14 +1,6 @@
 using System;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Timers;
-using System.Web;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using Timer = System.Timers.Timer;
 
-internal static class ByteArrayExtensions2 {
+internal static partial class ByteArrayExtensions {
     /// <summary>
     /// Applying it twice with the same key restores the input, since XOR undoes itself. Empty data
     /// gives an empty array.
