@@ -5,21 +5,17 @@ using System.Windows.Media;
 public sealed class CursorHelper
 {
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint="GetCursorPos")]
-    private static extern bool GetCursorPos(ref CursorHelper.NativePoint point);
+    private static extern bool GetCursorPos(ref NativePoint point);
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint="ScreenToClient")]
-    private static extern bool ScreenToClient(IntPtr hWnd, ref CursorHelper.NativePoint point);
-
-    public CursorHelper()
-    {
-    }
+    private static extern bool ScreenToClient(IntPtr hWnd, ref NativePoint point);
 
     public static Point GetCursorClientPoint(Visual visual)
     {
-        CursorHelper.NativePoint point = new CursorHelper.NativePoint();
+        NativePoint point = new NativePoint();
         // The return value is ignored, so on failure the point stays at (0, 0).
-        CursorHelper.GetCursorPos(ref point);
+        GetCursorPos(ref point);
         // PointFromScreen throws if the visual is not connected to a PresentationSource.
-        return visual.PointFromScreen(new Point((double)point.X, (double)point.Y));
+        return visual.PointFromScreen(new Point(point.X, point.Y));
     }
 
     /// <summary>

@@ -2,9 +2,9 @@ internal static class DisplayModeExtensions
 {
 	public static bool IsValidDisplayMode(this DisplayMode value)
 	{
-		if ((int)value >= 0)
+		if (value >= DisplayMode.Original)
 		{
-			return (int)value <= 2;
+			return value <= DisplayMode.Both;
 		}
 		return false;
 	}

@@ -8,9 +8,9 @@ namespace App {
     public sealed partial class AboutWindow : MetroWindow {
         public AboutWindow() {
             InitializeComponent();
-            base.BorderThickness = new System.Windows.Thickness(1.0);
-            base.BorderBrush = null;
-            base.GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
+            BorderThickness = new System.Windows.Thickness(1.0);
+            BorderBrush = null;
+            GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             // Two passes remove the same two-character ending up to twice, so a version ending
             // with it twice loses both copies; removing a fixed 2 characters is only right if that

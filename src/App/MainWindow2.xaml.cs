@@ -18,9 +18,9 @@ namespace App {
 
         public MainWindow2() {
             InitializeComponent();
-            base.BorderThickness = new Thickness(1.0);
-            base.BorderBrush = null;
-            base.GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
+            BorderThickness = new Thickness(1.0);
+            BorderBrush = null;
+            GlowBrush = FindResource(ResourceStrings.Get(-342215497)) as SolidColorBrush;
             DetailsPanel.AddConfirmedHandler(OnDetailsConfirmed);
             DetailsPanel.AddSubtitleChosenHandler(OnSubtitleChosen);
             OptionsPanel.AddSaveRequested(OnPanelClosed);

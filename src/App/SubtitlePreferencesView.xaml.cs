@@ -124,7 +124,7 @@ namespace App
             var selectedValue = (LanguageSource)( (ComboBox)sender ).SelectedIndex;
             // Out-of-range indexes, such as -1 when the selection is cleared, are not saved, but
             // the preview still refreshes.
-            if (ScaleModeExtensions.IsValidScaleMode(selectedValue))
+            if (LanguageSourceExtensions.IsValidLanguageSource(selectedValue))
                 AppConfig.Instance.SetProviderFormat(selectedValue);
 
             this.ProviderFormatChanged();

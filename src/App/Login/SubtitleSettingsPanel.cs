@@ -187,12 +187,12 @@ public sealed class SubtitleSettingsPanel : UserControl, System.Windows.Markup.I
             case 1:
                 this.sourceComboBox = (global::System.Windows.Controls.ComboBox)target;
                 // This handler has no isLoading guard, so LoadSettings setting the index also
-                // writes it back. Only values accepted by IsValidScaleMode are stored, but the UI
+                // writes it back. Only values accepted by IsValidLanguageSource are stored, but the UI
                 // refresh always runs.
                 this.sourceComboBox.SelectionChanged += (object sender, SelectionChangedEventArgs e) =>
                 {
                     var index = (sender as ComboBox).SelectedIndex;
-                    if (ScaleModeExtensions.IsValidScaleMode((LanguageSource)index))
+                    if (LanguageSourceExtensions.IsValidLanguageSource((LanguageSource)index))
                     {
                         AppConfig.Instance.SetProviderFormat((LanguageSource)index);
                     }
