@@ -10,22 +10,20 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
-// ReSharper disable JoinDeclarationAndInitializer
-
 internal sealed class ToolProcessRunner
 {
-	public delegate void ProgressHandler(object sender, ToolProcessRunner.ProgressEventArgs e);
+	public delegate void ProgressHandler(object sender, ProgressEventArgs e);
 
-	private ToolProcessRunner.ProgressHandler progressHandlers;
+	private ProgressHandler progressHandlers;
 
 	private readonly string toolPath;
 	private readonly bool verbose;
 
 	private Process process;
 	private bool cancelled;
-	private string arguments;
-	private string inputPath;
-	private IDocumentHost resourceLoader;
+	private string videoPath;
+	private string targetPath;
+	private IDocumentHost documentHost;
 
 	public ToolProcessRunner(string toolPath)
 	{
@@ -33,60 +31,60 @@ internal sealed class ToolProcessRunner
 		this.verbose = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable(StringResolver.Resolve(1282398887)));
 	}
 
-	public void AddProgressHandler(ToolProcessRunner.ProgressHandler handler)
+	public void AddProgressHandler(ProgressHandler handler)
 	{
-		ToolProcessRunner.ProgressHandler current = this.progressHandlers;
-		ToolProcessRunner.ProgressHandler previous;
+		ProgressHandler current = this.progressHandlers;
+		ProgressHandler previous;
 		do
 		{
 			previous = current;
-			ToolProcessRunner.ProgressHandler combined = (ToolProcessRunner.ProgressHandler)Delegate.Combine(previous, handler);
+			ProgressHandler combined = (ProgressHandler)Delegate.Combine(previous, handler);
 			current = System.Threading.Interlocked.CompareExchange(ref this.progressHandlers, combined, previous);
 		}
 		while (current != previous);
 	}
 
-	public void RemoveProgressHandler(ToolProcessRunner.ProgressHandler handler)
+	public void RemoveProgressHandler(ProgressHandler handler)
 	{
-		ToolProcessRunner.ProgressHandler current = this.progressHandlers;
-		ToolProcessRunner.ProgressHandler previous;
+		ProgressHandler current = this.progressHandlers;
+		ProgressHandler previous;
 		do
 		{
 			previous = current;
-			ToolProcessRunner.ProgressHandler remaining = (ToolProcessRunner.ProgressHandler)Delegate.Remove(previous, handler);
+			ProgressHandler remaining = (ProgressHandler)Delegate.Remove(previous, handler);
 			current = System.Threading.Interlocked.CompareExchange(ref this.progressHandlers, remaining, previous);
 		}
 		while (current != previous);
 	}
 
-	public string GetArguments()
+	public string GetVideoPath()
 	{
-		return this.arguments;
+		return this.videoPath;
 	}
 
-	public void SetArguments(string value)
+	public void SetVideoPath(string value)
 	{
-		this.arguments = value;
+		this.videoPath = value;
 	}
 
-	public string GetInputPath()
+	public string GetTargetPath()
 	{
-		return this.inputPath;
+		return this.targetPath;
 	}
 
-	public void SetInputPath(string value)
+	public void SetTargetPath(string value)
 	{
-		this.inputPath = value;
+		this.targetPath = value;
 	}
 
-	public IDocumentHost GetResourceLoader()
+	public IDocumentHost GetDocumentHost()
 	{
-		return this.resourceLoader;
+		return this.documentHost;
 	}
 
-	public void SetResourceLoader(IDocumentHost value)
+	public void SetDocumentHost(IDocumentHost value)
 	{
-		this.resourceLoader = value;
+		this.documentHost = value;
 	}
 
 	public void CancelProcess()
@@ -106,13 +104,12 @@ internal sealed class ToolProcessRunner
 
 	public bool IsContainerFormat()
 	{
-		if (!string.IsNullOrEmpty(this.GetInputPath()))
+		if (!string.IsNullOrEmpty(this.GetTargetPath()))
 		{
-			string extension = Path.GetExtension(this.GetInputPath());
+			string extension = Path.GetExtension(this.GetTargetPath());
 			if (!string.IsNullOrEmpty(extension))
 			{
-				string lowered;
-				lowered = extension.ToLowerInvariant();
+				string lowered = extension.ToLowerInvariant();
 				if (lowered == StringResolver.Resolve(1282398604) || lowered == StringResolver.Resolve(1282398575) || lowered == StringResolver.Resolve(1282398578))
 				{
 					return true;
@@ -137,36 +134,30 @@ internal sealed class ToolProcessRunner
 
 	private static readonly Regex timeRegex = new Regex(StringResolver.Resolve(1282398836));
 
-	public async Task<ConversionResult> ConvertAsync(string sourceFile, bool forceReencode, string languageCode)
+	public async Task<ConversionResult> ConvertAsync(string subtitleFile, bool forceReencode, string languageCode)
 	{
-		ToolProcessRunner.ExitWatcher exitWatcher = new ToolProcessRunner.ExitWatcher();
+		ExitWatcher exitWatcher = new ExitWatcher();
 		LicenseFiles.Install(this.toolPath);
 		if (this.process != null)
 		{
 			throw new InvalidOperationException(StringResolver.Resolve(1282398306));
 		}
-		string workingDirectory;
-		ProcessStartInfo startInfo;
-		workingDirectory = null;
+		string workingDirectory = null;
 		this.cancelled = false;
 		forceReencode = forceReencode || !this.IsContainerFormat();
-		string outputPath;
-		outputPath = this.GetInputPath();
+		string outputPath = this.GetTargetPath();
 		if (File.Exists(outputPath))
 		{
-			outputPath = ToolProcessRunner.CreateTempPath(Path.GetExtension(this.GetInputPath()));
+			outputPath = CreateTempPath(Path.GetExtension(this.GetTargetPath()));
 		}
-		startInfo = new ProcessStartInfo();
-		Hashtable environment;
-		environment = (Hashtable)typeof(StringDictionary).GetField(StringResolver.Resolve(1282398271), BindingFlags.Instance | BindingFlags.NonPublic).GetValue(startInfo.EnvironmentVariables);
-		IEnumerator<KeyValuePair<string, string>> entries;
-		entries = LicenseFiles.BuildPathMap(this.toolPath).GetEnumerator();
+		ProcessStartInfo startInfo = new ProcessStartInfo();
+		Hashtable environment = (Hashtable)typeof(StringDictionary).GetField(StringResolver.Resolve(1282398271), BindingFlags.Instance | BindingFlags.NonPublic).GetValue(startInfo.EnvironmentVariables);
+		IEnumerator<KeyValuePair<string, string>> entries = LicenseFiles.BuildPathMap(this.toolPath).GetEnumerator();
 		try
 		{
 			while (entries.MoveNext())
 			{
-				KeyValuePair<string, string> entry;
-				entry = entries.Current;
+				KeyValuePair<string, string> entry = entries.Current;
 				if (startInfo.EnvironmentVariables.ContainsKey(entry.Key))
 				{
 					startInfo.EnvironmentVariables.Remove(entry.Key);
@@ -187,8 +178,7 @@ internal sealed class ToolProcessRunner
 		startInfo.RedirectStandardError = true;
 		startInfo.RedirectStandardInput = true;
 		startInfo.UseShellExecute = false;
-		List<string> toolArguments;
-		toolArguments = new List<string>();
+		List<string> toolArguments = new List<string>();
 		if (this.verbose)
 		{
 			toolArguments.Add(StringResolver.Resolve(1282398252));
@@ -196,17 +186,14 @@ internal sealed class ToolProcessRunner
 		}
 		toolArguments.Add(StringResolver.Resolve(1282398216));
 		toolArguments.Add(StringResolver.Resolve(1282398215));
-		toolArguments.Add(this.GetArguments());
-		string subtitleExtension;
-		subtitleExtension = Path.GetExtension(sourceFile);
-		string subtitlePath;
-		subtitlePath = ToolProcessRunner.CreateTempPath(subtitleExtension);
+		toolArguments.Add(this.GetVideoPath());
+		string subtitleExtension = Path.GetExtension(subtitleFile);
+		string subtitlePath = CreateTempPath(subtitleExtension);
 		if (forceReencode)
 		{
 			toolArguments.Add(StringResolver.Resolve(1282398718));
 			workingDirectory = Path.GetDirectoryName(subtitlePath);
-			string subtitleType;
-			subtitleType = subtitleExtension.ToLowerInvariant();
+			string subtitleType = subtitleExtension.ToLowerInvariant();
 			if (subtitleType == StringResolver.Resolve(1282398696))
 			{
 				toolArguments.Add(string.Format(StringResolver.Resolve(1282398667), Path.GetFileName(subtitlePath)));
@@ -231,8 +218,7 @@ internal sealed class ToolProcessRunner
 			toolArguments.Add(StringResolver.Resolve(1282398630));
 			toolArguments.Add(StringResolver.Resolve(1282398611));
 			toolArguments.Add(StringResolver.Resolve(1282398630));
-			string outputType;
-			outputType = Path.GetExtension(outputPath).ToLowerInvariant();
+			string outputType = Path.GetExtension(outputPath).ToLowerInvariant();
 			if (outputType == StringResolver.Resolve(1282398604) || outputType == StringResolver.Resolve(1282398585) || outputType == StringResolver.Resolve(1282398578))
 			{
 				toolArguments.Add(StringResolver.Resolve(1282398552));
@@ -258,8 +244,7 @@ internal sealed class ToolProcessRunner
 			toolArguments.Add(StringResolver.Resolve(1282398493));
 			if (!string.IsNullOrEmpty(languageCode))
 			{
-				string language;
-				language = languageCode;
+				string language = languageCode;
 				if (language.Length != 3)
 				{
 					try
@@ -279,16 +264,15 @@ internal sealed class ToolProcessRunner
 		}
 		toolArguments.Add(StringResolver.Resolve(1282398957));
 		toolArguments.Add(outputPath);
-		startInfo.Arguments = ToolProcessRunner.JoinArguments(toolArguments);
+		startInfo.Arguments = JoinArguments(toolArguments);
 		if (!string.IsNullOrEmpty(workingDirectory))
 		{
 			startInfo.WorkingDirectory = workingDirectory;
 		}
-		byte[] subtitleData;
-		subtitleData = null;
-		if (this.GetResourceLoader() != null)
+		byte[] subtitleData = null;
+		if (this.GetDocumentHost() != null)
 		{
-			subtitleData = this.GetResourceLoader().GetDocumentBytes(sourceFile);
+			subtitleData = this.GetDocumentHost().GetDocumentBytes(subtitleFile);
 		}
 		if (subtitleData == null || subtitleData.Length == 0)
 		{
@@ -307,8 +291,7 @@ internal sealed class ToolProcessRunner
 		this.process.StartInfo = startInfo;
 		exitWatcher.exited = false;
 		this.process.Exited += exitWatcher.OnExited;
-		DateTime? startTime;
-		startTime = default(DateTime?);
+		DateTime? startTime = null;
 		bool startFailed = false;
 		try
 		{
@@ -322,21 +305,16 @@ internal sealed class ToolProcessRunner
 		{
 			this.process.Dispose();
 			this.process = null;
-			await ToolProcessRunner.DeleteFileAsync(subtitlePath);
+			await DeleteFileAsync(subtitlePath);
 			return ConversionResult.ProcessStartFailed;
 		}
-		MemoryStream lineBuffer;
-		lineBuffer = new MemoryStream();
-		byte[] readBuffer;
-		readBuffer = new byte[1];
-		double totalSeconds;
-		totalSeconds = -1.0;
-		double currentSeconds;
-		currentSeconds = 0.0;
+		MemoryStream lineBuffer = new MemoryStream();
+		byte[] readBuffer = new byte[1];
+		double totalSeconds = -1.0;
+		double currentSeconds = 0.0;
 		while (!this.cancelled)
 		{
-			int bytesRead;
-			bytesRead = await this.process.StandardError.BaseStream.ReadAsync(readBuffer, 0, readBuffer.Length);
+			int bytesRead = await this.process.StandardError.BaseStream.ReadAsync(readBuffer, 0, readBuffer.Length);
 			if (bytesRead == 0 && exitWatcher.exited)
 			{
 				break;
@@ -346,19 +324,17 @@ internal sealed class ToolProcessRunner
 				lineBuffer.WriteByte(readBuffer[0]);
 				if (readBuffer[0] == 13 || readBuffer[0] == 10)
 				{
-					string line;
-					line = Encoding.UTF8.GetString(lineBuffer.ToArray()).Trim();
+					string line = Encoding.UTF8.GetString(lineBuffer.ToArray()).Trim();
 					if (this.verbose)
 					{
 						Console.WriteLine(StringResolver.Resolve(1282398948), line);
 					}
 					if (totalSeconds <= 0.0 && line.StartsWith(StringResolver.Resolve(1282398934), StringComparison.Ordinal))
 					{
-						Match durationMatch;
-						durationMatch = ToolProcessRunner.durationRegex.Match(line);
+						Match durationMatch = durationRegex.Match(line);
 						if (durationMatch.Success)
 						{
-							startTime = new DateTime?(DateTime.UtcNow);
+							startTime = DateTime.UtcNow;
 							TimeSpan duration;
 							if (TimeSpan.TryParse(durationMatch.Groups[1].Value, CultureInfo.InvariantCulture, out duration))
 							{
@@ -370,8 +346,7 @@ internal sealed class ToolProcessRunner
 					{
 						if (line.StartsWith(StringResolver.Resolve(1282398919), StringComparison.Ordinal))
 						{
-							Match timeMatch;
-							timeMatch = ToolProcessRunner.timeRegex.Match(line);
+							Match timeMatch = timeRegex.Match(line);
 							if (timeMatch.Success)
 							{
 								TimeSpan position;
@@ -381,18 +356,15 @@ internal sealed class ToolProcessRunner
 								}
 								if (this.progressHandlers != null)
 								{
-									ToolProcessRunner.ProgressEventArgs progress;
-									progress = new ToolProcessRunner.ProgressEventArgs();
+									ProgressEventArgs progress;
+									progress = new ProgressEventArgs();
 									progress.SetTotalSeconds(Math.Round(totalSeconds));
 									progress.SetCurrentSeconds(Math.Round(currentSeconds));
 									if (totalSeconds > 0.0 && startTime.HasValue && progress.GetCurrentSeconds() > 0.0)
 									{
-										double fraction;
-										fraction = progress.GetFraction();
-										TimeSpan elapsed;
-										elapsed = DateTime.UtcNow - startTime.Value;
-										double elapsedSeconds;
-										elapsedSeconds = elapsed.TotalSeconds;
+										double fraction = progress.GetFraction();
+										TimeSpan elapsed = DateTime.UtcNow - startTime.Value;
+										double elapsedSeconds = elapsed.TotalSeconds;
 										progress.SetRemainingSeconds(Math.Round((1.0 - fraction) * (elapsedSeconds / fraction)));
 									}
 									this.progressHandlers(this, progress);
@@ -405,16 +377,15 @@ internal sealed class ToolProcessRunner
 			}
 		}
 		lineBuffer.Dispose();
-		await ToolProcessRunner.DeleteFileAsync(subtitlePath);
-		bool succeeded;
-		succeeded = !this.cancelled && this.process.ExitCode == 0;
+		await DeleteFileAsync(subtitlePath);
+		bool succeeded = !this.cancelled && this.process.ExitCode == 0;
 		this.process.Dispose();
 		this.process = null;
 		if (succeeded)
 		{
-			if (outputPath != this.GetInputPath())
+			if (outputPath != this.GetTargetPath())
 			{
-				if (!await ToolProcessRunner.MoveFileAsync(outputPath, this.GetInputPath()))
+				if (!await MoveFileAsync(outputPath, this.GetTargetPath()))
 				{
 					return ConversionResult.MoveFailed;
 				}
@@ -422,7 +393,7 @@ internal sealed class ToolProcessRunner
 		}
 		else
 		{
-			await ToolProcessRunner.DeleteFileAsync(outputPath);
+			await DeleteFileAsync(outputPath);
 			if (this.cancelled)
 			{
 				return ConversionResult.Cancelled;
@@ -433,12 +404,10 @@ internal sealed class ToolProcessRunner
 
 	private static string JoinArguments(IEnumerable<string> values)
 	{
-		StringBuilder builder;
-		builder = new StringBuilder();
+		StringBuilder builder = new StringBuilder();
 		foreach (string value in values)
 		{
-			string escaped;
-			escaped = value.Replace(StringResolver.Resolve(1282398411), StringResolver.Resolve(1282398773));
+			string escaped = value.Replace(StringResolver.Resolve(1282398411), StringResolver.Resolve(1282398773));
 			if (escaped.Contains(StringResolver.Resolve(1282398360)))
 			{
 				escaped = StringResolver.Resolve(1282398411) + escaped + StringResolver.Resolve(1282398411);
@@ -485,13 +454,13 @@ internal sealed class ToolProcessRunner
 			{
 				return false;
 			}
-			if (ToolProcessRunner.PathsEqual(sourcePath, targetPath))
+			if (PathsEqual(sourcePath, targetPath))
 			{
 				return true;
 			}
 			if (File.Exists(targetPath))
 			{
-				await ToolProcessRunner.DeleteFileAsync(targetPath);
+				await DeleteFileAsync(targetPath);
 			}
 			try
 			{
@@ -565,11 +534,10 @@ internal sealed class ToolProcessRunner
 
 		public string Describe(string prefix)
 		{
-			string text;
-			text = string.Empty;
+			string text = string.Empty;
 			if (this.GetTotalSeconds() > 0.0)
 			{
-				text = string.Format(StringResolver.Resolve(1282398376), ProgressEventArgs.FormatSeconds(this.GetCurrentSeconds()), ProgressEventArgs.FormatSeconds(this.GetTotalSeconds()));
+				text = string.Format(StringResolver.Resolve(1282398376), FormatSeconds(this.GetCurrentSeconds()), FormatSeconds(this.GetTotalSeconds()));
 			}
 			if (!string.IsNullOrEmpty(prefix))
 			{
@@ -582,8 +550,7 @@ internal sealed class ToolProcessRunner
 		{
 			try
 			{
-				TimeSpan span;
-				span = TimeSpan.FromSeconds(seconds);
+				TimeSpan span = TimeSpan.FromSeconds(seconds);
 				return span.ToString(StringResolver.Resolve(1282398898));
 			}
 			catch (ArgumentOutOfRangeException)

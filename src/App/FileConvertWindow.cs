@@ -323,9 +323,9 @@ namespace App
                 StatusLabel.Content = progress.Describe(outputName) + FormatRemaining(progress.GetRemainingSeconds());
             });
             StatusLabel.Content = outputName;
-            converter.SetArguments(GetFilePath());
-            converter.SetInputPath(targetPath);
-            converter.SetResourceLoader(this);
+            converter.SetVideoPath(GetFilePath());
+            converter.SetTargetPath(targetPath);
+            converter.SetDocumentHost(this);
             // When IsContainerFormat returns false, the checkbox is forced on, so ConvertAsync receives true whatever the
             // user chose.
             if (!converter.IsContainerFormat())

@@ -319,9 +319,9 @@ namespace App.Login
 				StatusLabel.Content = args.Describe(caption) + FormatRemaining(args.GetRemainingSeconds());
 			});
 			StatusLabel.Content = caption;
-			processRunner.SetArguments(GetSourcePath());
-			processRunner.SetInputPath(targetPath);
-			processRunner.SetResourceLoader(this);
+			processRunner.SetVideoPath(GetSourcePath());
+			processRunner.SetTargetPath(targetPath);
+			processRunner.SetDocumentHost(this);
 			// Formats that are not containers are always converted with overwrite on, and the
 			// checkbox is updated to show it.
 			if (!processRunner.IsContainerFormat())
