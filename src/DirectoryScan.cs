@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 internal sealed class DirectoryScan
 {
     private readonly String _path;
-    private readonly AppHost _converter;
+    private readonly AppHost _session;
     private readonly HashSet<String> _knownEntries;
     private readonly Action<DirectoryScan> _completeCallback;
     private readonly Object _finishedLock = new Object();
@@ -19,10 +19,10 @@ internal sealed class DirectoryScan
     private Task<DirectoryScan> _finished;
     private CancellationTokenSource _cancellation;
 
-    public DirectoryScan(String path, AppHost converter, HashSet<string> knownEntries, Action<DirectoryScan> completeCallback)
+    public DirectoryScan(String path, AppHost session, HashSet<string> knownEntries, Action<DirectoryScan> completeCallback)
     {
         _path = path;
-        _converter = converter;
+        _session = session;
         _knownEntries = knownEntries;
         _completeCallback = completeCallback;
     }
@@ -85,7 +85,7 @@ internal sealed class DirectoryScan
         {
             token.ThrowIfCancellationRequested();
 
-            String[] contents = _converter.DirGetDirectories(path);
+            String[] contents = _session.DirGetDirectories(path);
 
             List<String> directories = new List<String>();
             List<String> files = new List<String>();
@@ -99,13 +99,13 @@ internal sealed class DirectoryScan
                     continue;
                 }
 
-                if (_converter.DirExists(item))
+                if (_session.DirExists(item))
                 {
                     directories.Add(item);
                 }
-                else if (_converter.FileExists(item) &&
-                         _converter.FileAccessIsAllowed(item, false) &&
-                         !_converter.IsAlreadyTranslatedFile(item, contents))
+                else if (_session.FileExists(item) &&
+                         _session.FileAccessIsAllowed(item, false) &&
+                         !_session.IsAlreadyTranslatedFile(item, contents))
                 {
                     files.Add(item);
                 }
