@@ -15,7 +15,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
 {
     private string[] arguments;
     private SubtitlePickerWindow pickerWindow;
-    private ListViewDragDropManager<ArgumentItem> animator;
+    private ListViewDragDropManager<ArgumentItem> dragDropManager;
     internal System.Windows.Controls.Label headerLabel;
     internal System.Windows.Controls.ListView listView;
     internal System.Windows.Controls.Button editButton;
@@ -24,7 +24,7 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
     public ArgumentsPanel()
     {
         InitializeComponent();
-        // Forces a Move effect on drag enter so the animator's reordering drag is accepted rather
+        // Forces a Move effect on drag enter so the drag-drop manager's reordering drag is accepted rather
         // than shown as not allowed.
         listView.DragEnter += OnDragEnter;
     }
@@ -66,21 +66,21 @@ public sealed class ArgumentsPanel : UserControl, System.Windows.Markup.ICompone
                 target.Add(item);
             }
         }
-        // The old animator is unhooked before a new one is created. Without this, a stale animator
+        // The old drag-drop manager is unhooked before a new one is created. Without this, a stale manager
         // would keep firing OnOrderChanged against a replaced collection.
-        if (animator != null)
+        if (dragDropManager != null)
         {
-            animator.ProcessDrop -= OnOrderChanged;
-            animator.ListView = null;
+            dragDropManager.ProcessDrop -= OnOrderChanged;
+            dragDropManager.ListView = null;
         }
 
         // A null array yields an empty list rather than a null ItemsSource, so the casts to
         // ObservableCollection elsewhere still succeed.
         listView.ItemsSource = items;
-        animator = new ListViewDragDropManager<ArgumentItem>(listView);
-        animator.ShowDragAdorner = true;
-        animator.DragAdornerOpacity = 0.7;
-        animator.ProcessDrop += OnOrderChanged;
+        dragDropManager = new ListViewDragDropManager<ArgumentItem>(listView);
+        dragDropManager.ShowDragAdorner = true;
+        dragDropManager.DragAdornerOpacity = 0.7;
+        dragDropManager.ProcessDrop += OnOrderChanged;
     }
 
     private void SaveArguments()
